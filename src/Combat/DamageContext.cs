@@ -586,7 +586,7 @@ namespace VikingLib.Combat
             {
                 mitigated = incoming;
             }
-            else if (model == ArmorMitigationModel.LinearEhp)
+            else if (model == ArmorMitigationModel.LinearEHP)
             {
                 // Linear EHP model: total_efficiency = (Armor / ScaleConstant) + ArmorEfficiency
                 // Mitigated Damage = Damage / (1.0 + total_efficiency)

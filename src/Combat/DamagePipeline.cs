@@ -563,7 +563,7 @@ public static class DamagePipeline
     /// Off logs nothing and AllCombat logs everything. Any other mode logs only hits where the
     /// local player is attacker or target.
     /// </summary>
-    public static bool ShouldLogCombatTrace(Character? attacker, Character? target)
+    public static bool ShouldLogCombatTrace(Character? attacker, Character? target = null)
     {
         var mode = ModConfig.LoggingMode.Value;
         if (mode == DamageLoggingMode.Off) return false;

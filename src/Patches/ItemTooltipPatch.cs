@@ -4,7 +4,6 @@ using HarmonyLib;
 using UnityEngine;
 using VikingLib.Configuration;
 using VikingLib.Stats;
-using VikingLib.Utils;
 using VikingLib.Combat.Stagger;
 
 namespace VikingLib.Patches

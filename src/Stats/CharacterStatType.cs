@@ -829,6 +829,47 @@ namespace VikingLib.Stats
         /// </summary>
         ParryPoiseMultiplier,
 
+        // ============== PERCENTAGE-POINT ADJUSTMENTS ==============
+        /// <summary>
+        /// Percentage points of pierce damage stopped by armor.
+        /// </summary>
+        PiercingArmorPercent,
+
+        /// <summary>
+        /// Percentage points of slash damage stopped by armor.
+        /// </summary>
+        SlashingArmorPercent,
+
+        /// <summary>
+        /// Percentage points of blunt damage stopped by armor.
+        /// </summary>
+        BluntArmorPercent,
+
+        /// <summary>
+        /// Percentage points of bleed damage stopped by armor.
+        /// </summary>
+        BleedArmorPercent,
+
+        /// <summary>
+        /// Chance for a hit to stun the target.
+        /// </summary>
+        StunChance,
+
+        /// <summary>
+        /// Duration (in seconds) of a stun caused by the character.
+        /// </summary>
+        StunDuration,
+
+        /// <summary>
+        /// Extra fire damage dealt as a percentage of the target's max health.
+        /// </summary>
+        FireDamageMaxHealthPercent,
+
+        /// <summary>
+        /// Extra poison damage dealt as a percentage of the target's max health.
+        /// </summary>
+        PoisonDamageMaxHealthPercent,
+
         // ============== LEGACY ALIASES ==============
         /// <summary>
         /// Alias for ToolStaminaEfficiency.

@@ -2,7 +2,6 @@ using Jotunn.Managers;
 using UnityEngine;
 using VikingLib.Combat;
 using VikingLib.Stats;
-using VikingLib.Stats.Sliced;
 
 namespace VikingLib.StatusEffects
 {

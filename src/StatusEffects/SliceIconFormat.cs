@@ -9,6 +9,7 @@ namespace VikingLib.StatusEffects
         PositivePercent,
         NegativePercent,
         IntegerCeiling,
-        SingleDecimal
+        SingleDecimal,
+        StackCount
     }
 }

@@ -371,14 +371,17 @@ namespace VikingLib.StatusEffects
         /// <param name="defaultDamagePerSlice">Default per-tick damage of each new slice (plugins can override per-application).</param>
         /// <param name="tickIntervalSeconds">Seconds between aggregate-tick damage events. <c>0</c> disables automatic ticking.</param>
         /// <param name="ignoresArmor">Whether ticks bypass defender armor.</param>
+        /// <param name="isFlat">If true, <paramref name="defaultDamagePerSlice"/> is the slice's whole damage pool; otherwise it is per tick and becomes a pool over the duration set so far.</param>
         /// <returns>Builder instance for chaining.</returns>
-        public StatusEffectBuilder WithSlicePeriodicDamage(DamageType type, float defaultDamagePerSlice, float tickIntervalSeconds = 2f, bool ignoresArmor = true)
+        public StatusEffectBuilder WithSlicePeriodicDamage(DamageType type, float defaultDamagePerSlice, float tickIntervalSeconds = 2f, bool ignoresArmor = true, bool isFlat = false)
         {
             // This forces Sum aggregation and replaces whatever mode AsMultiSlice chose, so call
             // order decides which mode is kept.
             _def.SliceAggregation = SliceAggregationMode.Sum;
             _def.PeriodicDamageType = type;
-            _def.DefaultSliceValue = defaultDamagePerSlice;
+            // Slices drain their value as a pool; per-tick damage is multiplied by the ticks in
+            // the base duration (at least one).
+            _def.DefaultSliceValue = isFlat ? defaultDamagePerSlice : defaultDamagePerSlice * Mathf.Max(1f, _def.BaseDuration / Mathf.Max(0.1f, tickIntervalSeconds));
             // The 0.1 second floor means the documented value of 0 for disabling ticks never
             // reaches the definition; 0 is stored as 0.1.
             _def.SliceTickInterval = Mathf.Max(0.1f, tickIntervalSeconds);

@@ -37,6 +37,28 @@ namespace VikingLib.Combat.Telemetry
     }
 
     /// <summary>
+    /// Poise damage of a single hit against its target, tiered like <see cref="TierRecord"/>.
+    /// </summary>
+    public class PoiseTraceRecord
+    {
+        public string TargetName { get; set; } = "";
+        public float BasePoiseDamage { get; set; }
+        public float FinalPoiseDamage { get; set; }
+
+        public float FlatSum { get; set; }
+        public float IncreasedSum { get; set; }
+        public float MultiplierProduct { get; set; } = 1.0f;
+
+        public List<string> FlatSources { get; } = new List<string>();
+        public List<string> IncreasedSources { get; } = new List<string>();
+        public List<string> MultiplierSources { get; } = new List<string>();
+
+        public float EffectiveThreshold { get; set; }
+        public float CurrentPoise { get; set; }
+        public bool BrokePoise { get; set; }
+    }
+
+    /// <summary>
     /// Represents mitigation (Armor or Resistance) hit on a tier.
     /// </summary>
     public class MitigationRecord

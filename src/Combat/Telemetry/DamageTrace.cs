@@ -76,9 +76,9 @@ namespace VikingLib.Combat.Telemetry
             FinalDamage = initialDamage.Clone();
         }
 
-        public void RecordStep(DamagePhase phase, string source, string operation, float delta, string details = "")
+        public void RecordStep(DamagePhase phase, string source, string operation, float deltaHp, string details = "")
         {
-            GenericSteps.Add(new TraceStep(phase, source, operation, delta, details));
+            GenericSteps.Add(new TraceStep(phase, source, operation, deltaHp, details));
         }
 
         public void RecordTierModifiers(TierRecord record)
@@ -588,7 +588,7 @@ namespace VikingLib.Combat.Telemetry
         private static string FormatArmorTree(MitigationRecord mit)
         {
             string penStr = FormatPenetration(mit.ArmorValue, mit.EffectiveArmor, mit.ArmorPenetrationPercent, mit.ArmorPenetrationFlat);
-            if (mit.ArmorModel == VikingLib.Combat.Damage.ArmorScalingModel.LinearEhp)
+            if (mit.ArmorModel == ArmorMitigationModel.LinearEHP)
             {
                 string effStr = "";
                 if (mit.ArmorEfficiency > 0.001f) effStr = $", incl. +{(mit.ArmorEfficiency * 100f):F0}% bonus";
@@ -623,7 +623,7 @@ namespace VikingLib.Combat.Telemetry
         private static string FormatArmorCompact(MitigationRecord mit)
         {
             string penStr = FormatPenetration(mit.ArmorValue, mit.EffectiveArmor, mit.ArmorPenetrationPercent, mit.ArmorPenetrationFlat);
-            if (mit.ArmorModel == VikingLib.Combat.Damage.ArmorScalingModel.LinearEhp)
+            if (mit.ArmorModel == ArmorMitigationModel.LinearEHP)
             {
                 float drPercent = mit.LinearEhpTotalEfficiency > 0.001f ? (mit.LinearEhpTotalEfficiency / (1f + mit.LinearEhpTotalEfficiency) * 100f) : 0f;
                 string effStr = mit.EffectiveArmor <= 0.001f ? "Eff 0% (0% DR)" : $"Eff +{(mit.LinearEhpTotalEfficiency * 100f):F0}% ({drPercent:F0}% DR)";
@@ -642,7 +642,7 @@ namespace VikingLib.Combat.Telemetry
         private static string FormatArmorAudit(MitigationRecord mit)
         {
             string penStr = FormatPenetration(mit.ArmorValue, mit.EffectiveArmor, mit.ArmorPenetrationPercent, mit.ArmorPenetrationFlat);
-            if (mit.ArmorModel == VikingLib.Combat.Damage.ArmorScalingModel.LinearEhp)
+            if (mit.ArmorModel == ArmorMitigationModel.LinearEHP)
             {
                 string effStr = "";
                 if (mit.ArmorEfficiency > 0.001f) effStr = $", incl. +{(mit.ArmorEfficiency * 100f):F0}% bonus";

@@ -11,7 +11,6 @@ using UnityEngine.UI;
 using TMPro;
 using VikingLib.Configuration;
 using VikingLib.UI.Hub;
-using VikingLib.Stats.Sliced;
 using VikingLib.Combat;
 using Auga;
 

@@ -1,0 +1,192 @@
+using System.Linq;
+using UnityEngine;
+using VikingLib.Combat;
+using VikingLib.Patches;
+using VikingLib.StatusEffects;
+using Xunit;
+
+namespace VikingLib.Tests;
+
+[Collection("Plugin")]
+public class StatusEffectTests
+{
+    public StatusEffectTests() => PluginHost.Start();
+
+    private static Character NewTarget()
+    {
+        var c = new GameObject("se_target").AddComponent<Character>();
+        c.m_health = 1000f;
+        return c;
+    }
+
+    private static void Run(float seconds)
+    {
+        for (float t = 0f; t < seconds - 0.001f; t += 0.1f) StandIn.Frame(0.1f);
+    }
+
+    private static VikingStatusEffect? Active(Character c, string name) =>
+        c.GetSEMan().GetStatusEffects().OfType<VikingStatusEffect>().FirstOrDefault(se => se.Definition.Name == name);
+
+    private static string Console(string line)
+    {
+        global::Console.instance.TryRunCommand(line);
+        return global::Console.instance.m_chatBuffer.Last();
+    }
+
+    private static Player LocalPlayer()
+    {
+        var p = Player.m_localPlayer;
+        p.GetSEMan().RemoveAllStatusEffects(true);
+        return p;
+    }
+
+    // --- Job: builder and registry ---
+
+    [Fact]
+    public void Built_effect_applies_with_stacks_and_duration_ticks_and_expires()
+    {
+        StatusEffectBuilder.Create("SE_TestVenom").WithDuration(10f).WithMaxStacks(3)
+            .WithPeriodicDamage(DamageType.Poison, 2f, 1f).BuildAndRegister();
+        var c = NewTarget();
+
+        var se = StatusEffectRegistry.Apply(c, "se_testvenom", 2, 3.5f);
+
+        Assert.NotNull(se);
+        Assert.Equal(2, se!.CurrentStacks);
+        Assert.Equal(3.5f, se.m_ttl);
+        Run(1.5f);
+        Assert.Equal(996f, c.GetHealth(), 2);
+        Run(2.5f);
+        Assert.Null(Active(c, "SE_TestVenom"));
+        Assert.Equal(988f, c.GetHealth(), 2);
+    }
+
+    [Fact]
+    public void Reapplying_follows_the_stack_policy_and_remove_reports_whether_it_was_active()
+    {
+        StatusEffectBuilder.Create("SE_TestRage").WithDuration(5f).WithMaxStacks(2).BuildAndRegister();
+        var c = NewTarget();
+
+        StatusEffectRegistry.Apply(c, "SE_TestRage", 1, -1f);
+        Run(2f);
+        var se = StatusEffectRegistry.Apply(c, "SE_TestRage", 5, -1f);
+
+        Assert.Single(c.GetSEMan().GetStatusEffects());
+        Assert.Equal(2, se!.CurrentStacks);
+        Assert.Equal(5f, se.GetRemaningTime(), 2);
+        Assert.True(StatusEffectRegistry.Remove(c, "SE_TestRage"));
+        Assert.False(StatusEffectRegistry.Remove(c, "SE_TestRage"));
+        Assert.Null(StatusEffectRegistry.Apply(c, "SE_NotRegistered", 1, 1f));
+    }
+
+    // --- Job: canonical effects, bleed as a damage pool ---
+
+    [Fact]
+    public void Canonical_effects_exist_and_bleed_deals_its_pool_over_its_duration()
+    {
+        CanonicalStatusEffects.Init();
+        foreach (var id in new[] { "SE_Bleed", "SE_Vulnerable", "SE_Cripple", "SE_EmpoweredStrike", "SE_Berserk", "SE_Fortified", "SE_Ward", "SE_Wounded" })
+        {
+            Assert.NotNull(StatusEffectRegistry.GetDefinition(id));
+            Assert.NotNull(StatusEffectRegistry.GetStatusEffect(id));
+        }
+        var c = NewTarget();
+
+        StatusEffectRegistry.ApplySlice(c, "SE_Bleed", 30f, 10f);
+
+        Assert.Equal(30f, Active(c, "SE_Bleed")!.TotalSliceValue, 3);
+        Run(5f);
+        Assert.Equal(988f, c.GetHealth(), 1);
+        Run(5.5f);
+        Assert.Equal(970f, c.GetHealth(), 2);
+        Assert.Null(Active(c, "SE_Bleed"));
+    }
+
+    [Fact]
+    public void A_slice_whose_duration_is_not_a_whole_number_of_ticks_still_deals_its_whole_pool()
+    {
+        var slice = new StatusEffectSlice(30f, 5f, 2f, null, null);
+        float dealt = 0f;
+        for (int i = 0; i < 60 && !slice.IsExpired; i++)
+        {
+            slice.Tick(0.1f, out bool applied, out float dmg);
+            if (applied) dealt += dmg;
+        }
+
+        Assert.True(slice.IsExpired);
+        Assert.Equal(30f, dealt, 3);
+        Assert.Equal(0f, slice.Value, 3);
+    }
+
+    [Fact]
+    public void Ward_barrier_absorbs_damage_before_health_and_breaks_when_drained()
+    {
+        CanonicalStatusEffects.Init();
+        var c = NewTarget();
+        StatusEffectRegistry.ApplySlice(c, "SE_Ward", 40f, 30f);
+        var hit = new HitData();
+        hit.m_damage.m_blunt = 100f;
+        var ctx = new DamageContext(hit, null!, c);
+
+        StatusEffectRegistry.AbsorbDamage(ctx);
+
+        Assert.Equal(60f, ctx.GetTotalDamage(), 2);
+        Assert.Null(Active(c, "SE_Ward"));
+    }
+
+    [Fact]
+    public void Charges_are_consumed_only_by_a_matching_trigger()
+    {
+        CanonicalStatusEffects.Init();
+        var c = NewTarget();
+        StatusEffectRegistry.Apply(c, "SE_Fortified", 1, -1f);
+
+        StatusEffectRegistry.ConsumeCharges(c, ChargeConsumeTrigger.MeleeHitDelivered, 1);
+        Assert.NotNull(Active(c, "SE_Fortified"));
+        StatusEffectRegistry.ConsumeCharges(c, ChargeConsumeTrigger.DamageTaken, 1);
+        Assert.Null(Active(c, "SE_Fortified"));
+    }
+
+    // --- Job: vl_se console command ---
+
+    [Fact]
+    public void Vl_se_lists_applies_describes_and_clears_on_the_local_player()
+    {
+        var p = LocalPlayer();
+
+        Assert.Contains("[ Registered Status Effects (", Console("vl_se list"));
+        Assert.Contains("SE_Ward", global::Console.instance.m_chatBuffer.Last());
+        Assert.Contains("Applied 'SE_Berserk' (x1)", Console("vl_se apply SE_Berserk 1 20"));
+        Assert.Equal(20f, Active(p, "SE_Berserk")!.m_ttl);
+        Assert.Contains("Barrier Capacity: 100", Console("vl_se info SE_Ward"));
+        Assert.Contains("Failed to apply 'SE_Nope'", Console("vl_se apply SE_Nope"));
+        Assert.Contains("Status effect 'SE_Nope' not found.", Console("vl_se info SE_Nope"));
+        Assert.Contains("Cleared 1 VikingLib status effects", Console("vl_se clear"));
+        Assert.Empty(p.GetSEMan().GetStatusEffects().OfType<VikingStatusEffect>());
+    }
+
+    // --- Job: persistence across logout ---
+
+    [Fact]
+    public void Custom_effects_are_saved_with_the_player_and_restored_on_spawn()
+    {
+        var p = LocalPlayer();
+        StatusEffectRegistry.Apply(p, "SE_Berserk", 1, 20f);
+        StatusEffectRegistry.ApplySlice(p, "SE_Ward", 60f, 30f);
+        Run(1f);
+
+        var pkg = new ZPackage();
+        p.Save(pkg);
+        Assert.True(p.m_customData.ContainsKey(StatusEffectPersistencePatch.CustomDataKey));
+        p.GetSEMan().RemoveAllStatusEffects(true);
+        p.Load(new ZPackage(pkg.GetArray()));
+        p.OnSpawned(false);
+
+        Assert.Equal(19f, Active(p, "SE_Berserk")!.GetRemaningTime(), 1);
+        var ward = Active(p, "SE_Ward")!;
+        Assert.Equal(60f, ward.TotalSliceValue, 2);
+        Assert.Equal(29f, ward.Slices[0].DurationRemaining, 1);
+        Assert.Equal(30f, ward.Slices[0].TotalDuration, 2);
+        p.GetSEMan().RemoveAllStatusEffects(true);
+    }
+}
