@@ -48,6 +48,15 @@ namespace VikingLib.Stats
                 case CharacterStatType.BodyArmor:
                 case CharacterStatType.ParryWindow:
                 case CharacterStatType.CriticalStrikeChance:
+                case CharacterStatType.HealthOnKill:
+                case CharacterStatType.StaminaOnKill:
+                case CharacterStatType.EitrOnKill:
+                case CharacterStatType.HealthOnDamageTaken:
+                case CharacterStatType.StaminaOnDamageTaken:
+                case CharacterStatType.EitrOnDamageTaken:
+                case CharacterStatType.HealthOnCauseStagger:
+                case CharacterStatType.StaminaOnCauseStagger:
+                case CharacterStatType.EitrOnCauseStagger:
 
                 // Percentage-point adjustments
                 case CharacterStatType.PiercingArmorPercent:

@@ -93,7 +93,7 @@ public class Character : MonoBehaviour, IDestructible
     public BaseAI GetBaseAI() => m_baseAI;
     public SEMan GetSEMan() => m_seman;
     public virtual Skills GetSkills() => null;
-    public string GetHoverName() => m_name;
+    public virtual string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public Vector3 GetTopPoint() => transform.position + Vector3.up * 2f;
 

@@ -77,6 +77,7 @@ public class Player : Humanoid
 
     public long GetPlayerID() => GetZDOID().ID;
     public string GetPlayerName() => m_playerName;
+    public override string GetHoverName() => m_playerName;
     public List<string> GetTrophies() => new List<string>(m_trophies);
     public List<Food> GetFoods() => m_foods;
     public void AddKnownText(string label, string text) => m_knownTexts[label] = text;
