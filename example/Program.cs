@@ -11,10 +11,18 @@ public static class ExampleHost
     public static VikingLibPlugin? Plugin { get; private set; }
     public static Player LocalPlayer => Player.m_localPlayer;
 
-    /// <summary>Makes the world and loads the plugin; later calls do nothing.</summary>
+    /// <summary>Makes the world once and loads the plugin if it is not loaded.</summary>
     public static VikingLibPlugin Start()
     {
         if (Plugin != null) return Plugin;
+        if (ZNetScene.instance == null) MakeWorld();
+        Plugin = (VikingLibPlugin)Chainloader.LoadPlugin(typeof(VikingLibPlugin));
+        StandIn.Frame();
+        return Plugin;
+    }
+
+    static void MakeWorld()
+    {
         var main = new GameObject("_GameMain");
         main.AddComponent<ZNet>();
         var scene = main.AddComponent<ZNetScene>();
@@ -59,12 +67,9 @@ public static class ExampleHost
         var playerPrefab = new GameObject("Player");
         playerPrefab.SetActive(false);
         playerPrefab.AddComponent<Player>().m_name = "Viking";
+        playerPrefab.AddComponent<Collider>();
         scene.m_prefabs.Add(playerPrefab);
         Spawn("Player");
-
-        Plugin = (VikingLibPlugin)Chainloader.LoadPlugin(typeof(VikingLibPlugin));
-        StandIn.Frame();
-        return Plugin;
     }
 
     /// <summary>Places a copy of a prefab from ZNetScene in the world, as the game spawns one.</summary>
@@ -111,6 +116,7 @@ public static class ExampleHost
         character.m_boss = boss;
         character.m_faction = boss ? Character.Faction.Boss : Character.Faction.ForestMonsters;
         go.AddComponent<BaseAI>();
+        go.AddComponent<Collider>();
         return go;
     }
 

@@ -1,6 +1,4 @@
 // Stand-in for Unity's textures, sprites and plain scene components (UnityEngine.CoreModule/ImageConversion/Animation/Physics/UI): data only, no rendering.
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -21,7 +19,6 @@ namespace UnityEngine
     {
         Color[] pixels;
         public TextureFormat format { get; }
-        public bool isReadable { get; private set; } = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -33,10 +30,8 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         internal void Resize(int w, int h)
         {
@@ -76,15 +71,11 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
-        public float mass { get; set; } = 1f;
-        public bool isKinematic { get; set; }
     }
 
     public struct AnimatorStateInfo
@@ -96,17 +87,12 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        readonly Dictionary<int, float> parameters = new Dictionary<int, float>();
         public float speed { get; set; } = 1f;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
         public static int StringToHash(string name) => name.GetHashCode();
-        public void SetFloat(string name, float value) => parameters[StringToHash(name)] = value;
-        public void SetFloat(int id, float value) => parameters[id] = value;
-        public float GetFloat(string name) => parameters.TryGetValue(StringToHash(name), out var v) ? v : 0f;
-        public void SetBool(string name, bool value) => SetFloat(name, value ? 1f : 0f);
-        public bool GetBool(string name) => GetFloat(name) != 0f;
-        public void SetInteger(string name, int value) => SetFloat(name, value);
-        public void SetTrigger(string name) => SetFloat(name, 1f);
+        readonly System.Collections.Generic.HashSet<int> triggers = new System.Collections.Generic.HashSet<int>();
+        public void SetTrigger(string name) => triggers.Add(StringToHash(name));
+        public void ResetTrigger(string name) => triggers.Remove(StringToHash(name));
     }
 
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
@@ -124,7 +110,6 @@ namespace UnityEngine
         public Canvas() { if (go != null) FitScreen(); }
         public RenderMode renderMode { get => mode; set { mode = value; FitScreen(); } }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
 
         public static void ForceUpdateCanvases()

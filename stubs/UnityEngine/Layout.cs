@@ -39,7 +39,6 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; } = true;
         public bool childForceExpandWidth { get; set; } = true;
         public bool childForceExpandHeight { get; set; } = true;
-        public bool reverseArrangement { get; set; }
         internal abstract int MainAxis { get; }
 
         bool Control(int axis) => axis == 0 ? childControlWidth : childControlHeight;
@@ -70,7 +69,6 @@ namespace UnityEngine.UI
         internal override void Arrange(int axis)
         {
             var children = Children;
-            if (reverseArrangement) children.Reverse();
             float inner = (axis == 0 ? Rect.rect.width : Rect.rect.height) - Pad(axis);
             float start = axis == 0 ? padding.left : padding.top;
             if (axis != MainAxis)
@@ -158,7 +156,6 @@ namespace UnityEngine.UI
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
         public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
     }
 
     public static class LayoutRebuilder
@@ -168,7 +165,6 @@ namespace UnityEngine.UI
             Apply(layoutRoot, 0);
             Apply(layoutRoot, 1);
         }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
 
         // Parents size and place their children before the children lay out their own.
         static void Apply(RectTransform rt, int axis)
@@ -187,13 +183,8 @@ namespace UnityEngine.UI
         }
     }
 
-    public static class LayoutUtility
+    internal static class LayoutUtility
     {
-        public static float GetMinWidth(RectTransform rect) { Sizes(rect, 0, out var v, out _, out _); return v; }
-        public static float GetPreferredWidth(RectTransform rect) { Sizes(rect, 0, out _, out var v, out _); return v; }
-        public static float GetMinHeight(RectTransform rect) { Sizes(rect, 1, out var v, out _, out _); return v; }
-        public static float GetPreferredHeight(RectTransform rect) { Sizes(rect, 1, out _, out var v, out _); return v; }
-
         // What a layout group or fitter reads from an element: LayoutElement values override the content's own.
         internal static void Sizes(RectTransform rt, int axis, out float min, out float pref, out float flex)
         {

@@ -37,7 +37,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Runtime.DestroyNow(obj);
         public static void Destroy(Object obj, float t) => Runtime.DestroyLater(obj, t);
         public static void DestroyImmediate(Object obj) => Runtime.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Runtime.Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Runtime.Clone(original, parent);
@@ -56,8 +55,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             Live.OfType<T>().Where(o => !o.destroyed && (findObjectsInactive == FindObjectsInactive.Include || Runtime.InScene(o))).ToArray();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault()!;
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
 
         internal Object ShallowCopy()
         {
@@ -80,7 +77,6 @@ namespace UnityEngine
         public Transform transform => go.transform;
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
         public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string tag) => go.tag == tag;
 
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type type) => go.GetComponent(type);
@@ -132,7 +128,6 @@ namespace UnityEngine
         internal bool activeSelfFlag = true;
         public Transform transform { get; internal set; }
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
         internal GameObject(string name, bool bare) { this.name = name; transform = null!; }
         public GameObject() : this("New Game Object") { }
@@ -145,7 +140,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => activeSelfFlag && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {

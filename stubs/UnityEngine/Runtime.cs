@@ -131,7 +131,6 @@ namespace UnityEngine
             rt.children = old.children;
             foreach (var c in rt.children) c.parentT = rt;
             rt.rotation = old.rotation;
-            rt.localScale = old.localScale;
             go.components[go.components.IndexOf(old)] = rt;
             go.transform = rt;
             Gone(old);
@@ -155,7 +154,7 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name, true) { tag = src.tag, layer = src.layer, activeSelfFlag = src.activeSelf };
+            var go = new GameObject(src.name, true) { tag = src.tag, activeSelfFlag = src.activeSelf };
             map[src] = go;
             foreach (var c in src.components)
             {
@@ -188,7 +187,7 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     var v = f.GetValue(target);
-                    if (v == null || f.IsNotSerialized) continue;
+                    if (v == null || f.IsDefined(typeof(NonSerializedAttribute))) continue;
                     if (v is Object o) { if (map.TryGetValue(o, out var mapped)) f.SetValue(target, mapped); }
                     else if (v is UnityEngine.Events.UnityEventBase) f.SetValue(target, Activator.CreateInstance(v.GetType(), true));
                     else if (f.IsPublic || f.IsDefined(typeof(SerializeField)))
@@ -235,15 +234,13 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
         {
             unscaledDeltaTime = dt;
             unscaledTime += dt;
-            deltaTime = dt * timeScale;
+            deltaTime = dt;
             fixedDeltaTime = deltaTime;
             time += deltaTime;
             frameCount++;
@@ -259,11 +256,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => Held.Contains(key) || Down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => Held.Count > 0 || Down.Count > 0;
-        public static bool anyKeyDown => Down.Count > 0;
 
         /// <summary>Not Unity API: the key goes down for the next frame.</summary>
         public static void SimulateKeyDown(KeyCode key) => Down.Add(key);
@@ -284,9 +276,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => System.Console.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => System.Console.WriteLine("Exception: " + exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
     }
 
     public enum KeyCode
@@ -295,7 +284,6 @@ namespace UnityEngine
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9, KeypadEnter = 271,
         UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,

@@ -43,7 +43,6 @@ namespace TMPro
         public bool enableWordWrapping { get => textWrappingMode != TextWrappingModes.NoWrap; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
         public TextOverflowModes overflowMode { get; set; }
         public bool isTextTruncated { get; private set; }
-        public void SetText(string sourceText) => text = sourceText;
 
         // Plain metrics: glyphs half an em wide, lines 1.2 em high.
         string[] Lines => (richText ? Regex.Replace(text ?? "", "<[^>]*>", "") : text ?? "").Split('\n');
@@ -72,20 +71,16 @@ namespace TMPro
     public class TMP_InputField : Selectable
     {
         public class OnChangeEvent : UnityEvent<string> { }
-        public class SubmitEvent : UnityEvent<string> { }
         string value = "";
         bool focused;
         public bool isFocused => focused;
         public string text { get => value; set { if (this.value == value) return; this.value = value; if (textComponent != null) textComponent.text = value; onValueChanged.Invoke(value); } }
         public int caretPosition { get; set; }
-        public int characterLimit { get; set; }
         public RectTransform textViewport { get; set; } = null!;
         public TMP_Text textComponent { get; set; } = null!;
         public Graphic placeholder { get; set; } = null!;
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public void ActivateInputField() { focused = true; Select(); }
-        public void DeactivateInputField(bool clearSelection = false) { if (focused) { focused = false; onEndEdit.Invoke(value); } }
+        public void DeactivateInputField(bool clearSelection = false) => focused = false;
     }
 }

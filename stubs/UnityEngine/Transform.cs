@@ -15,9 +15,6 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => parentT == null ? 0 : parentT.children.IndexOf(this);
-        public void SetAsLastSibling() { if (parentT != null) { parentT.children.Remove(this); parentT.children.Add(this); } }
-        public void SetAsFirstSibling() { if (parentT != null) { parentT.children.Remove(this); parentT.children.Insert(0, this); } }
 
         public virtual Vector3 localPosition { get => localPos; set => localPos = value; }
         public Vector3 position
@@ -26,11 +23,7 @@ namespace UnityEngine
             set => localPosition = parentT == null ? value : value - parentT.position;
         }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Quaternion localRotation { get => rotation; set => rotation = value; }
-        public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void SetParent(Transform? parent) => SetParent(parent, true);
         public void SetParent(Transform? parent, bool worldPositionStays)
@@ -57,7 +50,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.parentT!) if (t == parent) return true; return false; }
     }
 
     public sealed class RectTransform : Transform

@@ -53,7 +53,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; set; } = null!;
         public GameObject currentSelectedGameObject { get; private set; } = null!;
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-        public bool IsPointerOverGameObject() => false;
         void OnEnable() { if (current == null) current = this; }
         void OnDisable() { if (current == this) current = null!; }
     }
@@ -70,36 +69,16 @@ namespace UnityEngine.UI
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => (RectTransform)transform;
-        public virtual void SetAllDirty() { }
     }
 
-    public class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
         public Sprite sprite { get; set; } = null!;
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get; set; } = 1f;
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; } = null!;
-    }
-
-    public class Text : MaskableGraphic
-    {
-        public virtual string text { get; set; } = "";
-        public int fontSize { get; set; } = 14;
-        public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
     }
 
     public struct ColorBlock
@@ -133,16 +112,6 @@ namespace UnityEngine.UI
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-    }
-
-    public class Toggle : Selectable
-    {
-        public class ToggleEvent : UnityEvent<bool> { }
-        bool on;
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        public Graphic graphic { get; set; } = null!;
-        public bool isOn { get => on; set { if (on == value) return; on = value; onValueChanged.Invoke(value); } }
-        public void SetIsOnWithoutNotify(bool value) => on = value;
     }
 
     public class InputField : Selectable
@@ -204,7 +173,6 @@ namespace UnityEngine.UI
             }
         }
         public float verticalNormalizedPosition { get => pos.y; set => normalizedPosition = new Vector2(pos.x, value); }
-        public float horizontalNormalizedPosition { get => pos.x; set => normalizedPosition = new Vector2(value, pos.y); }
         public void StopMovement() => velocity = Vector2.zero;
     }
 
@@ -217,9 +185,4 @@ namespace UnityEngine.UI
 
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : UIBehaviour { }
-
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-    }
 }
