@@ -1,106 +1,552 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
 using UnityEngine;
 using VikingLib.Combat;
+using VikingLib.Combat.Attacks;
+using VikingLib.Combat.Cleave;
+using VikingLib.Combat.Defense;
 using VikingLib.Combat.Roll;
+using VikingLib.Combat.Stagger;
 using VikingLib.Combat.Telemetry;
 using VikingLib.Configuration;
+using VikingLib.Stats;
 using Xunit;
 
 namespace VikingLib.Tests;
 
-/// <summary>Combat jobs: hits made through the stand-in game's own attack, damage and stagger paths.</summary>
+/// <summary>
+/// Combat jobs: every hit is made through the stand-in game's own attack, damage and stagger
+/// paths with the plugin started. The player fights away from the origin so nothing else is hit.
+/// </summary>
 [Collection("Plugin")]
 public class CombatTests : IDisposable
 {
+    const string Source = "CombatTests";
     readonly List<GameObject> _spawned = new();
     readonly List<ItemDrop.ItemData> _items = new();
-    readonly ISkillScalingProvider _roll = DamageRollPipeline.SkillScalingProvider;
+    readonly List<Action> _restore = new();
 
     public CombatTests()
     {
         PluginHost.Start();
-        // Damage rolls are fixed at 1 so hits can be compared; the roll job restores the provider itself.
-        DamageRollPipeline.SkillScalingProvider = new FixedRoll(1f, 1f);
+        var roll = DamageRollPipeline.SkillScalingProvider;
+        var position = P.transform.position;
+        _restore.Add(() => DamageRollPipeline.SkillScalingProvider = roll);
+        _restore.Add(() => P.transform.position = position);
+        // Rolls are fixed at 1 so hits can be compared; the roll job uses the plugin's own provider.
+        DamageRollPipeline.SkillScalingProvider = new FixedRoll();
+        P.transform.position = new Vector3(500f, 0f, 500f);
+        P.SetHealth(P.GetMaxHealth());
     }
 
     public void Dispose()
     {
-        DamageRollPipeline.SkillScalingProvider = _roll;
+        P.m_blocking = false;
         foreach (var item in _items)
         {
             P.UnequipItem(item, false);
             P.GetInventory().RemoveItem(item);
         }
+        CharacterStatManager.RemoveModifiersFromSource(P, Source);
         foreach (var go in _spawned) if (go != null) UnityEngine.Object.Destroy(go);
+        for (int i = _restore.Count - 1; i >= 0; i--) _restore[i]();
+        P.SetHealth(P.GetMaxHealth());
         StandIn.Frame();
     }
 
     sealed class FixedRoll : ISkillScalingProvider
     {
-        readonly float _lower, _upper;
-        public FixedRoll(float lower, float upper) { _lower = lower; _upper = upper; }
-        public void CalculateBounds(DamageRollContext context, out float lowerMult, out float upperMult) { lowerMult = _lower; upperMult = _upper; }
+        public void CalculateBounds(DamageRollContext context, out float lowerMult, out float upperMult) => lowerMult = upperMult = 1f;
     }
 
     static Player P => PluginHost.Player;
 
-    Humanoid Spawn(string name, float x = 1f)
+    void Set<T>(ConfigEntry<T> entry, T value)
     {
-        var go = ExampleHost.Spawn(name);
-        go.transform.position = P.transform.position + new Vector3(x, 0f, 0f);
+        var saved = entry.Value;
+        _restore.Add(() => entry.Value = saved);
+        entry.Value = value;
+    }
+
+    Humanoid Spawn(string prefab, float x = 1f, float z = 0f, float health = 1000f, string? name = null)
+    {
+        var go = ExampleHost.Spawn(prefab);
+        if (name != null) go.name = name;
+        go.transform.position = P.transform.position + new Vector3(x, 0f, z);
         _spawned.Add(go);
-        return go.GetComponent<Humanoid>();
+        var c = go.GetComponent<Humanoid>();
+        c.SetMaxHealth(health);
+        c.SetHealth(health);
+        return c;
     }
 
-    ItemDrop.ItemData Equip(Humanoid who, string item)
+    static Humanoid Alert(Humanoid c)
     {
-        var data = who.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), 1);
-        who.EquipItem(data);
-        if (who == P) _items.Add(data);
-        return data;
+        c.GetBaseAI().SetAlerted(true);
+        return c;
     }
 
-    /// <summary>The player swings; the hit lands on the next frame. Returns the health the target lost.</summary>
-    static float Swing(Character target, bool secondary = false)
+    T Place<T>(string name, float x) where T : Component
+    {
+        var go = new GameObject(name);
+        go.transform.position = P.transform.position + new Vector3(x, 0f, 0f);
+        go.AddComponent<Collider>();
+        _spawned.Add(go);
+        return go.AddComponent<T>();
+    }
+
+    ItemDrop.ItemData Equip(Humanoid who, string prefab) => Equip(who, who.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1));
+
+    ItemDrop.ItemData Equip(Humanoid who, ItemDrop.ItemData item)
+    {
+        if (!who.GetInventory().ContainsItem(item)) who.GetInventory().AddItem(item);
+        Assert.True(who.EquipItem(item));
+        if (who == P) _items.Add(item);
+        return item;
+    }
+
+    static ItemDrop.ItemData Weapon(string name, Skills.SkillType skill, Action<HitData.DamageTypes> _ = null!) => new()
+    {
+        m_shared = new ItemDrop.ItemData.SharedData
+        {
+            m_name = name, m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_skillType = skill,
+            m_attack = new Attack { m_attackType = Attack.AttackType.Horizontal, m_attackAnimation = name }
+        }
+    };
+
+    /// <summary>Runs one attack to its end: the hit lands on the first frame.</summary>
+    static void Strike(Humanoid attacker, bool secondary = false)
+    {
+        if (attacker is Player p) p.AddStamina(1000f);
+        Assert.True(attacker.StartAttack(null!, secondary));
+        do StandIn.Frame(); while (attacker.InAttack());
+    }
+
+    /// <summary>The player swings; returns the health each target lost.</summary>
+    static float Swing(Character target)
     {
         float before = target.GetHealth();
-        Assert.True(P.StartAttack(target, secondary));
-        StandIn.Frame();
-        StandIn.Frame();
+        Strike(P);
         return before - target.GetHealth();
     }
 
-    static T With<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value, Func<float> act, out float result)
+    static void Frames(float seconds)
     {
-        var saved = entry.Value;
-        entry.Value = value;
-        try { result = act(); }
-        finally { entry.Value = saved; }
-        return saved;
+        for (float t = 0f; t < seconds; t += Time.fixedDeltaTime) StandIn.Frame();
     }
 
-    // --- Job: a sword hit goes through the pipeline ---
+    // --- Job 9/11: a sword hit goes through the pipeline, armor model and resistances ---
 
     [Fact]
-    public void Sword_hit_on_a_creature_follows_the_armor_model_and_resistances()
+    public void Sword_hit_follows_the_armor_model_in_force_and_the_creatures_resistances()
     {
         Equip(P, "SwordIron");
-        var boar = Spawn("Boar");
-        boar.m_health = 1000f;
+        Set(ModConfig.EnableSlashBleed, false);
+        var boar = Alert(Spawn("Boar"));
+        boar.m_damageModifiers.m_slash = HitData.DamageModifier.Resistant;
         int level = Game.m_worldLevel;
+        _restore.Add(() => Game.m_worldLevel = level);
         Game.m_worldLevel = 2;
+        float armor = 2 * Game.instance.m_worldLevelEnemyBaseAC, k = ModConfig.ArmorScaleConstant.Value;
+
+        Set(ModConfig.ArmorModel, ArmorMitigationModel.LinearEHP);
+        Assert.Equal(55f / (1f + armor / k) * 0.5f, Swing(boar), 2);
+        Set(ModConfig.ArmorModel, ArmorMitigationModel.VanillaPiecewise);
+        Assert.Equal((55f - armor) * 0.5f, Swing(boar), 2);
+    }
+
+    // --- Job 3/19: vl_trace shows the last hit; AllCombat logs creature hits in the chosen format ---
+
+    [Fact]
+    public void Vl_trace_shows_the_breakdown_of_the_last_hit()
+    {
+        Equip(P, "SwordIron");
+        var boar = Alert(Spawn("Boar"));
+        float taken = Swing(boar);
+        string output = PluginHost.Run("vl_trace");
+        Assert.Contains(P.GetHoverName() + " -> Boar", output);
+        Assert.Contains($"Final Damage Dealt: [Slash: {taken:F1}]", output);
+    }
+
+    [Fact]
+    public void AllCombat_logs_a_hit_between_creatures_in_the_chosen_format_and_PlayerOnly_does_not()
+    {
+        var skeleton = Spawn("Skeleton", 20f);
+        Equip(skeleton, "SwordIron");
+        Alert(Spawn("Boar", 21f));
+        Set(ModConfig.LogFormat, DamageLogFormat.Audit);
+
+        Set(ModConfig.LoggingMode, DamageLoggingMode.PlayerOnly);
+        int logged = PluginHost.Log.Count;
+        Strike(skeleton);
+        Assert.DoesNotContain(PluginHost.Log.Skip(logged), l => l.Contains("Skeleton"));
+
+        Set(ModConfig.LoggingMode, DamageLoggingMode.AllCombat);
+        logged = PluginHost.Log.Count;
+        Strike(skeleton);
+        string line = Assert.Single(PluginHost.Log.Skip(logged), l => l.Contains("Skeleton"));
+        Assert.Contains("=== [VikingLib Combat Audit #", line);
+    }
+
+    // --- Job 10: combo steps and cleave ---
+
+    [Fact]
+    public void Third_combo_step_takes_the_profile_finisher_and_not_the_vanilla_double()
+    {
+        Equip(P, "SwordIron");
+        Set(ModConfig.EnableSlashBleed, false);
+        var boar = Alert(Spawn("Boar"));
+        float first = Swing(boar);
+        Swing(boar);
+        float third = Swing(boar);
+        Assert.Equal(55f, first, 2);
+        Assert.Equal(55f * WeaponAttackRegistry.GetProfile(P.GetCurrentWeapon()).GetStep("primary_3").DefaultMultiplier, third, 2);
+    }
+
+    [Fact]
+    public void Second_of_three_targets_takes_the_geometric_cleave_share()
+    {
+        Equip(P, "SwordIron");
+        Set(ModConfig.EnableSlashBleed, false);
+        Set(ModConfig.CleaveMode, CleaveScalingMode.Geometric);
+        var boars = new[] { Alert(Spawn("Boar", 1f)), Alert(Spawn("Boar", 0f, 1f)), Alert(Spawn("Boar", -1f)) };
+        Strike(P);
+        float cleave = WeaponAttackRegistry.GetProfile(P.GetCurrentWeapon()).GetStep("primary_1").Cleave;
+        var taken = boars.Select(b => 1000f - b.GetHealth()).ToArray();
+        Assert.Equal(55f, taken[0], 2);
+        Assert.Equal(55f * cleave, taken[1], 2);
+        Assert.Equal(55f * cleave * cleave, taken[2], 2);
+    }
+
+    // --- Job 12: critical strikes and sneak attacks ---
+
+    [Fact]
+    public void Full_crit_chance_multiplies_every_hit_by_the_crit_multiplier()
+    {
+        Equip(P, "SwordIron");
+        Set(ModConfig.EnableSlashBleed, false);
+        CharacterStats.CriticalStrikeChance.AddFlat(P, 1f, Source);
+        bool raised = false;
+        Action<Character, Character, DamageContext> onCrit = (a, t, c) => raised = true;
+        DamagePipeline.OnCriticalHit += onCrit;
         try
         {
-            float armor = 2 * Game.instance.m_worldLevelEnemyBaseAC;
-            float k = ModConfig.ArmorScaleConstant.Value;
-            With(ModConfig.ArmorModel, ArmorMitigationModel.LinearEHP, () => Swing(boar), out float linear);
-            System.IO.File.WriteAllText("/tmp/vl_p7_dbg.txt", string.Join("\n", PluginHost.Log));
-            Assert.Equal(55f / (1f + armor / k), linear, 2);
-            P.StartAttack(boar, false);
-            With(ModConfig.ArmorModel, ArmorMitigationModel.VanillaPiecewise, () => Swing(boar), out float piecewise);
-            Assert.Equal(55f - armor, piecewise, 2);
+            var boar = Alert(Spawn("Boar"));
+            Assert.Equal(55f * CharacterStatManager.GetStat(P, CharacterStatType.CriticalStrikeMultiplier), Swing(boar), 2);
+            Assert.True(raised);
         }
-        finally { Game.m_worldLevel = level; }
+        finally { DamagePipeline.OnCriticalHit -= onCrit; }
+    }
+
+    [Fact]
+    public void Sneak_attack_on_an_unalerted_creature_crits_and_adds_the_backstab_bonus_once()
+    {
+        var sword = Equip(P, "SwordIron");
+        Set(ModConfig.EnableSlashBleed, false);
+        var boar = Spawn("Boar");
+        boar.GetBaseAI().m_viewRange = 0f;
+        float crit = CharacterStatManager.GetStat(P, CharacterStatType.CriticalStrikeMultiplier);
+        Assert.Equal(55f * crit * (sword.m_shared.m_backstabBonus / 2f), Swing(boar), 2);
+        // The hit alerted it: the next one is plain.
+        Assert.Equal(55f, Swing(boar), 2);
+    }
+
+    // --- Job 13: slash bleed and pierce precision ---
+
+    [Fact]
+    public void Slash_hit_makes_a_bleedable_creature_bleed_and_not_a_bloodless_one()
+    {
+        Equip(P, "SwordIron");
+        var boar = Alert(Spawn("Boar"));
+        float hit = Swing(boar);
+        float afterHit = boar.GetHealth();
+        Frames(3f);
+        Assert.True(boar.GetHealth() < afterHit, "the bleed ticks");
+        Assert.Contains(boar.GetSEMan().GetStatusEffects(), se => se.name.Contains("Bleed"));
+
+        UnityEngine.Object.Destroy(boar.gameObject);
+        var skeleton = Alert(Spawn("Skeleton"));
+        Swing(skeleton);
+        float skeletonAfterHit = skeleton.GetHealth();
+        Frames(3f);
+        Assert.Equal(skeletonAfterHit, skeleton.GetHealth());
+        Assert.Empty(skeleton.GetSEMan().GetStatusEffects());
+    }
+
+    [Fact]
+    public void Melee_pierce_gets_the_precision_multiplier_only_while_it_is_enabled()
+    {
+        var spear = Weapon("VLTestSpear", Skills.SkillType.Spears);
+        spear.m_shared.m_damages.m_pierce = 40f;
+        Equip(P, spear);
+        var boar = Alert(Spawn("Boar"));
+        Assert.Equal(40f * ModConfig.PiercePrecisionMultiplier.Value, Swing(boar), 2);
+        Set(ModConfig.EnablePiercePrecision, false);
+        Assert.Equal(40f, Swing(boar), 2);
+    }
+
+    // --- Job 14/22: block and parry ---
+
+    Humanoid ArmedSkeleton(float slash)
+    {
+        var skeleton = Alert(Spawn("Skeleton"));
+        var blade = Weapon("VLTestBlade", Skills.SkillType.Swords);
+        blade.m_shared.m_damages.m_slash = slash;
+        Equip(skeleton, blade);
+        return skeleton;
+    }
+
+    [Fact]
+    public void Player_blocks_a_creature_hit_with_the_shield_block_power()
+    {
+        var shield = Equip(P, "ShieldWood");
+        var skeleton = ArmedSkeleton(20f);
+        P.m_blocking = true;
+        Frames(0.5f);
+        float before = P.GetHealth();
+        Strike(skeleton);
+        float power = shield.GetBlockPower(P.GetSkillFactor(Skills.SkillType.Blocking)) * CharacterStatManager.GetStat(P, CharacterStatType.BlockPowerMultiplier);
+        Assert.Equal(20f - power, before - P.GetHealth(), 2);
+        Assert.Contains("Block Mitigation", DamagePipeline.LastTrace!.ToFormattedReport());
+        Assert.False(skeleton.IsStaggering());
+    }
+
+    [Fact]
+    public void Parry_deflects_the_hit_and_its_poise_staggers_the_attacker()
+    {
+        Equip(P, "ShieldWood");
+        var skeleton = ArmedSkeleton(20f);
+        float before = P.GetHealth();
+        P.m_blocking = true;
+        Strike(skeleton);
+        Assert.Equal(before, P.GetHealth());
+        Assert.Contains("Parry Deflection", DamagePipeline.LastTrace!.ToFormattedReport());
+        Assert.True(skeleton.IsStaggering() || StaggerManager.IsStaggering(skeleton));
+    }
+
+    // --- Job 21: poise ---
+
+    [Fact]
+    public void Blunt_hits_build_poise_until_the_creature_staggers_and_its_AI_pauses()
+    {
+        Equip(P, "MaceBronze");
+        var boar = Alert(Spawn("Boar"));
+        Swing(boar);
+        Assert.True(StaggerManager.GetCurrentPoise(boar) > 0f);
+        Assert.False(boar.IsStaggering());
+        int swings = 1;
+        while (!boar.IsStaggering() && swings++ < 10) Swing(boar);
+        Assert.True(boar.IsStaggering());
+        string report = DamagePipeline.LastTrace!.ToFormattedReport();
+        Assert.Contains("Poise & Stagger Breakdown: 35.0 -> 35.0", report);
+        Assert.Contains("STAGGERED (Boar)", report);
+
+        boar.m_moveDir = Vector3.forward;
+        StandIn.Frame();
+        Assert.Equal(Vector3.zero, boar.m_moveDir);
+        while (boar.IsStaggering()) StandIn.Frame();
+        boar.m_moveDir = Vector3.forward;
+        StandIn.Frame();
+        Assert.Equal(Vector3.forward, boar.m_moveDir);
+    }
+
+    // --- Job 16: buildings, trees and rocks; mining yield ---
+
+    [Fact]
+    public void Piece_tree_and_rock_hits_go_through_the_pipeline_and_mining_yield_doubles_drops()
+    {
+        Equip(P, "SwordIron");
+        var ore = new GameObject("VLTestOre");
+        ore.SetActive(false);
+        ore.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "VLTestOre";
+        _spawned.Add(ore);
+        var piece = Place<WearNTear>("VLTestWall", 1f);
+        var tree = Place<TreeBase>("VLTestTree", -1f);
+        var rock = Place<MineRock>("VLTestRock", 0.5f);
+        rock.m_health = 1f;
+        rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ore, m_stackMin = 1, m_stackMax = 1 });
+        CharacterStatManager.AddModifier(P, StatModifier.Flat(CharacterStatType.MiningYield, 1f, Source));
+        var traced = new List<string>();
+        Action<DamageTrace> onTrace = t => traced.Add(t.TargetName);
+        DamagePipeline.OnHitTraced += onTrace;
+        try { Strike(P); }
+        finally { DamagePipeline.OnHitTraced -= onTrace; }
+
+        Assert.Equal(new[] { "VLTestRock", "VLTestTree", "VLTestWall" }, traced.OrderBy(n => n));
+        Assert.True(piece.m_health < 100f && tree.m_health < 100f);
+        var drops = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+            .Where(d => d.gameObject != ore && d.m_itemData.m_shared.m_name == "VLTestOre").ToList();
+        _spawned.AddRange(drops.Select(d => d.gameObject));
+        Assert.Equal(2, drops.Count);
+    }
+
+    // --- Job 17: HitData network form ---
+
+    [Fact]
+    public void Serialized_hit_keeps_its_attack_step_and_cleave_index()
+    {
+        Equip(P, "SwordIron");
+        var hits = new List<HitData>();
+        Action<DamageContext> onHit = c => hits.Add(c.Hit);
+        DamagePipeline.OnHitTaken += onHit;
+        try
+        {
+            Alert(Spawn("Boar", 1f));
+            Alert(Spawn("Boar", -1f));
+            Strike(P);
+        }
+        finally { DamagePipeline.OnHitTaken -= onHit; }
+
+        var copy = RoundTrip(hits[1]);
+        Assert.True(WeaponAttackRegistry.TryGetHitAttack(copy, out var info));
+        Assert.Equal(("primary_1", 1, 2), (info.StepKey, info.TargetIndex, info.TargetCount));
+        Assert.Equal(hits[1].m_damage.m_slash, copy.m_damage.m_slash);
+    }
+
+    static HitData RoundTrip(HitData hit)
+    {
+        var pkg = new ZPackage();
+        hit.Serialize(ref pkg);
+        var read = new ZPackage(pkg.GetArray());
+        var copy = new HitData();
+        copy.Deserialize(ref read);
+        Assert.Equal(pkg.GetArray().Length, read.GetPos());
+        return copy;
+    }
+
+    [Fact]
+    public void Plain_hit_round_trips_unchanged_without_attack_data()
+    {
+        var hit = new HitData { m_blockable = true, m_backstabBonus = 3f, m_skill = Skills.SkillType.Axes };
+        hit.m_damage.m_blunt = 7f;
+        hit.m_damage.m_fire = 2f;
+        hit.SetAttacker(P);
+        var copy = RoundTrip(hit);
+        Assert.False(WeaponAttackRegistry.TryGetHitAttack(copy, out _));
+        Assert.Equal((7f, 2f, true, 3f, Skills.SkillType.Axes, P.GetZDOID()),
+            (copy.m_damage.m_blunt, copy.m_damage.m_fire, copy.m_blockable, copy.m_backstabBonus, copy.m_skill, copy.m_attacker));
+    }
+
+    // --- Job 20: damage rolls ---
+
+    static bool _rollHandlerOn;
+
+    [Fact]
+    public void Skill_factor_rolls_stay_in_the_evaluated_bounds_and_a_roll_handler_changes_them()
+    {
+        _restore[0]();
+        Equip(P, "SwordIron");
+        var bounds = DamageRollPipeline.EvaluateBounds(P, Skills.SkillType.Swords);
+        Assert.True(bounds.UpperBound > bounds.LowerBound);
+        for (int i = 0; i < 20; i++)
+        {
+            float f = P.GetRandomSkillFactor(Skills.SkillType.Swords);
+            Assert.InRange(f, bounds.LowerBound, bounds.UpperBound);
+        }
+        DamageRollPipeline.RegisterHandler(500, ctx => { if (_rollHandlerOn) ctx.MultiplyBounds(0f, "test"); });
+        _rollHandlerOn = true;
+        try { Assert.Equal(0f, P.GetRandomSkillFactor(Skills.SkillType.Swords)); }
+        finally { _rollHandlerOn = false; }
+    }
+
+    // --- Job 9: the handler API and events ---
+
+    [Fact]
+    public void Registered_phase_handlers_run_in_priority_order_and_hit_and_kill_events_are_raised()
+    {
+        Equip(P, "SwordIron");
+        Set(ModConfig.EnableSlashBleed, false);
+        var boar = Alert(Spawn("Boar", health: 100f));
+        var order = new List<int>();
+        DamagePipeline.RegisterHandler(DamagePhase.AttackerModifiers, 20, ctx => { if (ctx.Target == boar) order.Add(20); });
+        DamagePipeline.RegisterHandler(DamagePhase.AttackerModifiers, 10, ctx =>
+        {
+            if (ctx.Target != boar) return;
+            order.Add(10);
+            ctx.AddMultiplier(1.5f, "test");
+        });
+        int taken = 0, killed = 0;
+        Action<DamageContext> onHit = c => { if (c.Target == boar) taken++; };
+        Action<Character, Character, DamageContext> onKill = (a, t, c) => { if (t == boar && a == P) killed++; };
+        DamagePipeline.OnHitTaken += onHit;
+        DamagePipeline.OnKill += onKill;
+        try
+        {
+            Assert.Equal(55f * 1.5f, Swing(boar), 2);
+            Assert.Equal(new[] { 10, 20 }, order);
+            Swing(boar);
+            Assert.Equal((2, 1), (taken, killed));
+            Assert.True(boar == null);
+        }
+        finally
+        {
+            DamagePipeline.OnHitTaken -= onHit;
+            DamagePipeline.OnKill -= onKill;
+        }
+    }
+
+    // --- Job 9/10/21: the defense, cleave and stagger tables; proc cooldowns ---
+
+    [Fact]
+    public void Defense_table_entry_changes_the_damage_a_creature_takes()
+    {
+        Equip(P, "SwordIron");
+        Set(ModConfig.EnableSlashBleed, false);
+        EntityDefenseRegistry.Register("VLTestArmoredBoar", new EntityDefenseData().SetResistance(DamageType.Slash, 0.2f));
+        var boar = Alert(Spawn("Boar", name: "VLTestArmoredBoar"));
+        Assert.Equal(55f * 0.2f, Swing(boar), 2);
+    }
+
+    [Fact]
+    public void Cleave_table_entry_changes_a_creatures_multi_target_damage()
+    {
+        float TakenBy(string name)
+        {
+            var skeleton = Spawn("Skeleton", 30f, name: name);
+            var blade = Weapon("VLTestBlade", Skills.SkillType.Swords);
+            blade.m_shared.m_damages.m_slash = 20f;
+            Equip(skeleton, blade);
+            var a = Alert(Spawn("Boar", 31f));
+            var b = Alert(Spawn("Boar", 29f));
+            Strike(skeleton);
+            float taken = 1000f - a.GetHealth();
+            Assert.Equal(taken, 1000f - b.GetHealth(), 2);
+            foreach (var go in new[] { skeleton.gameObject, a.gameObject, b.gameObject }) UnityEngine.Object.Destroy(go);
+            return taken;
+        }
+        Set(ModConfig.EnableSlashBleed, false);
+        CreatureCleaveTable.Register("VLTestCleaver", 1f);
+        float plain = TakenBy("Skeleton");
+        Assert.True(plain < 20f);
+        Assert.Equal(20f, TakenBy("VLTestCleaver"), 2);
+    }
+
+    [Fact]
+    public void Stagger_table_entry_lowers_a_creatures_poise_threshold()
+    {
+        Equip(P, "MaceBronze");
+        CreatureStaggerTable.RegisterOffset("VLTestFragileBoar", 0.1f);
+        var plain = Alert(Spawn("Boar"));
+        var fragile = Alert(Spawn("Boar", name: "VLTestFragileBoar"));
+        Assert.Equal(StaggerManager.GetEffectiveThreshold(plain) * 0.1f, StaggerManager.GetEffectiveThreshold(fragile), 1);
+        Swing(plain);
+        Assert.False(plain.IsStaggering());
+        UnityEngine.Object.Destroy(plain.gameObject);
+        Swing(fragile);
+        Assert.True(fragile.IsStaggering());
+    }
+
+    [Fact]
+    public void Proc_cooldown_refuses_inside_the_cooldown_and_allows_after()
+    {
+        const string key = "VLTestProc";
+        _restore.Add(() => ProcCooldownManager.ResetCooldown(P, key));
+        Assert.True(ProcCooldownManager.TryTrigger(P, key, 1f));
+        Frames(0.5f);
+        Assert.False(ProcCooldownManager.TryTrigger(P, key, 1f));
+        Frames(0.6f);
+        Assert.True(ProcCooldownManager.TryTrigger(P, key, 1f));
     }
 }

@@ -87,6 +87,7 @@ public class ConsoleCommandTests
         }
         finally
         {
+            while (player.InAttack()) StandIn.Frame();
             player.UnequipItem(sword);
             player.GetInventory().RemoveItem(sword);
             Object.Destroy(boar);
