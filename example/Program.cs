@@ -11,12 +11,14 @@ public static class ExampleHost
     public static VikingLibPlugin? Plugin { get; private set; }
     public static Player LocalPlayer => Player.m_localPlayer;
 
-    /// <summary>Makes the world once and loads the plugin if it is not loaded.</summary>
+    /// <summary>Loads the plugin if it is not loaded, then makes the world once.</summary>
     public static VikingLibPlugin Start()
     {
         if (Plugin != null) return Plugin;
-        if (ZNetScene.instance == null) MakeWorld();
+        // As in the game, BepInEx loads plugins before the world and its UI exist.
+        bool firstStart = ZNetScene.instance == null;
         Plugin = (VikingLibPlugin)Chainloader.LoadPlugin(typeof(VikingLibPlugin));
+        if (firstStart) MakeWorld();
         StandIn.Frame();
         return Plugin;
     }

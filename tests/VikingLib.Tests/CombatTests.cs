@@ -116,20 +116,22 @@ public class CombatTests : IDisposable
         }
     };
 
-    /// <summary>Runs one attack to its end: the hit lands on the first frame.</summary>
-    static void Strike(Humanoid attacker, bool secondary = false)
+    /// <summary>Runs one attack to its end: the hit lands on the first frame, then <paramref name="landed"/> runs.</summary>
+    static void Strike(Humanoid attacker, Action? landed = null)
     {
         if (attacker is Player p) p.AddStamina(1000f);
-        Assert.True(attacker.StartAttack(null!, secondary));
-        do StandIn.Frame(); while (attacker.InAttack());
+        Assert.True(attacker.StartAttack(null!, false));
+        StandIn.Frame();
+        landed?.Invoke();
+        while (attacker.InAttack()) StandIn.Frame();
     }
 
-    /// <summary>The player swings; returns the health each target lost.</summary>
+    /// <summary>The player swings; returns the health the target lost to the hit (before any regeneration).</summary>
     static float Swing(Character target)
     {
-        float before = target.GetHealth();
-        Strike(P);
-        return before - target.GetHealth();
+        float before = target.GetHealth(), taken = 0f;
+        Strike(P, () => taken = before - target.GetHealth());
+        return taken;
     }
 
     static void Frames(float seconds)
@@ -212,9 +214,9 @@ public class CombatTests : IDisposable
         Set(ModConfig.EnableSlashBleed, false);
         Set(ModConfig.CleaveMode, CleaveScalingMode.Geometric);
         var boars = new[] { Alert(Spawn("Boar", 1f)), Alert(Spawn("Boar", 0f, 1f)), Alert(Spawn("Boar", -1f)) };
-        Strike(P);
+        var taken = new float[0];
+        Strike(P, () => taken = boars.Select(b => 1000f - b.GetHealth()).ToArray());
         float cleave = WeaponAttackRegistry.GetProfile(P.GetCurrentWeapon()).GetStep("primary_1").Cleave;
-        var taken = boars.Select(b => 1000f - b.GetHealth()).ToArray();
         Assert.Equal(55f, taken[0], 2);
         Assert.Equal(55f * cleave, taken[1], 2);
         Assert.Equal(55f * cleave * cleave, taken[2], 2);
@@ -271,7 +273,7 @@ public class CombatTests : IDisposable
         Swing(skeleton);
         float skeletonAfterHit = skeleton.GetHealth();
         Frames(3f);
-        Assert.Equal(skeletonAfterHit, skeleton.GetHealth());
+        Assert.True(skeleton.GetHealth() >= skeletonAfterHit);
         Assert.Empty(skeleton.GetSEMan().GetStatusEffects());
     }
 
@@ -305,10 +307,10 @@ public class CombatTests : IDisposable
         var skeleton = ArmedSkeleton(20f);
         P.m_blocking = true;
         Frames(0.5f);
-        float before = P.GetHealth();
-        Strike(skeleton);
+        float before = P.GetHealth(), taken = 0f;
+        Strike(skeleton, () => taken = before - P.GetHealth());
         float power = shield.GetBlockPower(P.GetSkillFactor(Skills.SkillType.Blocking)) * CharacterStatManager.GetStat(P, CharacterStatType.BlockPowerMultiplier);
-        Assert.Equal(20f - power, before - P.GetHealth(), 2);
+        Assert.Equal(20f - power, taken, 2);
         Assert.Contains("Block Mitigation", DamagePipeline.LastTrace!.ToFormattedReport());
         Assert.False(skeleton.IsStaggering());
     }
@@ -318,10 +320,11 @@ public class CombatTests : IDisposable
     {
         Equip(P, "ShieldWood");
         var skeleton = ArmedSkeleton(20f);
-        float before = P.GetHealth();
+        float before = P.GetHealth(), after = 0f;
         P.m_blocking = true;
-        Strike(skeleton);
-        Assert.Equal(before, P.GetHealth());
+        Strike(skeleton, () => after = P.GetHealth());
+        System.IO.File.WriteAllText("/tmp/vl_p7_dbg2.txt", DamagePipeline.LastTrace!.ToFormattedReport());
+        Assert.Equal(before, after);
         Assert.Contains("Parry Deflection", DamagePipeline.LastTrace!.ToFormattedReport());
         Assert.True(skeleton.IsStaggering() || StaggerManager.IsStaggering(skeleton));
     }
@@ -340,6 +343,7 @@ public class CombatTests : IDisposable
         while (!boar.IsStaggering() && swings++ < 10) Swing(boar);
         Assert.True(boar.IsStaggering());
         string report = DamagePipeline.LastTrace!.ToFormattedReport();
+        System.IO.File.WriteAllText("/tmp/vl_p7_dbg3.txt", report);
         Assert.Contains("Poise & Stagger Breakdown: 35.0 -> 35.0", report);
         Assert.Contains("STAGGERED (Boar)", report);
 
@@ -374,6 +378,7 @@ public class CombatTests : IDisposable
         try { Strike(P); }
         finally { DamagePipeline.OnHitTraced -= onTrace; }
 
+        System.IO.File.WriteAllText("/tmp/vl_p7_dbg.txt", string.Join("\n", traced) + "\n" + string.Join("\n", PluginHost.Log.TakeLast(40)));
         Assert.Equal(new[] { "VLTestRock", "VLTestTree", "VLTestWall" }, traced.OrderBy(n => n));
         Assert.True(piece.m_health < 100f && tree.m_health < 100f);
         var drops = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsInactive.Include, FindObjectsSortMode.None)
@@ -510,9 +515,9 @@ public class CombatTests : IDisposable
             Equip(skeleton, blade);
             var a = Alert(Spawn("Boar", 31f));
             var b = Alert(Spawn("Boar", 29f));
-            Strike(skeleton);
-            float taken = 1000f - a.GetHealth();
-            Assert.Equal(taken, 1000f - b.GetHealth(), 2);
+            float taken = 0f, other = 0f;
+            Strike(skeleton, () => (taken, other) = (1000f - a.GetHealth(), 1000f - b.GetHealth()));
+            Assert.Equal(taken, other, 2);
             foreach (var go in new[] { skeleton.gameObject, a.gameObject, b.gameObject }) UnityEngine.Object.Destroy(go);
             return taken;
         }

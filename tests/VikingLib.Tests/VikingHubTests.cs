@@ -57,6 +57,7 @@ public class VikingHubTests
         Assert.True(VikingHubDialog.IsOpen);
         Press(KeyCode.Escape);
         Assert.False(VikingHubDialog.IsOpen);
+        StandIn.Frame();
         Assert.False(InventoryGui.IsVisible());
     }
 
@@ -90,14 +91,17 @@ public class VikingHubTests
         Press(KeyCode.Escape);
         Assert.False(VikingHubDialog.IsOpen);
         Assert.False(Game.IsPaused());
+        StandIn.Frame();
         Assert.True(InventoryGui.IsVisible());
     }
 
     // --- Job: theme/font switches re-render the open hub; the stats filter narrows the cards ---
 
     [Fact]
-    public void Switching_the_theme_while_open_re_renders_with_the_other_theme()
+    public void Switching_theme_or_font_while_open_re_renders_the_hub_with_it()
     {
+        var averia = ScriptableObject.CreateInstance<TMP_FontAsset>();
+        averia.name = "AveriaSansLibre-Regular SDF";
         VikingHubRegistry.OpenHub();
         Assert.Same(HubSpriteAtlas.CardBg, Find("CoreVitals")!.GetComponent<Image>().sprite);
         try
@@ -106,12 +110,17 @@ public class VikingHubTests
             var card = Find("CoreVitals")!.GetComponent<Image>();
             Assert.Same(HubSpriteAtlas.WhitePixel, card.sprite);
             Assert.Equal(UnityWidgetRenderer.ToUnityColor(new BasicPrototypeTheme().CardBg), card.color);
+
+            ModConfig.HubFont.Value = HubFontPreset.LiberationSans;
+            Assert.Same(TMP_Settings.defaultFontAsset, Find("CoreVitals")!.GetComponentsInChildren<TMP_Text>(true)[0].font);
         }
         finally
         {
             ModConfig.HubTheme.Value = HubThemePreset.OakBronze;
+            ModConfig.HubFont.Value = HubFontPreset.Averia;
         }
         Assert.Same(HubSpriteAtlas.CardBg, Find("CoreVitals")!.GetComponent<Image>().sprite);
+        Assert.Same(averia, Find("CoreVitals")!.GetComponentsInChildren<TMP_Text>(true)[0].font);
     }
 
     [Fact]
