@@ -88,6 +88,9 @@ namespace VikingLib.Patches
                 // block poise under target defenses.
                 if (hit != null && ctx.Target == __instance)
                 {
+                    var poise = new Combat.Telemetry.PoiseTraceRecord { TargetName = targetName, BasePoiseDamage = poiseDamage / hit.m_staggerMultiplier, FinalPoiseDamage = poiseDamage, MultiplierProduct = hit.m_staggerMultiplier, EffectiveThreshold = threshold, CurrentPoise = StaggerManager.GetCurrentPoise(__instance), BrokePoise = isStaggering };
+                    if (Mathf.Abs(hit.m_staggerMultiplier - 1f) > 0.001f) poise.MultiplierSources.Add($"Stagger Multiplier (x{hit.m_staggerMultiplier:F2})");
+                    ctx.Trace?.RecordPoise(poise);
                     if (isStaggering)
                     {
                         ctx.CausedStagger = true;

@@ -87,8 +87,8 @@ public class Character : MonoBehaviour, IDestructible
     public bool IsOnGround() => !m_swimming;
     public bool IsSwimming() => m_swimming;
     public bool IsCrouching() => m_crouchToggled;
-    public bool HaveRider() => false;
-    public bool IsRiding() => false;
+    public bool HaveRider() { Sadle sadle = GetComponentInChildren<Sadle>(); return sadle != null && sadle.HaveValidUser(); }
+    public virtual bool IsRiding() => false;
     public virtual bool IsBlocking() => false;
     public BaseAI GetBaseAI() => m_baseAI;
     public SEMan GetSEMan() => m_seman;

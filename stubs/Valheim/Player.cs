@@ -29,6 +29,8 @@ public class Player : Humanoid
     public float m_swimStaminaDrainMinSkill = 5f, m_swimStaminaDrainMaxSkill = 2f;
     public float m_staggerEnemyAdrenaline = 1f;
     public float m_stealthFactorTarget = 1f;
+    public bool m_attackHold;
+    public Sadle m_doodadController;
     public string m_playerName = "Stranger";
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public HashSet<string> m_trophies = new HashSet<string>();
@@ -66,7 +68,22 @@ public class Player : Humanoid
         UpdateFood(dt, false);
         UpdateStealth(dt);
         UpdateActionQueue(dt);
+        PlayerAttackInput(dt);
     }
+
+    void PlayerAttackInput(float dt)
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (m_attackHold && weapon != null && weapon.m_shared.m_attack.m_bowDraw)
+        {
+            m_attackDrawTime += dt;
+            UseStamina(weapon.GetDrawStaminaDrain() * dt);
+        }
+        else m_attackDrawTime = 0f;
+    }
+
+    public override bool IsRiding() => m_doodadController != null && m_doodadController.HaveValidUser();
+    public bool IsReloadActionQueued() => m_actionQueue.Exists(a => a.m_type == MinorActionData.ActionType.Reload);
 
     public static Player GetPlayer(long playerID)
     {

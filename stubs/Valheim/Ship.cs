@@ -56,6 +56,14 @@ public class Sadle : MonoBehaviour
 
     public bool HaveValidUser() => m_userID != 0L && Player.GetPlayer(m_userID) != null;
 
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (!(character is Player player) || HaveValidUser()) return false;
+        player.m_doodadController = this;
+        m_userID = player.GetPlayerID();
+        return true;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
     {

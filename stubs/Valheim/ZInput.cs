@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class ZInput
 {
-    static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode> { { "Inventory", KeyCode.Tab } };
+    static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode> { { "Inventory", KeyCode.Tab }, { "Attack", KeyCode.Mouse0 } };
     static readonly Dictionary<string, int> s_resetFrame = new Dictionary<string, int>();
 
     public static bool GetButtonDown(string name) =>

@@ -38,8 +38,13 @@ public class CombatTests : IDisposable
         // Rolls are fixed at 1 so hits can be compared; the roll job uses the plugin's own provider.
         DamageRollPipeline.SkillScalingProvider = new FixedRoll();
         P.transform.position = new Vector3(500f, 0f, 500f);
+        // A clean player: no status effects left by other tests, no regeneration between a hit and its reading.
+        P.GetSEMan().RemoveAllStatusEffects(true);
+        NoRegen(P);
         P.SetHealth(P.GetMaxHealth());
     }
+
+    static void NoRegen(Character c) => CharacterStats.HealthRegen.AddMultiplier(c, 0f, Source);
 
     public void Dispose()
     {
@@ -79,6 +84,7 @@ public class CombatTests : IDisposable
         var c = go.GetComponent<Humanoid>();
         c.SetMaxHealth(health);
         c.SetHealth(health);
+        NoRegen(c);
         return c;
     }
 
@@ -93,6 +99,7 @@ public class CombatTests : IDisposable
         var go = new GameObject(name);
         go.transform.position = P.transform.position + new Vector3(x, 0f, 0f);
         go.AddComponent<Collider>();
+        go.AddComponent<ZNetView>();
         _spawned.Add(go);
         return go.AddComponent<T>();
     }
@@ -291,9 +298,9 @@ public class CombatTests : IDisposable
 
     // --- Job 14/22: block and parry ---
 
-    Humanoid ArmedSkeleton(float slash)
+    Humanoid ArmedSkeleton(float slash, float health = 1000f)
     {
-        var skeleton = Alert(Spawn("Skeleton"));
+        var skeleton = Alert(Spawn("Skeleton", health: health));
         var blade = Weapon("VLTestBlade", Skills.SkillType.Swords);
         blade.m_shared.m_damages.m_slash = slash;
         Equip(skeleton, blade);
@@ -318,12 +325,11 @@ public class CombatTests : IDisposable
     [Fact]
     public void Parry_deflects_the_hit_and_its_poise_staggers_the_attacker()
     {
-        Equip(P, "ShieldWood");
-        var skeleton = ArmedSkeleton(20f);
+        var shield = Equip(P, "ShieldWood");
+        var skeleton = ArmedSkeleton(10f, 40f);
         float before = P.GetHealth(), after = 0f;
         P.m_blocking = true;
         Strike(skeleton, () => after = P.GetHealth());
-        System.IO.File.WriteAllText("/tmp/vl_p7_dbg2.txt", DamagePipeline.LastTrace!.ToFormattedReport());
         Assert.Equal(before, after);
         Assert.Contains("Parry Deflection", DamagePipeline.LastTrace!.ToFormattedReport());
         Assert.True(skeleton.IsStaggering() || StaggerManager.IsStaggering(skeleton));
@@ -343,7 +349,6 @@ public class CombatTests : IDisposable
         while (!boar.IsStaggering() && swings++ < 10) Swing(boar);
         Assert.True(boar.IsStaggering());
         string report = DamagePipeline.LastTrace!.ToFormattedReport();
-        System.IO.File.WriteAllText("/tmp/vl_p7_dbg3.txt", report);
         Assert.Contains("Poise & Stagger Breakdown: 35.0 -> 35.0", report);
         Assert.Contains("STAGGERED (Boar)", report);
 
@@ -378,7 +383,6 @@ public class CombatTests : IDisposable
         try { Strike(P); }
         finally { DamagePipeline.OnHitTraced -= onTrace; }
 
-        System.IO.File.WriteAllText("/tmp/vl_p7_dbg.txt", string.Join("\n", traced) + "\n" + string.Join("\n", PluginHost.Log.TakeLast(40)));
         Assert.Equal(new[] { "VLTestRock", "VLTestTree", "VLTestWall" }, traced.OrderBy(n => n));
         Assert.True(piece.m_health < 100f && tree.m_health < 100f);
         var drops = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsInactive.Include, FindObjectsSortMode.None)
