@@ -57,6 +57,8 @@ namespace VikingLib.Stats
                 case CharacterStatType.HealthOnCauseStagger:
                 case CharacterStatType.StaminaOnCauseStagger:
                 case CharacterStatType.EitrOnCauseStagger:
+                case CharacterStatType.DurabilityEfficiency:
+                case CharacterStatType.CartWeightEfficiency:
 
                 // Percentage-point adjustments
                 case CharacterStatType.PiercingArmorPercent:

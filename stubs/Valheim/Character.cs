@@ -208,7 +208,7 @@ public class Character : MonoBehaviour, IDestructible
     {
         m_dead = true;
         m_onDeath?.Invoke();
-        if (!IsPlayer()) Destroy(gameObject);
+        if (!IsPlayer()) Destroy(gameObject, 0f); // removed after this frame, as the game's ZNetScene.Destroy does
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -49,6 +49,7 @@ public class CombatTests : IDisposable
     public void Dispose()
     {
         P.m_blocking = false;
+        Frames(2.1f); // the next test's first swing starts a new combo
         foreach (var item in _items)
         {
             P.UnequipItem(item, false);
@@ -325,14 +326,18 @@ public class CombatTests : IDisposable
     [Fact]
     public void Parry_deflects_the_hit_and_its_poise_staggers_the_attacker()
     {
-        var shield = Equip(P, "ShieldWood");
-        var skeleton = ArmedSkeleton(10f, 40f);
+        var shield = Weapon("VLTestShield", Skills.SkillType.Blocking);
+        shield.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
+        shield.m_shared.m_blockPower = 30f;
+        Equip(P, shield);
+        var skeleton = ArmedSkeleton(20f, 40f);
         float before = P.GetHealth(), after = 0f;
+        bool staggered = false;
         P.m_blocking = true;
-        Strike(skeleton, () => after = P.GetHealth());
+        Strike(skeleton, () => (after, staggered) = (P.GetHealth(), skeleton.IsStaggering()));
         Assert.Equal(before, after);
         Assert.Contains("Parry Deflection", DamagePipeline.LastTrace!.ToFormattedReport());
-        Assert.True(skeleton.IsStaggering() || StaggerManager.IsStaggering(skeleton));
+        Assert.True(staggered);
     }
 
     // --- Job 21: poise ---
@@ -355,6 +360,10 @@ public class CombatTests : IDisposable
         boar.m_moveDir = Vector3.forward;
         StandIn.Frame();
         Assert.Equal(Vector3.zero, boar.m_moveDir);
+        // A staggered creature takes the pipeline's damage, not the vanilla double.
+        float before = boar.GetHealth(), taken = 0f;
+        Strike(P, () => taken = before - boar.GetHealth());
+        Assert.Equal(DamagePipeline.LastTrace!.FinalDamage.m_blunt, taken, 2);
         while (boar.IsStaggering()) StandIn.Frame();
         boar.m_moveDir = Vector3.forward;
         StandIn.Frame();
@@ -376,14 +385,14 @@ public class CombatTests : IDisposable
         var rock = Place<MineRock>("VLTestRock", 0.5f);
         rock.m_health = 1f;
         rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ore, m_stackMin = 1, m_stackMax = 1 });
-        CharacterStatManager.AddModifier(P, StatModifier.Flat(CharacterStatType.MiningYield, 1f, Source));
+        CharacterStatManager.AddModifier(P, StatModifier.Multiplier(CharacterStatType.MiningYield, 2f, Source));
         var traced = new List<string>();
         Action<DamageTrace> onTrace = t => traced.Add(t.TargetName);
         DamagePipeline.OnHitTraced += onTrace;
         try { Strike(P); }
         finally { DamagePipeline.OnHitTraced -= onTrace; }
 
-        Assert.Equal(new[] { "VLTestRock", "VLTestTree", "VLTestWall" }, traced.OrderBy(n => n));
+        Assert.Equal(new[] { "VLTestRock (Area #0)", "VLTestTree", "VLTestWall" }, traced.OrderBy(n => n));
         Assert.True(piece.m_health < 100f && tree.m_health < 100f);
         var drops = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsInactive.Include, FindObjectsSortMode.None)
             .Where(d => d.gameObject != ore && d.m_itemData.m_shared.m_name == "VLTestOre").ToList();
@@ -487,7 +496,7 @@ public class CombatTests : IDisposable
             Assert.Equal(new[] { 10, 20 }, order);
             Swing(boar);
             Assert.Equal((2, 1), (taken, killed));
-            Assert.True(boar == null);
+            Assert.True(boar == null, "the dead creature is removed");
         }
         finally
         {

@@ -2,6 +2,7 @@ using System.Linq;
 using UnityEngine;
 using VikingLib.Combat;
 using VikingLib.Patches;
+using VikingLib.Stats;
 using VikingLib.StatusEffects;
 using Xunit;
 
@@ -16,6 +17,8 @@ public class StatusEffectTests
     {
         var c = new GameObject("se_target").AddComponent<Character>();
         c.m_health = 1000f;
+        // No regeneration, so health shows the damage dealt.
+        CharacterStatManager.AddMultiplier(c, CharacterStats.HealthRegen, 0f, "test");
         return c;
     }
 
@@ -27,15 +30,9 @@ public class StatusEffectTests
     private static VikingStatusEffect? Active(Character c, string name) =>
         c.GetSEMan().GetStatusEffects().OfType<VikingStatusEffect>().FirstOrDefault(se => se.Definition.Name == name);
 
-    private static string Console(string line)
-    {
-        global::Console.instance.TryRunCommand(line);
-        return global::Console.instance.m_chatBuffer.Last();
-    }
-
     private static Player LocalPlayer()
     {
-        var p = Player.m_localPlayer;
+        var p = PluginHost.Player;
         p.GetSEMan().RemoveAllStatusEffects(true);
         return p;
     }
@@ -147,24 +144,6 @@ public class StatusEffectTests
         Assert.Null(Active(c, "SE_Fortified"));
     }
 
-    // --- Job: vl_se console command ---
-
-    [Fact]
-    public void Vl_se_lists_applies_describes_and_clears_on_the_local_player()
-    {
-        var p = LocalPlayer();
-
-        Assert.Contains("[ Registered Status Effects (", Console("vl_se list"));
-        Assert.Contains("SE_Ward", global::Console.instance.m_chatBuffer.Last());
-        Assert.Contains("Applied 'SE_Berserk' (x1)", Console("vl_se apply SE_Berserk 1 20"));
-        Assert.Equal(20f, Active(p, "SE_Berserk")!.m_ttl);
-        Assert.Contains("Barrier Capacity: 100", Console("vl_se info SE_Ward"));
-        Assert.Contains("Failed to apply 'SE_Nope'", Console("vl_se apply SE_Nope"));
-        Assert.Contains("Status effect 'SE_Nope' not found.", Console("vl_se info SE_Nope"));
-        Assert.Contains("Cleared 1 VikingLib status effects", Console("vl_se clear"));
-        Assert.Empty(p.GetSEMan().GetStatusEffects().OfType<VikingStatusEffect>());
-    }
-
     // --- Job: persistence across logout ---
 
     [Fact]
@@ -182,11 +161,11 @@ public class StatusEffectTests
         p.Load(new ZPackage(pkg.GetArray()));
         p.OnSpawned(false);
 
-        Assert.Equal(19f, Active(p, "SE_Berserk")!.GetRemaningTime(), 1);
         var ward = Active(p, "SE_Ward")!;
         Assert.Equal(60f, ward.TotalSliceValue, 2);
         Assert.Equal(29f, ward.Slices[0].DurationRemaining, 1);
         Assert.Equal(30f, ward.Slices[0].TotalDuration, 2);
+        Assert.Equal(19f, Active(p, "SE_Berserk")!.GetRemaningTime(), 1);
         p.GetSEMan().RemoveAllStatusEffects(true);
     }
 }

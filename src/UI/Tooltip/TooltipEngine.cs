@@ -266,6 +266,8 @@ namespace VikingLib.UI.Tooltip
                         sb.Append("\n" + sectionText);
                 }
             }
+            foreach (var line in GetCustomLines(context))
+                sb.Append("\n" + line);
 
             // Localization runs once over the whole text, so every "$token" added above, including
             // the section text, is resolved in one pass.
