@@ -56,6 +56,7 @@ public class CombatTests : IDisposable
             P.GetInventory().RemoveItem(item);
         }
         CharacterStatManager.RemoveModifiersFromSource(P, Source);
+        StaggerManager.Reset(P);
         foreach (var go in _spawned) if (go != null) UnityEngine.Object.Destroy(go);
         for (int i = _restore.Count - 1; i >= 0; i--) _restore[i]();
         P.SetHealth(P.GetMaxHealth());
@@ -115,7 +116,7 @@ public class CombatTests : IDisposable
         return item;
     }
 
-    static ItemDrop.ItemData Weapon(string name, Skills.SkillType skill, Action<HitData.DamageTypes> _ = null!) => new()
+    static ItemDrop.ItemData Weapon(string name, Skills.SkillType skill) => new()
     {
         m_shared = new ItemDrop.ItemData.SharedData
         {

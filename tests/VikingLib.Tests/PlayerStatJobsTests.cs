@@ -251,21 +251,32 @@ public class PlayerStatJobsTests
     }
 
     [Fact]
-    public void Building_costs_are_divided_by_tool_efficiency()
+    public void Building_and_fishing_costs_are_divided_by_tool_and_fishing_efficiency()
     {
         var p = NewPlayer();
+        var fishing = new GameObject("stat_float").AddComponent<FishingFloat>();
         try
         {
             Inc(p, CharacterStatType.ToolStaminaEfficiency, 1f);
+            Inc(p, CharacterStatType.FishingStaminaEfficiency, 1f);
             Equip(p, Item(ItemDrop.ItemData.ItemType.Tool, s => s.m_attack.m_attackStamina = 10f));
             AsLocal(p, () =>
             {
                 Input.SimulateKeyDown(KeyCode.Mouse0);
                 StandIn.Frame(0.02f);
+                Assert.Equal(75f - 5f, p.GetStamina(), 3);
+
+                fishing.m_owner = p;
+                fishing.m_hooked = true;
+                StandIn.Frame(0.02f);
+                Assert.Equal(75f - 5f - 0.5f * 0.02f, p.GetStamina(), 4);
             });
-            Assert.Equal(75f - 5f, p.GetStamina(), 3);
         }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+        finally
+        {
+            UnityEngine.Object.Destroy(fishing.gameObject);
+            UnityEngine.Object.Destroy(p.gameObject);
+        }
     }
 
     // --- Job 29: locomotion ---
@@ -311,7 +322,7 @@ public class PlayerStatJobsTests
             mount.transform.position = p.transform.position;
             Inc(p, CharacterStatType.RidingSpeed, 0.5f);
             Inc(p, CharacterStatType.RidingControl, 1f);
-            Inc(p, CharacterStatType.RidingStaminaEfficiency, 1f);
+            Inc(p, CharacterStatType.RidingStaminaEfficiency, 3f);
             p.GetSkills().GetSkill(Skills.SkillType.Ride).m_level = 50f;
             var sadle = mount.AddComponent<Sadle>();
             AsLocal(p, () =>
@@ -325,7 +336,7 @@ public class PlayerStatJobsTests
                 Assert.Equal(20f * 1.5f, horse.m_currentVel.z, 3);
             });
             Assert.Equal(1f, sadle.m_riderSkill, 3);
-            Assert.Equal(100f - 10f * 0.5f * 0.02f, sadle.m_stamina, 3);
+            Assert.Equal(100f - 10f * 0.25f * 0.02f, sadle.m_stamina, 4);
         }
         finally
         {

@@ -9,13 +9,19 @@ using Xunit;
 namespace VikingLib.Tests;
 
 [Collection("Plugin")]
-public class StatusEffectTests
+public class StatusEffectTests : System.IDisposable
 {
+    private readonly System.Collections.Generic.List<Character> _targets = new();
+
     public StatusEffectTests() => PluginHost.Start();
 
-    private static Character NewTarget()
+    // Targets stand at the origin, so they are removed before other tests swing there.
+    public void Dispose() => _targets.ForEach(c => { if (c != null) Object.Destroy(c.gameObject); });
+
+    private Character NewTarget()
     {
         var c = new GameObject("se_target").AddComponent<Character>();
+        _targets.Add(c);
         c.m_health = 1000f;
         // No regeneration, so health shows the damage dealt.
         CharacterStatManager.AddMultiplier(c, CharacterStats.HealthRegen, 0f, "test");
@@ -33,7 +39,7 @@ public class StatusEffectTests
     private static Player LocalPlayer()
     {
         var p = PluginHost.Player;
-        p.GetSEMan().RemoveAllStatusEffects(true);
+        p.GetSEMan().RemoveAllStatusEffects(false);
         return p;
     }
 
@@ -150,22 +156,29 @@ public class StatusEffectTests
     public void Custom_effects_are_saved_with_the_player_and_restored_on_spawn()
     {
         var p = LocalPlayer();
-        StatusEffectRegistry.Apply(p, "SE_Berserk", 1, 20f);
-        StatusEffectRegistry.ApplySlice(p, "SE_Ward", 60f, 30f);
-        Run(1f);
+        try
+        {
+            StatusEffectRegistry.Apply(p, "SE_Berserk", 1, -1f);
+            StatusEffectRegistry.ApplySlice(p, "SE_Ward", 60f, 30f);
+            Run(1f);
 
-        var pkg = new ZPackage();
-        p.Save(pkg);
-        Assert.True(p.m_customData.ContainsKey(StatusEffectPersistencePatch.CustomDataKey));
-        p.GetSEMan().RemoveAllStatusEffects(true);
-        p.Load(new ZPackage(pkg.GetArray()));
-        p.OnSpawned(false);
+            var pkg = new ZPackage();
+            p.Save(pkg);
+            Assert.True(p.m_customData.ContainsKey(StatusEffectPersistencePatch.CustomDataKey));
+            p.GetSEMan().RemoveAllStatusEffects(false);
+            p.Load(new ZPackage(pkg.GetArray()));
+            p.OnSpawned(false);
 
-        var ward = Active(p, "SE_Ward")!;
-        Assert.Equal(60f, ward.TotalSliceValue, 2);
-        Assert.Equal(29f, ward.Slices[0].DurationRemaining, 1);
-        Assert.Equal(30f, ward.Slices[0].TotalDuration, 2);
-        Assert.Equal(19f, Active(p, "SE_Berserk")!.GetRemaningTime(), 1);
-        p.GetSEMan().RemoveAllStatusEffects(true);
+            var ward = Active(p, "SE_Ward")!;
+            Assert.Equal(60f, ward.TotalSliceValue, 2);
+            Assert.Equal(29f, ward.Slices[0].DurationRemaining, 1);
+            Assert.Equal(30f, ward.Slices[0].TotalDuration, 2);
+            Assert.Equal(9f, Active(p, "SE_Berserk")!.GetRemaningTime(), 1);
+        }
+        finally
+        {
+            // Stop runs on removal, so the effects' stat modifiers leave the shared player.
+            p.GetSEMan().RemoveAllStatusEffects(false);
+        }
     }
 }
