@@ -50,7 +50,7 @@ public class SEMan
     public bool RemoveStatusEffect(StatusEffect se, bool quiet = false)
     {
         if (se == null || !m_statusEffects.Remove(se)) return false;
-        if (!quiet) se.Stop();
+        se.Stop();
         return true;
     }
 

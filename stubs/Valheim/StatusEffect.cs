@@ -37,7 +37,7 @@ public class StatusEffect : ScriptableObject
     public virtual string GetIconText() => m_ttl > 0f ? Mathf.CeilToInt(GetRemaningTime()) + "s" : "";
     public virtual string GetTooltipString() => m_tooltip;
     public float GetRemaningTime() => m_ttl - m_time;
-    public void SetDuration(float time) => m_ttl = time;
+    public void SetDuration(float time) => m_time = time;
 }
 
 public class SE_Stats : StatusEffect
