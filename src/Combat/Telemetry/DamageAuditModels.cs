@@ -37,22 +37,14 @@ namespace VikingLib.Combat.Telemetry
     }
 
     /// <summary>
-    /// Poise damage of a single hit against its target, tiered like <see cref="TierRecord"/>.
+    /// Poise damage of a single hit against its target. The tier sums and sources come from
+    /// <see cref="TierRecord"/>.
     /// </summary>
-    public class PoiseTraceRecord
+    public class PoiseTraceRecord : TierRecord
     {
         public string TargetName { get; set; } = "";
         public float BasePoiseDamage { get; set; }
         public float FinalPoiseDamage { get; set; }
-
-        public float FlatSum { get; set; }
-        public float IncreasedSum { get; set; }
-        public float MultiplierProduct { get; set; } = 1.0f;
-
-        public List<string> FlatSources { get; } = new List<string>();
-        public List<string> IncreasedSources { get; } = new List<string>();
-        public List<string> MultiplierSources { get; } = new List<string>();
-
         public float EffectiveThreshold { get; set; }
         public float CurrentPoise { get; set; }
         public bool BrokePoise { get; set; }
