@@ -68,7 +68,7 @@ public static class ExampleHost
         scene.m_prefabs.Add(Creature("Eikthyr", 500f, true));
         var playerPrefab = new GameObject("Player");
         playerPrefab.SetActive(false);
-        playerPrefab.AddComponent<Player>().m_name = "Viking";
+        playerPrefab.AddComponent<Player>().m_playerName = "Viking";
         playerPrefab.AddComponent<Collider>();
         scene.m_prefabs.Add(playerPrefab);
         Spawn("Player");
