@@ -168,18 +168,7 @@ public class CombatTests : IDisposable
         Assert.Equal((55f - armor) * 0.5f, Swing(boar), 2);
     }
 
-    // --- Job 3/19: vl_trace shows the last hit; AllCombat logs creature hits in the chosen format ---
-
-    [Fact]
-    public void Vl_trace_shows_the_breakdown_of_the_last_hit()
-    {
-        Equip(P, "SwordIron");
-        var boar = Alert(Spawn("Boar"));
-        float taken = Swing(boar);
-        string output = PluginHost.Run("vl_trace");
-        Assert.Contains(P.GetHoverName() + " -> Boar", output);
-        Assert.Contains($"Final Damage Dealt: [Slash: {taken:F1}]", output);
-    }
+    // --- Job 19: AllCombat logs creature hits in the chosen format (vl_trace: ConsoleCommandTests) ---
 
     [Fact]
     public void AllCombat_logs_a_hit_between_creatures_in_the_chosen_format_and_PlayerOnly_does_not()
