@@ -364,6 +364,9 @@ public class UiTests : IDisposable
         Assert.True(boss.IsStaggering());
         Assert.Equal("Eikthyr <color=#F59E0B>[STAGGERED]</color>", shown);
         Assert.True(PoiseBar(boss)!.gameObject.activeSelf);
+        for (int frames = 0; frames < 1000 && boss.IsStaggering(); frames++) StandIn.Frame();
+        StandIn.Frame();
+        Assert.Equal("Eikthyr", name.text);
     }
 
     // --- Job 48: enemy status-effect chips ---
