@@ -223,9 +223,7 @@ namespace VikingLib.UI.Hub
 
         private static RectTransform NewRect(string name, Transform parent)
         {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            return go.GetComponent<RectTransform>();
+            return UnityWidgetRenderer.CreateRectObj(name, parent).GetComponent<RectTransform>();
         }
 
         private static Image NewImage(string name, Transform parent)

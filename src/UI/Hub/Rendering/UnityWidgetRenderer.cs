@@ -2290,7 +2290,7 @@ namespace VikingLib.UI.Hub.Rendering
             }
         }
 
-        private static GameObject CreateRectObj(string name, Transform parent)
+        internal static GameObject CreateRectObj(string name, Transform parent)
         {
             var go = new GameObject(name, typeof(RectTransform));
             // worldPositionStays false keeps the new object's local position, rotation and scale
