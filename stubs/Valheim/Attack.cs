@@ -176,6 +176,8 @@ public class Attack
             IDestructible destructible = go.GetComponent<IDestructible>();
             if (destructible != null)
             {
+                // Built here rather than through NewHit: the plugin's transpiler looks for the
+                // HitData construction and its m_hitCollider store inside this method.
                 HitData hitData = new HitData();
                 hitData.m_damage = m_weapon.GetDamage();
                 hitData.m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier;
