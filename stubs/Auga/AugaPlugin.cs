@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace AugaUnity
 {
-    [BepInPlugin(API.AugaGuid, "Auga", "1.3.16")]
+    [BepInPlugin(API.AugaGuid, "Auga", "1.0.0")]
     public class AugaPlugin : BaseUnityPlugin
     {
         private void Awake()

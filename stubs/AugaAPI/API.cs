@@ -36,7 +36,7 @@ namespace Auga
         internal static readonly List<Func<ItemDrop.ItemData, string, string, Tuple<string, string>>> ItemStatPreprocessors = new List<Func<ItemDrop.ItemData, string, string, Tuple<string, string>>>();
         internal static IPlayerPanel? PlayerPanel;
         internal static TMP_FontAsset? RegularFont;
-        internal static readonly Color ScrollbarHandleColor = new Color(0.56f, 0.44f, 0.29f, 1f);
+        internal static readonly Color ScrollbarHandleColor = new Color(0.5f, 0.5f, 0.5f, 1f);
 
         private static readonly string[] TextBoxNames = { "Divider", "CenteredTextBox", "TwoColumnTextBox" };
 

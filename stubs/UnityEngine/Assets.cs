@@ -73,11 +73,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
     }
 
-    public class Rigidbody : Component
-    {
-        public Vector3 velocity { get; set; }
-    }
-
     public struct AnimatorStateInfo
     {
         public int tagHash { get; internal set; }
@@ -92,7 +87,6 @@ namespace UnityEngine
         public static int StringToHash(string name) => name.GetHashCode();
         readonly System.Collections.Generic.HashSet<int> triggers = new System.Collections.Generic.HashSet<int>();
         public void SetTrigger(string name) => triggers.Add(StringToHash(name));
-        public void ResetTrigger(string name) => triggers.Remove(StringToHash(name));
     }
 
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
@@ -131,7 +125,5 @@ namespace UnityEngine
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 }

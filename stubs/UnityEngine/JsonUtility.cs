@@ -28,8 +28,6 @@ namespace UnityEngine
             Fill(target, (Dictionary<string, object?>)new Reader(json).Value()!);
             return target;
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) =>
-            Fill(objectToOverwrite, (Dictionary<string, object?>)new Reader(json).Value()!);
 
         static IEnumerable<FieldInfo> Fields(Type t) =>
             t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)

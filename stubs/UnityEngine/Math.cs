@@ -50,7 +50,6 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0, 1, 0);
         public static Vector3 down => new Vector3(0, -1, 0);
         public static Vector3 forward => new Vector3(0, 0, 1);
-        public static Vector3 back => new Vector3(0, 0, -1);
         public static Vector3 right => new Vector3(1, 0, 0);
         public static Vector3 left => new Vector3(-1, 0, 0);
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
@@ -187,9 +186,7 @@ namespace UnityEngine
     {
         public const float PI = 3.14159274f;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
         public const float Epsilon = 1.401298E-45f;
-        public const float Infinity = float.PositiveInfinity;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Max(params float[] values) { var m = values[0]; foreach (var v in values) m = Max(m, v); return m; }

@@ -20,7 +20,6 @@ namespace UnityEngine
         public Object() { id = ++nextId; Live.Add(this); }
 
         public virtual string name { get => objName; set => objName = value; }
-        public int GetInstanceID() => id;
         public override string ToString() => $"{name} ({GetType().FullName})";
 
         static bool Dead(Object? o) => o is null || o.destroyed;
@@ -36,7 +35,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => Runtime.DestroyNow(obj);
         public static void Destroy(Object obj, float t) => Runtime.DestroyLater(obj, t);
-        public static void DestroyImmediate(Object obj) => Runtime.DestroyNow(obj);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Runtime.Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Runtime.Clone(original, parent);
@@ -54,7 +52,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             Live.OfType<T>().Where(o => !o.destroyed && (findObjectsInactive == FindObjectsInactive.Include || Runtime.InScene(o))).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
 
         internal Object ShallowCopy()
         {

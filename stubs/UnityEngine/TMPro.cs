@@ -81,6 +81,5 @@ namespace TMPro
         public Graphic placeholder { get; set; } = null!;
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public void ActivateInputField() { focused = true; Select(); }
-        public void DeactivateInputField(bool clearSelection = false) => focused = false;
     }
 }

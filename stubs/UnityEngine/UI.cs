@@ -10,9 +10,6 @@ namespace UnityEngine
         public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
     }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = true)]
-    public sealed class DisallowMultipleComponent : Attribute { }
 }
 
 namespace UnityEngine.Events
@@ -26,8 +23,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (var c in calls.ToArray()) c(); }
     }
 
@@ -35,8 +30,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg0) { foreach (var c in calls.ToArray()) c(arg0); }
     }
 }
@@ -122,8 +115,6 @@ namespace UnityEngine.UI
         public bool isFocused => focused;
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public string text { get => value; set { if (this.value == value) return; this.value = value; onValueChanged.Invoke(value); } }
-        public void ActivateInputField() { focused = true; Select(); }
-        public void DeactivateInputField() => focused = false;
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -152,13 +143,9 @@ namespace UnityEngine.UI
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
-        public bool inertia { get; set; } = true;
         public float decelerationRate { get; set; } = 0.135f;
-        public Vector2 velocity { get; set; }
         public Scrollbar verticalScrollbar { get; set; } = null!;
-        public Scrollbar horizontalScrollbar { get; set; } = null!;
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
         public Vector2 normalizedPosition
         {
@@ -173,7 +160,7 @@ namespace UnityEngine.UI
             }
         }
         public float verticalNormalizedPosition { get => pos.y; set => normalizedPosition = new Vector2(pos.x, value); }
-        public void StopMovement() => velocity = Vector2.zero;
+        public void StopMovement() { }
     }
 
     [RequireComponent(typeof(RectTransform))]

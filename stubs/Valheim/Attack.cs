@@ -19,7 +19,7 @@ public class Attack
     public AttackType m_attackType;
     public string m_attackAnimation = "";
     public int m_attackChainLevels;
-    public float m_attackRange = 1.5f, m_attackHeight = 0.6f;
+    public float m_attackRange = 1.5f;
     public float m_damageMultiplier = 1f, m_lastChainDamageMultiplier = 2f, m_forceMultiplier = 1f, m_staggerMultiplier = 1f;
     public bool m_lowerDamagePerHit = true, m_pickaxeSpecial, m_harvest;
     public float m_attackStamina = 20f, m_attackEitr, m_attackHealth, m_attackHealthPercentage, m_staminaReturnPerMissingHP;

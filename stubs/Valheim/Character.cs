@@ -77,7 +77,6 @@ public class Character : MonoBehaviour, IDestructible
     public bool IsBoss() => m_boss;
     public Faction GetFaction() => m_faction;
     public int GetLevel() => (int)m_nview.GetZDO().GetLong(s_level, 1L);
-    public void SetLevel(int level) => m_nview.GetZDO().Set(s_level, (long)level);
     public virtual bool IsPlayer() => false;
     public bool IsDead() => m_dead;
     public bool IsTeleporting() => false;

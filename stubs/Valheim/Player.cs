@@ -97,7 +97,6 @@ public class Player : Humanoid
     public override string GetHoverName() => m_playerName;
     public List<string> GetTrophies() => new List<string>(m_trophies);
     public List<Food> GetFoods() => m_foods;
-    public void AddKnownText(string label, string text) => m_knownTexts[label] = text;
     public List<KeyValuePair<string, string>> GetKnownTexts() => new List<KeyValuePair<string, string>>(m_knownTexts);
     public override bool IsPlayer() => true;
     public override Skills GetSkills() => m_skills;

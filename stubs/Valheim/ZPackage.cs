@@ -56,12 +56,10 @@ public class ZPackage
     public byte ReadByte() => m_reader.ReadByte();
     public bool ReadBool() => m_reader.ReadBoolean();
     public float ReadSingle() => m_reader.ReadSingle();
-    public long ReadLong() => m_reader.ReadInt64();
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() => m_stream.ToArray();
     public int GetPos() => (int)m_stream.Position;
