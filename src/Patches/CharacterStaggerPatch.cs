@@ -88,7 +88,17 @@ namespace VikingLib.Patches
                 // block poise under target defenses.
                 if (hit != null && ctx.Target == __instance)
                 {
-                    var poise = new Combat.Telemetry.PoiseTraceRecord { TargetName = targetName, BasePoiseDamage = poiseDamage / hit.m_staggerMultiplier, FinalPoiseDamage = poiseDamage, MultiplierProduct = hit.m_staggerMultiplier, EffectiveThreshold = threshold, CurrentPoise = StaggerManager.GetCurrentPoise(__instance), BrokePoise = isStaggering };
+                    float currentPoise = StaggerManager.GetCurrentPoise(__instance);
+                    var poise = new Combat.Telemetry.PoiseTraceRecord
+                    {
+                        TargetName = targetName,
+                        BasePoiseDamage = poiseDamage / hit.m_staggerMultiplier,
+                        FinalPoiseDamage = poiseDamage,
+                        MultiplierProduct = hit.m_staggerMultiplier,
+                        EffectiveThreshold = threshold,
+                        CurrentPoise = currentPoise,
+                        BrokePoise = isStaggering
+                    };
                     if (Mathf.Abs(hit.m_staggerMultiplier - 1f) > 0.001f) poise.MultiplierSources.Add($"Stagger Multiplier (x{hit.m_staggerMultiplier:F2})");
                     ctx.Trace?.RecordPoise(poise);
                     if (isStaggering)
@@ -102,7 +112,6 @@ namespace VikingLib.Patches
                     }
                     else
                     {
-                        float currentPoise = StaggerManager.GetCurrentPoise(__instance);
                         ctx.Trace?.RecordStep(
                             DamagePhase.PostHitProcs,
                             "Poise Damage",

@@ -45,7 +45,6 @@ namespace VikingLib.UI.Hub
         {
             StatusLine = statusLine;
             AlertBadge = alertBadge;
-            Subtitle = subtitle;
         }
 
         /// <summary>One-line live status, e.g. "HP 120/150 • Stam 80/100".</summary>
@@ -53,6 +52,5 @@ namespace VikingLib.UI.Hub
 
         /// <summary>Optional attention badge; null for none.</summary>
         public string? AlertBadge { get; }
-        public string Subtitle { get; }
     }
 }
