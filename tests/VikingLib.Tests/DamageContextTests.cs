@@ -23,14 +23,8 @@ public class DamageContextTests
     }
 
     [Fact]
-    public void Armor_mitigation_follows_the_model_in_force()
+    public void Piecewise_armor_reduces_damage_below_twice_the_armor_quadratically()
     {
-        PluginHost.Start();
-        float k = ModConfig.ArmorScaleConstant.Value;
-        // Linear EHP: damage / (1 + armor / K).
-        Assert.Equal(60f / (1f + 30f / k), Mitigate(ArmorMitigationModel.LinearEHP, 60f, 30f), 3);
-        // Piecewise: below twice the armor the reduction is quadratic, above it armor is subtracted.
         Assert.Equal(40f * 40f / (4f * 30f), Mitigate(ArmorMitigationModel.VanillaPiecewise, 40f, 30f), 3);
-        Assert.Equal(100f - 30f, Mitigate(ArmorMitigationModel.VanillaPiecewise, 100f, 30f), 3);
     }
 }

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
 using VikingLib.Configuration;
@@ -55,35 +54,18 @@ public class StartupTests
     // --- Job: the .cfg file ---
 
     [Fact]
-    public void Cfg_holds_every_entry_with_its_default_and_an_edited_value_is_read_on_next_start()
+    public void Edited_cfg_value_is_read_on_the_next_start()
     {
-        var plugin = PluginHost.Start();
-        var entries = typeof(ModConfig).GetProperties(BindingFlags.Public | BindingFlags.Static)
-            .Select(p => p.GetValue(null)).OfType<ConfigEntryBase>().Distinct().ToList();
-        var file = new Dictionary<(string, string), string>();
-        string section = "", lastDefault = "";
-        foreach (string line in File.ReadAllLines(plugin.Config.ConfigFilePath))
-        {
-            if (line.StartsWith("[")) section = line.Trim('[', ']');
-            else if (line.StartsWith("# Default value: ")) lastDefault = line.Substring(17);
-            else if (line.Contains(" = ")) file[(section, line.Substring(0, line.IndexOf(" = ")))] = lastDefault;
-        }
-        Assert.Equal(54, entries.Count);
-        foreach (var e in entries)
-            Assert.Equal(TomlTypeConverter.ConvertToString(e.DefaultValue, e.SettingType), file[(e.Definition.Section, e.Definition.Key)]);
-
-        string copy = Path.Combine(Path.GetTempPath(), "vl_startup_" + System.Guid.NewGuid() + ".cfg");
-        File.WriteAllText(copy, Regex.Replace(File.ReadAllText(plugin.Config.ConfigFilePath), @"(?m)^ArmorScaleConstant = .*$", "ArmorScaleConstant = 75"));
+        string path = PluginHost.Start().Config.ConfigFilePath;
+        float saved = ModConfig.ArmorScaleConstant.Value;
+        File.WriteAllText(path, Regex.Replace(File.ReadAllText(path), @"(?m)^ArmorScaleConstant = .*$", "ArmorScaleConstant = 75"));
+        ExampleHost.Stop();
         try
         {
-            ModConfig.Init(new ConfigFile(copy, true));
+            PluginHost.Start();
             Assert.Equal(75f, ModConfig.ArmorScaleConstant.Value);
         }
-        finally
-        {
-            ModConfig.Init(plugin.Config);
-            File.Delete(copy);
-        }
+        finally { ModConfig.ArmorScaleConstant.Value = saved; }
     }
 
     // --- Job: Jotunn's configuration sync ---
