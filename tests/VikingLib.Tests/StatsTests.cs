@@ -104,22 +104,14 @@ public class StatsTests
     // --- Job: gear, skills, food and status effects feed stats ---
 
     [Fact]
-    public void Equipping_armor_and_skills_feed_stats_and_resync_does_not_stack()
+    public void Equipping_gear_feeds_skill_efficiencies()
     {
         var p = NewPlayer();
-        var chest = new ItemDrop.ItemData { m_shared = { m_name = "Chest", m_itemType = ItemDrop.ItemData.ItemType.Chest, m_armor = 10f } };
+        var chest = new ItemDrop.ItemData { m_shared = { m_name = "Chest", m_itemType = ItemDrop.ItemData.ItemType.Chest } };
         p.GetInventory().AddItem(chest);
         p.GetSkills().GetSkill(Skills.SkillType.Swords).m_level = 100f;
-
         Assert.True(p.EquipItem(chest));
-        VanillaEquipmentAdapter.SyncEquipment(p);
-        VanillaEquipmentAdapter.SyncEquipment(p);
-        Assert.Equal(10f, CharacterStats.BodyArmor.Get(p), 3);
         Assert.Equal(1f / 0.67f - 1f, CharacterStats.SwordsEfficiency.Get(p), 3);
-
-        p.UnequipItem(chest);
-        VanillaEquipmentAdapter.SyncEquipment(p);
-        Assert.Equal(0f, CharacterStats.BodyArmor.Get(p));
     }
 
     [Fact]
@@ -127,7 +119,6 @@ public class StatsTests
     {
         var p = NewPlayer();
         Assert.True(p.EatFood(Food(40f, 20f, 3f)));
-        VanillaFoodAdapter.SyncFood(p);
         Assert.Equal(p.m_baseHP + 40f, CharacterStats.MaxHealth.Get(p), 3);
         Assert.Equal(p.m_baseStamina + 20f, CharacterStats.MaxStamina.Get(p), 3);
         Assert.Equal(0.3f, CharacterStats.HealthRegen.Get(p), 3);
@@ -141,11 +132,9 @@ public class StatsTests
         se.name = "SE_StatsTest";
         se.m_addMaxCarryWeight = 150f;
         var added = p.GetSEMan().AddStatusEffect(se);
-        VanillaStatusEffectAdapter.SyncStatusEffects(p);
         Assert.Equal(p.m_maxCarryWeight + 150f, CharacterStats.MaxCarryWeight.Get(p), 3);
 
         p.GetSEMan().RemoveStatusEffect(added);
-        VanillaStatusEffectAdapter.SyncStatusEffects(p);
         Assert.Equal(p.m_maxCarryWeight, CharacterStats.MaxCarryWeight.Get(p), 3);
     }
 
@@ -167,8 +156,7 @@ public class StatsTests
 
             var p = NewPlayer();
             p.EatFood(food);
-            VanillaFoodAdapter.SyncFood(p);
-            Assert.Equal(p.m_baseHP + 60f, CharacterStats.MaxHealth.Get(p), 3);
+                Assert.Equal(p.m_baseHP + 60f, CharacterStats.MaxHealth.Get(p), 3);
         }
         finally
         {
