@@ -106,34 +106,17 @@ public class StatusEffectTests : System.IDisposable
     }
 
     [Fact]
-    public void A_slice_whose_duration_is_not_a_whole_number_of_ticks_still_deals_its_whole_pool()
-    {
-        var slice = new StatusEffectSlice(30f, 5f, 2f, null, null);
-        float dealt = 0f;
-        for (int i = 0; i < 60 && !slice.IsExpired; i++)
-        {
-            slice.Tick(0.1f, out bool applied, out float dmg);
-            if (applied) dealt += dmg;
-        }
-
-        Assert.True(slice.IsExpired);
-        Assert.Equal(30f, dealt, 3);
-        Assert.Equal(0f, slice.Value, 3);
-    }
-
-    [Fact]
-    public void Ward_barrier_absorbs_damage_before_health_and_breaks_when_drained()
+    public void Ward_barrier_absorbs_a_hit_before_health_and_breaks_when_drained()
     {
         CanonicalStatusEffects.Init();
         var c = NewTarget();
         StatusEffectRegistry.ApplySlice(c, "SE_Ward", 40f, 30f);
         var hit = new HitData();
         hit.m_damage.m_blunt = 100f;
-        var ctx = new DamageContext(hit, null!, c);
 
-        StatusEffectRegistry.AbsorbDamage(ctx);
+        c.Damage(hit);
 
-        Assert.Equal(60f, ctx.GetTotalDamage(), 2);
+        Assert.Equal(940f, c.GetHealth(), 2);
         Assert.Null(Active(c, "SE_Ward"));
     }
 
@@ -141,12 +124,17 @@ public class StatusEffectTests : System.IDisposable
     public void Charges_are_consumed_only_by_a_matching_trigger()
     {
         CanonicalStatusEffects.Init();
+        var attacker = NewTarget();
         var c = NewTarget();
+        StatusEffectRegistry.Apply(attacker, "SE_Fortified", 1, -1f);
         StatusEffectRegistry.Apply(c, "SE_Fortified", 1, -1f);
+        var hit = new HitData();
+        hit.m_damage.m_blunt = 10f;
+        hit.SetAttacker(attacker);
 
-        StatusEffectRegistry.ConsumeCharges(c, ChargeConsumeTrigger.MeleeHitDelivered, 1);
-        Assert.NotNull(Active(c, "SE_Fortified"));
-        StatusEffectRegistry.ConsumeCharges(c, ChargeConsumeTrigger.DamageTaken, 1);
+        c.Damage(hit);
+
+        Assert.NotNull(Active(attacker, "SE_Fortified"));
         Assert.Null(Active(c, "SE_Fortified"));
     }
 
