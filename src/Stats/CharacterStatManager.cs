@@ -57,8 +57,6 @@ namespace VikingLib.Stats
                 case CharacterStatType.HealthOnCauseStagger:
                 case CharacterStatType.StaminaOnCauseStagger:
                 case CharacterStatType.EitrOnCauseStagger:
-                case CharacterStatType.DurabilityEfficiency:
-                case CharacterStatType.CartWeightEfficiency:
 
                 // Percentage-point adjustments
                 case CharacterStatType.PiercingArmorPercent:
@@ -728,10 +726,12 @@ namespace VikingLib.Stats
             // This relies on the enum order: every member from SprintEfficiency through
             // BloodMagicEitrEfficiency counts as an efficiency. Inserting a new member inside that
             // range changes how it is evaluated. Durability, cart-weight and armor efficiencies
-            // are outside the range, so they use the normal base-plus formula.
+            // lie outside that range and are added here.
             return statType == CharacterStatType.RidingStaminaEfficiency ||
                    (statType >= CharacterStatType.SprintEfficiency && statType <= CharacterStatType.BloodMagicEitrEfficiency) ||
-                   statType == CharacterStatType.ToolStaminaEfficiency;
+                   statType == CharacterStatType.ToolStaminaEfficiency ||
+                   statType == CharacterStatType.DurabilityEfficiency || statType == CharacterStatType.CartWeightEfficiency ||
+                   (statType >= CharacterStatType.ArmorEfficiency && statType <= CharacterStatType.PierceArmorEfficiency);
         }
 
         /// <summary>

@@ -115,11 +115,13 @@ public class ConsoleCommandTests
     {
         PluginHost.Run("vl_buff clear");
         float melee = Stat(CharacterStatType.DamageMelee), fire = Stat(CharacterStatType.ResistanceFire), onKill = Stat(CharacterStatType.HealthOnKill);
+        float armorEff = Stat(CharacterStatType.ArmorEfficiency);
 
         Assert.Contains("[VikingLib] Applied test buffs", PluginHost.Run("vl_buff on"));
         Assert.Equal(melee + 0.25f, Stat(CharacterStatType.DamageMelee), 3);
         Assert.Equal(fire * 0.8f, Stat(CharacterStatType.ResistanceFire), 3);
         Assert.Equal(onKill + 5f, Stat(CharacterStatType.HealthOnKill), 3);
+        Assert.Equal(armorEff + 0.2f, Stat(CharacterStatType.ArmorEfficiency), 3);
 
         Assert.Contains("[VikingLib] Cleared 32 test buffs from local player.", PluginHost.Run("vl_buff off"));
         Assert.Equal(melee, Stat(CharacterStatType.DamageMelee), 3);

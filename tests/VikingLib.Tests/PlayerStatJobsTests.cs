@@ -422,7 +422,7 @@ public class PlayerStatJobsTests
         var p = NewPlayer();
         try
         {
-            Flat(p, CharacterStatType.DurabilityEfficiency, 1f);
+            Inc(p, CharacterStatType.DurabilityEfficiency, 1f);
             var torch = Equip(p, Item(ItemDrop.ItemData.ItemType.Torch, s => { s.m_useDurability = true; s.m_durabilityDrain = 1f; }));
             Run(1f);
             Assert.Equal(99.5f, torch.m_durability, 2);
@@ -455,7 +455,7 @@ public class PlayerStatJobsTests
         try
         {
             Inc(p, CharacterStatType.ShipSailSpeed, 1f);
-            Flat(p, CharacterStatType.CartWeightEfficiency, 1f);
+            Inc(p, CharacterStatType.CartWeightEfficiency, 1f);
             ship.m_shipControlls = ship.gameObject.AddComponent<ShipControlls>();
             ship.m_shipControlls.m_userID = p.GetPlayerID();
             ship.m_sail = 1f;

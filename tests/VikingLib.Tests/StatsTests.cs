@@ -59,6 +59,8 @@ public class StatsTests
         CharacterStats.SwordsEfficiency.AddIncreased(p, 0.3f, "a");
         CharacterStats.SwordsEfficiency.AddMultiplier(p, 1.5f, "b");
         Assert.Equal(0.95f, CharacterStats.SwordsEfficiency.Get(p), 3);
+        CharacterStats.SlashArmorEfficiency.AddIncreased(p, 0.15f, "a");
+        Assert.Equal(0.15f, CharacterStats.SlashArmorEfficiency.Get(p), 3);
     }
 
     [Fact]
@@ -71,9 +73,11 @@ public class StatsTests
         CharacterStats.ResistanceFire.AddMultiplier(p, 0.5f, "x");
         CharacterStatManager.AddModifier(p, new StatModifier(CharacterStatType.ResistanceFire, ModifierTier.IncreasedPercent, -0.5f, "x"));
         CharacterStatManager.AddModifier(p, new StatModifier(CharacterStatType.StunChance, ModifierTier.Flat, 0.1f, "x"));
+        CharacterStatManager.AddModifier(p, new StatModifier(CharacterStatType.DurabilityEfficiency, ModifierTier.Flat, 1f, "x"));
 
         Assert.Empty(CharacterStatManager.GetModifiers(p, CharacterStatType.DamageMelee));
         Assert.Empty(CharacterStatManager.GetModifiers(p, CharacterStatType.BodyArmor));
+        Assert.Empty(CharacterStatManager.GetModifiers(p, CharacterStatType.DurabilityEfficiency));
         Assert.Equal(0.5f, CharacterStats.ResistanceFire.Get(p), 3);
         Assert.Equal(0.1f, CharacterStatManager.GetStat(p, CharacterStatType.StunChance), 3);
         Assert.Throws<InvalidOperationException>(() => StatRegistry.Register("stats_test_noflat", "No Flat").AddFlat(p, 1f, "x"));

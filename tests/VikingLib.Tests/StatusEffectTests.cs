@@ -103,6 +103,11 @@ public class StatusEffectTests : System.IDisposable
         Run(5.5f);
         Assert.Equal(970f, c.GetHealth(), 2);
         Assert.Null(Active(c, "SE_Bleed"));
+
+        StatusEffectRegistry.Apply(c, "SE_Berserk", 1, -1f);
+        Assert.Equal(-0.3f, CharacterStatManager.GetStat(c, CharacterStatType.ArmorEfficiency), 3);
+        StatusEffectRegistry.ApplySlice(c, "SE_Fortified", 0.5f, 60f);
+        Assert.Equal(0.2f, CharacterStatManager.GetStat(c, CharacterStatType.ArmorEfficiency), 3);
     }
 
     [Fact]
