@@ -239,8 +239,9 @@ public static class PlayerStatsPatch
             if (branchMatcher.IsValid)
             {
                 // Local 11 holds the eitr regen amount and local 10 the action factor; these slot
-                // numbers must match the target method's locals.
-                branchMatcher.MatchForward(false, new CodeMatch(OpCodes.Stloc_S, (byte)11));
+                // numbers must match the target method's locals. Harmony hands local operands as
+                // LocalBuilders, so the store is matched by its local index.
+                branchMatcher.MatchForward(false, new CodeMatch(ci => ci.opcode == OpCodes.Stloc_S && ci.operand is LocalBuilder local && local.LocalIndex == 11));
                 if (branchMatcher.IsValid)
                 {
                     int count = branchMatcher.Pos - matcher.Pos + 1;

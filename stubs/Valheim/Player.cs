@@ -148,12 +148,18 @@ public class Player : Humanoid
         if (m_stamina < maxStamina && m_staminaRegenTimer <= 0f) m_stamina = Mathf.Min(maxStamina, m_stamina + regen * dt);
         float maxEitr = GetMaxEitr();
         if (maxEitr <= 0f) return;
-        float eitrRegen = (m_eiterRegen + (1f - m_eitr / maxEitr) * m_eiterRegen) * actionFactor;
+        // As in the game's method, the eitr action factor is local 10 and the eitr regen local 11
+        // (PlayerStatsPatch's transpiler finds them by slot); locals 6 to 9 stand in for the game's
+        // locals before them.
+        float pad6 = dt, pad7 = dt, pad8 = dt, pad9 = dt;
+        float eitrActionFactor = actionFactor;
+        float eitrRegen = (m_eiterRegen + (1f - m_eitr / maxEitr) * m_eiterRegen) * eitrActionFactor;
         float eitrMultiplier = 1f;
         m_seman.ModifyEitrRegen(ref eitrMultiplier);
         eitrMultiplier += GetEquipmentEitrRegenModifier();
+        eitrRegen *= eitrMultiplier;
         m_eitrRegenTimer -= dt;
-        if (m_eitr < maxEitr && m_eitrRegenTimer <= 0f) m_eitr = Mathf.Min(maxEitr, m_eitr + eitrRegen * eitrMultiplier * dt);
+        if (m_eitr < maxEitr && m_eitrRegenTimer <= 0f) m_eitr = Mathf.Min(maxEitr, m_eitr + eitrRegen * dt);
     }
 
     public bool EatFood(ItemDrop.ItemData item)

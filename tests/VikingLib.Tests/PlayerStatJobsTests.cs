@@ -183,6 +183,18 @@ public class PlayerStatJobsTests
             Assert.Equal(25f, p.GetStamina(), 3);
             Run(0.3f);
             Assert.Equal(75f, p.GetStamina(), 3);
+
+            // Eitr from empty regenerates at 2 x m_eiterRegen = 10/s; EitrRegen x0 stops it, +50% speeds it up.
+            Flat(p, CharacterStatType.MaxEitr, 30f);
+            Assert.True(p.EatFood(Prefab("CookedMeat")));
+            var stop = StatModifier.Multiplier(CharacterStatType.EitrRegen, 0f, "test");
+            CharacterStatManager.AddModifier(p, stop);
+            StandIn.Frame(0.02f);
+            Assert.Equal(0f, p.GetEitr());
+            CharacterStatManager.RemoveModifier(p, stop);
+            Inc(p, CharacterStatType.EitrRegen, 0.5f);
+            StandIn.Frame(0.02f);
+            Assert.Equal(10f * 1.5f * 0.02f, p.GetEitr(), 4);
         }
         finally { UnityEngine.Object.Destroy(p.gameObject); }
     }
