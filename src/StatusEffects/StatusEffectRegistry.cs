@@ -134,12 +134,14 @@ namespace VikingLib.StatusEffects
         /// <summary>
         /// Adds one slice to a multi-slice effect, adding the effect first when it is not active (the
         /// default slice that Setup seeds is dropped, so only this slice counts). A negative duration
-        /// uses the definition's default. Returns null for unknown or non-slice effects.
+        /// uses the definition's default. Returns null for unknown or non-slice effects and for bleed on
+        /// a target that cannot bleed.
         /// </summary>
         public static VikingStatusEffect? ApplySlice(Character target, string nameOrId, float value, float duration, Character? source = null)
         {
             var def = GetDefinition(nameOrId);
-            if (def == null || !def.IsMultiSlice)
+            // Bleed's own Setup refuses a target that cannot bleed, so no slice goes on one either.
+            if (def == null || !def.IsMultiSlice || (def.Name == "SE_Bleed" && !VikingLib.Combat.Defense.EntityDefenseRegistry.CanBleed(target)))
             {
                 return null;
             }

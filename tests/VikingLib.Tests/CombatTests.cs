@@ -269,6 +269,7 @@ public class CombatTests : IDisposable
         UnityEngine.Object.Destroy(boar.gameObject);
         var skeleton = Alert(Spawn("Skeleton"));
         Swing(skeleton);
+        Assert.Null(VikingLib.StatusEffects.StatusEffectRegistry.Apply(skeleton, "SE_Bleed", 1, 10f));
         float skeletonAfterHit = skeleton.GetHealth();
         Frames(3f);
         Assert.True(skeleton.GetHealth() >= skeletonAfterHit);
