@@ -326,8 +326,8 @@ namespace VikingLib.Patches
     }
 
     /// <summary>
-    /// Movement speed patches. While the mod and character stats are on, jog, run and crouch speeds
-    /// come from character stats instead of the game's values.
+    /// Movement speed patches. While the mod and character stats are on, jog, run, crouch, walk and
+    /// swim speeds come from character stats instead of the game's values.
     /// </summary>
     [HarmonyPatch]
     public static class LocomotionSpeedPatch
@@ -395,6 +395,28 @@ namespace VikingLib.Patches
             {
                 matcher.Set(OpCodes.Call, AccessTools.Method(typeof(LocomotionSpeedPatch), nameof(GetCrouchSpeed)));
             }
+            // The first load of m_walkSpeed becomes GetWalkSpeed(Character) the same way.
+            matcher.Start().MatchForward(false, new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(Character), "m_walkSpeed")));
+            if (matcher.IsValid)
+            {
+                matcher.Set(OpCodes.Call, AccessTools.Method(typeof(LocomotionSpeedPatch), nameof(GetWalkSpeed)));
+            }
+            return matcher.InstructionEnumeration();
+        }
+
+        /// <summary>
+        /// Swimming speed is read in UpdateSwimming: its first m_swimSpeed load becomes
+        /// GetSwimSpeed(Character), as crouch speed is handed on above.
+        /// </summary>
+        [HarmonyPatch(typeof(Character), "UpdateSwimming")]
+        [HarmonyTranspiler]
+        public static System.Collections.Generic.IEnumerable<CodeInstruction> TranspileUpdateSwimming(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+        {
+            var matcher = new CodeMatcher(instructions).MatchForward(false, new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(Character), "m_swimSpeed")));
+            if (matcher.IsValid)
+            {
+                matcher.Set(OpCodes.Call, AccessTools.Method(typeof(LocomotionSpeedPatch), nameof(GetSwimSpeed)));
+            }
             return matcher.InstructionEnumeration();
         }
 
@@ -410,6 +432,12 @@ namespace VikingLib.Patches
             }
             return CharacterStatManager.GetStat(character, CharacterStatType.CrouchSpeed);
         }
+
+        public static float GetWalkSpeed(Character character) =>
+            !ModConfig.ModEnabled.Value || !ModConfig.EnableCharacterStats.Value ? character.m_walkSpeed : CharacterStatManager.GetStat(character, CharacterStatType.WalkSpeed);
+
+        public static float GetSwimSpeed(Character character) =>
+            !ModConfig.ModEnabled.Value || !ModConfig.EnableCharacterStats.Value ? character.m_swimSpeed : CharacterStatManager.GetStat(character, CharacterStatType.SwimSpeed);
 
         [HarmonyPatch(typeof(SEMan), "ApplyStatusEffectSpeedMods")]
         [HarmonyPrefix]

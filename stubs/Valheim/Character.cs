@@ -69,7 +69,8 @@ public class Character : MonoBehaviour, IDestructible
         if (!m_nview.IsValid() || IsDead()) return;
         m_seman.Update(dt);
         UpdateStagger(dt);
-        UpdateWalking(dt);
+        if (IsSwimming()) UpdateSwimming(dt);
+        else UpdateWalking(dt);
     }
 
     public bool IsOwner() => m_nview.IsOwner();
@@ -264,15 +265,22 @@ public class Character : MonoBehaviour, IDestructible
     public void UpdateWalking(float dt)
     {
         float speed;
-        if (IsSwimming()) speed = m_swimSpeed;
-        else if (IsCrouching()) speed = m_crouchSpeed;
+        if (IsCrouching()) speed = m_crouchSpeed;
         else if (CheckRun(m_moveDir, dt)) speed = m_runSpeed * GetRunSpeedFactor();
         else if (m_walk) speed = m_walkSpeed;
         else speed = m_speed * GetJogSpeedFactor();
         m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
         m_currentVel = m_moveDir * speed;
-        if (IsSwimming()) OnSwimming(m_currentVel, dt);
-        else if (IsCrouching() && m_moveDir.magnitude > 0.1f) OnSneaking(dt);
+        if (IsCrouching() && m_moveDir.magnitude > 0.1f) OnSneaking(dt);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateSwimming(float dt)
+    {
+        float speed = m_swimSpeed;
+        m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
+        m_currentVel = m_moveDir * speed;
+        OnSwimming(m_currentVel, dt);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

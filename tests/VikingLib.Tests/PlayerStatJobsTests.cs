@@ -320,6 +320,17 @@ public class PlayerStatJobsTests
             Run(0.6f);
             Assert.Equal(2f * 2f, p.m_currentVel.z, 3);
             Assert.Equal(0.5f / 2f, p.m_stealthFactorTarget, 3);
+            p.m_crouchToggled = false;
+
+            // Cripple's slice of 1 halves walk speed; a swim speed modifier changes swimming.
+            StatusEffectRegistry.ApplySlice(p, CanonicalStatusEffects.CrippleId, 1f, 10f);
+            p.m_walk = true;
+            StandIn.Frame(0.02f);
+            Assert.Equal(5f / 2f, p.m_currentVel.z, 3);
+            Inc(p, CharacterStatType.SwimSpeed, 1f);
+            p.m_swimming = true;
+            StandIn.Frame(0.02f);
+            Assert.Equal(2f * 2f, p.m_currentVel.z, 3);
         }
         finally { UnityEngine.Object.Destroy(p.gameObject); }
     }
@@ -712,6 +723,10 @@ public class PlayerStatJobsTests
             s = p.GetStamina();
             p.Jump();
             Assert.Equal(s - 10f, p.GetStamina(), 3);
+            Inc(p, CharacterStatType.WalkSpeed, 1f);
+            p.m_walk = true;
+            StandIn.Frame(0.02f);
+            Assert.Equal(5f, p.m_currentVel.z, 3);
 
             p.SetHealth(10f);
             Run(10.2f);
