@@ -183,6 +183,18 @@ public class PlayerStatJobsTests
             Assert.Equal(25f, p.GetStamina(), 3);
             Run(0.3f);
             Assert.Equal(75f, p.GetStamina(), 3);
+
+            // Eitr from empty regenerates at 2 x m_eiterRegen = 10/s; EitrRegen x0 stops it, +50% speeds it up.
+            Flat(p, CharacterStatType.MaxEitr, 30f);
+            Assert.True(p.EatFood(Prefab("CookedMeat")));
+            var stop = StatModifier.Multiplier(CharacterStatType.EitrRegen, 0f, "test");
+            CharacterStatManager.AddModifier(p, stop);
+            StandIn.Frame(0.02f);
+            Assert.Equal(0f, p.GetEitr());
+            CharacterStatManager.RemoveModifier(p, stop);
+            Inc(p, CharacterStatType.EitrRegen, 0.5f);
+            StandIn.Frame(0.02f);
+            Assert.Equal(10f * 1.5f * 0.02f, p.GetEitr(), 4);
         }
         finally { UnityEngine.Object.Destroy(p.gameObject); }
     }
@@ -308,6 +320,17 @@ public class PlayerStatJobsTests
             Run(0.6f);
             Assert.Equal(2f * 2f, p.m_currentVel.z, 3);
             Assert.Equal(0.5f / 2f, p.m_stealthFactorTarget, 3);
+            p.m_crouchToggled = false;
+
+            // Cripple's slice of 1 halves walk speed; a swim speed modifier changes swimming.
+            StatusEffectRegistry.ApplySlice(p, CanonicalStatusEffects.CrippleId, 1f, 10f);
+            p.m_walk = true;
+            StandIn.Frame(0.02f);
+            Assert.Equal(5f / 2f, p.m_currentVel.z, 3);
+            Inc(p, CharacterStatType.SwimSpeed, 1f);
+            p.m_swimming = true;
+            StandIn.Frame(0.02f);
+            Assert.Equal(2f * 2f, p.m_currentVel.z, 3);
         }
         finally { UnityEngine.Object.Destroy(p.gameObject); }
     }
@@ -422,7 +445,7 @@ public class PlayerStatJobsTests
         var p = NewPlayer();
         try
         {
-            Flat(p, CharacterStatType.DurabilityEfficiency, 1f);
+            Inc(p, CharacterStatType.DurabilityEfficiency, 1f);
             var torch = Equip(p, Item(ItemDrop.ItemData.ItemType.Torch, s => { s.m_useDurability = true; s.m_durabilityDrain = 1f; }));
             Run(1f);
             Assert.Equal(99.5f, torch.m_durability, 2);
@@ -455,7 +478,7 @@ public class PlayerStatJobsTests
         try
         {
             Inc(p, CharacterStatType.ShipSailSpeed, 1f);
-            Flat(p, CharacterStatType.CartWeightEfficiency, 1f);
+            Inc(p, CharacterStatType.CartWeightEfficiency, 1f);
             ship.m_shipControlls = ship.gameObject.AddComponent<ShipControlls>();
             ship.m_shipControlls.m_userID = p.GetPlayerID();
             ship.m_sail = 1f;
@@ -700,6 +723,10 @@ public class PlayerStatJobsTests
             s = p.GetStamina();
             p.Jump();
             Assert.Equal(s - 10f, p.GetStamina(), 3);
+            Inc(p, CharacterStatType.WalkSpeed, 1f);
+            p.m_walk = true;
+            StandIn.Frame(0.02f);
+            Assert.Equal(5f, p.m_currentVel.z, 3);
 
             p.SetHealth(10f);
             Run(10.2f);
