@@ -395,24 +395,13 @@ namespace VikingLib.Patches
             {
                 matcher.Set(OpCodes.Call, AccessTools.Method(typeof(LocomotionSpeedPatch), nameof(GetCrouchSpeed)));
             }
-            // The first load of m_walkSpeed becomes GetWalkSpeed(Character) the same way.
+            // The first loads of m_walkSpeed and m_swimSpeed become GetWalkSpeed and GetSwimSpeed the same way.
             matcher.Start().MatchForward(false, new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(Character), "m_walkSpeed")));
             if (matcher.IsValid)
             {
                 matcher.Set(OpCodes.Call, AccessTools.Method(typeof(LocomotionSpeedPatch), nameof(GetWalkSpeed)));
             }
-            return matcher.InstructionEnumeration();
-        }
-
-        /// <summary>
-        /// Swimming speed is read in UpdateSwimming: its first m_swimSpeed load becomes
-        /// GetSwimSpeed(Character), as crouch speed is handed on above.
-        /// </summary>
-        [HarmonyPatch(typeof(Character), "UpdateSwimming")]
-        [HarmonyTranspiler]
-        public static System.Collections.Generic.IEnumerable<CodeInstruction> TranspileUpdateSwimming(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
-        {
-            var matcher = new CodeMatcher(instructions).MatchForward(false, new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(Character), "m_swimSpeed")));
+            matcher.Start().MatchForward(false, new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(Character), "m_swimSpeed")));
             if (matcher.IsValid)
             {
                 matcher.Set(OpCodes.Call, AccessTools.Method(typeof(LocomotionSpeedPatch), nameof(GetSwimSpeed)));

@@ -69,8 +69,7 @@ public class Character : MonoBehaviour, IDestructible
         if (!m_nview.IsValid() || IsDead()) return;
         m_seman.Update(dt);
         UpdateStagger(dt);
-        if (IsSwimming()) UpdateSwimming(dt);
-        else UpdateWalking(dt);
+        UpdateWalking(dt);
     }
 
     public bool IsOwner() => m_nview.IsOwner();
@@ -264,22 +263,15 @@ public class Character : MonoBehaviour, IDestructible
     public void UpdateWalking(float dt)
     {
         float speed;
-        if (IsCrouching()) speed = m_crouchSpeed;
+        if (IsSwimming()) speed = m_swimSpeed;
+        else if (IsCrouching()) speed = m_crouchSpeed;
         else if (CheckRun(m_moveDir, dt)) speed = m_runSpeed * GetRunSpeedFactor();
         else if (m_walk) speed = m_walkSpeed;
         else speed = m_speed * GetJogSpeedFactor();
         m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
         m_currentVel = m_moveDir * speed;
-        if (IsCrouching() && m_moveDir.magnitude > 0.1f) OnSneaking(dt);
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateSwimming(float dt)
-    {
-        float speed = m_swimSpeed;
-        m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
-        m_currentVel = m_moveDir * speed;
-        OnSwimming(m_currentVel, dt);
+        if (IsSwimming()) OnSwimming(m_currentVel, dt);
+        else if (IsCrouching() && m_moveDir.magnitude > 0.1f) OnSneaking(dt);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
