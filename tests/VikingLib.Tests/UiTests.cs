@@ -318,11 +318,16 @@ public class UiTests : IDisposable
         var dossier = new CreatureDossier("Skeleton", "Bone Warden");
         DossierRegistry.RegisterCreatureDossier(dossier);
         Unregister(typeof(DossierRegistry), "_creatureDossiers", k => (string)k == "Skeleton");
-        bool had = !P.m_trophies.Add("TrophyBoar");
-        if (!had) _restore.Add(() => P.m_trophies.Remove("TrophyBoar"));
-        var topics = Topics(OpenCompendium());
+        foreach (var trophy in new[] { "TrophyBoar", "TrophyEikthyr" })
+            if (P.m_trophies.Add(trophy)) _restore.Add(() => P.m_trophies.Remove(trophy));
+        var dialog = OpenCompendium();
+        var topics = Topics(dialog);
         Assert.Contains("[Dossier] Boar", topics);
         Assert.DoesNotContain("[Dossier] Bone Warden", topics);
+        // A boss's dossier, read from its prefab, shows the poise threshold that a hit on it uses.
+        var eikthyr = ExampleHost.Spawn("Eikthyr");
+        _spawned.Add(eikthyr);
+        Assert.Contains($"Threshold</b>: <color=yellow>{CreatureStaggerTable.GetThreshold(eikthyr.GetComponent<Character>()):F0} pts", Read(dialog, "[Dossier] Eikthyr"));
     }
 
     // --- Job 47: enemy poise bar ---

@@ -167,11 +167,11 @@ namespace VikingLib.Combat.Stagger
             bool isBoss = false;
             try
             {
+                isBoss = character.IsBoss();
                 maxHealth = character.m_health > 0.001f ? character.m_health : 100f;
                 if (character.IsOwner()) maxHealth = character.GetMaxHealth();
                 // Guards against a max-health result of zero or less on the owner.
                 if (maxHealth <= 0.001f) maxHealth = character.m_health > 0.001f ? character.m_health : 100f;
-                isBoss = character.IsBoss();
             }
             catch { maxHealth = character.m_health > 0.001f ? character.m_health : 100f; }
 
