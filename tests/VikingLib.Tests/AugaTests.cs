@@ -191,7 +191,8 @@ public class AugaTests : IClassFixture<AugaLoaded>, IDisposable
 
             CharacterStatManager.AddModifier(P, StatModifier.Increased(CharacterStatType.FoodDurationMultiplier, 0.5f, Source));
             tooltip.AddComponent<ComplexTooltip>().SetFood(food);
-            Assert.Equal("10:00 / <color=yellow>30:00</color>", Value(tooltip, "$item_food_duration"));
+            // The timer runs slower by the same stat: 600 s of timer are 900 s of real time.
+            Assert.Equal("15:00 / <color=yellow>30:00</color>", Value(tooltip, "$item_food_duration"));
         }
         finally { UnityEngine.Object.Destroy(tooltip); }
     }

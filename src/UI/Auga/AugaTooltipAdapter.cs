@@ -332,7 +332,7 @@ namespace VikingLib.UI.Auga
                         {
                             if (activeF != null)
                             {
-                                string remainingTimeStr = TimeSpan.FromSeconds(Mathf.CeilToInt(activeF.m_time)).ToString("m\\:ss");
+                                string remainingTimeStr = TimeSpan.FromSeconds(Mathf.CeilToInt(activeF.m_time * durMult)).ToString("m\\:ss");
                                 // A food being eaten shows its remaining time over the scaled full
                                 // duration instead of the increase.
                                 otherLines[durationLineIndex] = $"{remainingTimeStr} / <color=yellow>{scaledTimeStr}</color>";
