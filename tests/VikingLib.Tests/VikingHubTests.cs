@@ -100,10 +100,12 @@ public class VikingHubTests
     [Fact]
     public void Switching_theme_or_font_while_open_re_renders_the_hub_with_it()
     {
-        var averia = ScriptableObject.CreateInstance<TMP_FontAsset>();
-        averia.name = "AveriaSansLibre-Regular SDF";
         VikingHubRegistry.OpenHub();
         Assert.Same(HubSpriteAtlas.CardBg, Find("CoreVitals")!.GetComponent<Image>().sprite);
+        // The game's own Averia font, which its UI texts use.
+        var averia = Hud.instance.m_hoverName.font;
+        Assert.Contains("Averia", averia.name);
+        Assert.Same(averia, Find("CoreVitals")!.GetComponentsInChildren<TMP_Text>(true)[0].font);
         try
         {
             ModConfig.HubTheme.Value = HubThemePreset.BasicPrototype;
