@@ -1,7 +1,8 @@
-// Stand-in for Auga's ComplexTooltip (Auga.dll, namespace AugaUnity): builds an item or food tooltip from text boxes, letting plugins rewrite stat rows and add boxes.
+// Stand-in for Auga's ComplexTooltip (Auga.dll, namespace AugaUnity): the tooltip of a hovered inventory slot or eaten food, built from text boxes, letting plugins rewrite stat rows and add boxes.
 using System;
 using System.Collections.Generic;
 using Auga;
+using HarmonyLib;
 using UnityEngine;
 
 namespace AugaUnity
@@ -23,19 +24,20 @@ namespace AugaUnity
         {
             if (item == _item)
                 return;
-            Build(item, quality, variant);
+            Build(item, quality, variant, item.m_shared.m_foodBurnTime);
             foreach (var listener in API.ItemTooltipCreatedListeners)
                 listener(gameObject, item);
         }
 
+        // An eaten food shows the time it has left.
         public void SetFood(Player.Food food)
         {
-            Build(food.m_item, -1, -1);
+            Build(food.m_item, -1, -1, food.m_time);
             foreach (var listener in API.FoodTooltipCreatedListeners)
                 listener(gameObject, food);
         }
 
-        private void Build(ItemDrop.ItemData item, int quality, int variant)
+        private void Build(ItemDrop.ItemData item, int quality, int variant, float foodTime)
         {
             _item = item;
             _quality = quality < 0 ? item.m_quality : quality;
@@ -47,7 +49,7 @@ namespace AugaUnity
             API.TooltipTextBox_AddLine(API.ComplexTooltip_AddCenteredTextBox(gameObject), _originalTooltip, isHeader: false);
             API.ComplexTooltip_AddDivider(gameObject);
             var stats = API.ComplexTooltip_AddTwoColumnTextBox(gameObject);
-            foreach (var (label, value) in StatRows(item, _quality))
+            foreach (var (label, value) in StatRows(item, _quality, foodTime))
             {
                 var row = Tuple.Create(label, value);
                 foreach (var preprocessor in API.ItemStatPreprocessors)
@@ -56,7 +58,7 @@ namespace AugaUnity
             }
         }
 
-        private static IEnumerable<(string, string)> StatRows(ItemDrop.ItemData item, int quality)
+        private static IEnumerable<(string, string)> StatRows(ItemDrop.ItemData item, int quality, float foodTime)
         {
             var shared = item.m_shared;
             if (shared.m_food > 0f || shared.m_foodStamina > 0f || shared.m_foodEitr > 0f)
@@ -64,7 +66,7 @@ namespace AugaUnity
                 yield return ("$item_food_health", $"{shared.m_food:0}");
                 yield return ("$item_food_stamina", $"{shared.m_foodStamina:0}");
                 yield return ("$item_food_eitr", $"{shared.m_foodEitr:0}");
-                yield return ("$item_food_duration", TimeSpan.FromSeconds(shared.m_foodBurnTime).ToString("m\\:ss"));
+                yield return ("$item_food_duration", TimeSpan.FromSeconds(foodTime).ToString("m\\:ss"));
             }
 
             var d = item.GetDamage(quality, item.m_worldLevel);
@@ -80,6 +82,32 @@ namespace AugaUnity
                 float skillFactor = Player.m_localPlayer != null ? Player.m_localPlayer.GetSkillFactor(Skills.SkillType.Blocking) : 0f;
                 yield return ("$item_blockarmor", $"{item.GetBlockPower(quality, skillFactor):0}");
             }
+        }
+    }
+
+    // As Auga does in play: an inventory slot shows Auga's tooltip with the slot's item, and a food
+    // on Auga's food bar shows it with that food.
+    [HarmonyPatch(typeof(UITooltip), nameof(UITooltip.OnHoverStart))]
+    internal static class UITooltip_OnHoverStart_Patch
+    {
+        private static void Prefix(UITooltip __instance)
+        {
+            if (__instance.GetComponentInParent<InventoryGrid>() != null)
+                __instance.m_tooltipPrefab = AugaPlugin.TooltipPrefab;
+        }
+
+        private static void Postfix(UITooltip __instance)
+        {
+            var shown = AccessTools.Field(typeof(UITooltip), "m_tooltip").GetValue(null) as GameObject;
+            var tooltip = shown != null ? shown.GetComponent<ComplexTooltip>() : null;
+            if (tooltip == null)
+                return;
+            int slot = __instance.transform.GetSiblingIndex();
+            var grid = __instance.GetComponentInParent<InventoryGrid>();
+            if (grid != null)
+                tooltip.SetItem(grid.GetInventory().GetAllItems()[slot]);
+            else if (__instance.GetComponentInParent<FoodBar>() != null)
+                tooltip.SetFood(Player.m_localPlayer.GetFoods()[slot]);
         }
     }
 }

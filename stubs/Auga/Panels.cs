@@ -1,4 +1,4 @@
-// Stand-in for Auga's panels (Auga.dll, namespace AugaUnity): the tab controller and the panel whose tabs plugins can add to.
+// Stand-in for Auga's panels (Auga.dll, namespace AugaUnity): the tab controller, the panel whose tabs plugins can add to, and the HUD's food bar.
 using System;
 using System.Collections.Generic;
 using Auga;
@@ -75,6 +75,27 @@ namespace AugaUnity
         {
             _addedTabs.Add(tabID);
             return DefaultTabController.AddTab(tabID, tabTitleText, onTabSelected);
+        }
+    }
+
+    // Auga's HUD food bar: one icon per food the player has eaten, in eating order.
+    public class FoodBar : MonoBehaviour
+    {
+        private void Update()
+        {
+            if (Player.m_localPlayer == null)
+                return;
+            var foods = Player.m_localPlayer.GetFoods();
+            while (transform.childCount < foods.Count)
+                new GameObject("Food", typeof(RectTransform), typeof(UITooltip)).transform.SetParent(transform, false);
+            for (int i = 0; i < transform.childCount; i++)
+            {
+                var icon = transform.GetChild(i).GetComponent<UITooltip>();
+                icon.gameObject.SetActive(i < foods.Count);
+                icon.m_tooltipPrefab = AugaPlugin.TooltipPrefab;
+                if (i < foods.Count)
+                    icon.m_topic = foods[i].m_item.m_shared.m_name;
+            }
         }
     }
 }

@@ -38,7 +38,8 @@ public class UITooltip : MonoBehaviour
 
     private void UpdateTextElements()
     {
-        m_tooltip.transform.Find("Topic").GetComponent<TMP_Text>().text = Localization.instance.Localize(m_topic);
-        m_tooltip.transform.Find("Text").GetComponent<TMP_Text>().text = Localization.instance.Localize(m_text);
+        Transform topic = m_tooltip.transform.Find("Topic"), text = m_tooltip.transform.Find("Text");
+        if (topic != null) topic.GetComponent<TMP_Text>().text = Localization.instance.Localize(m_topic);
+        if (text != null) text.GetComponent<TMP_Text>().text = Localization.instance.Localize(m_text);
     }
 }

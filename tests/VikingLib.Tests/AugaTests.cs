@@ -7,6 +7,8 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
+using VikingLib.Combat.Stagger;
 using VikingLib.Configuration;
 using VikingLib.Stats;
 using VikingLib.UI;
@@ -119,28 +121,40 @@ public class AugaTests : IClassFixture<AugaLoaded>, IDisposable
 
     // --- Job: a clicked Bestiary entry gets the creature's combat summary ---
 
+    static Transform Auga => Chainloader.PluginInfos[API.AugaGuid].Instance.transform;
+
+    /// <summary>Clicks a creature in Auga's open Bestiary; returns the entry shown.</summary>
+    static string Entry(AugaCompendiumController compendium, string creature)
+    {
+        compendium.GetComponentsInChildren<Button>().Single(b => b.GetComponent<TMP_Text>().text == creature).onClick.Invoke();
+        return compendium.BestiaryDescription.text;
+    }
+
     [Fact]
     public void Bestiary_entry_gets_the_combat_summary_only_while_EnrichAugaBestiary_is_on()
     {
-        var boar = ExampleHost.Spawn("Boar");
-        var compendium = new GameObject("AugaCompendium").AddComponent<AugaCompendiumController>();
+        var added = new[] { "TrophyBoar", "TrophyEikthyr" }.Where(P.m_trophies.Add).ToList();
+        var eikthyr = ExampleHost.Spawn("Eikthyr");
+        var compendium = Auga.GetComponentInChildren<AugaCompendiumController>(true);
         try
         {
-            compendium.AddBestiaryItem("TrophyBoar", "A wild boar.", boar.GetComponent<Character>());
-            compendium.OnBestiaryItemClicked(0);
-            Assert.StartsWith("A wild boar.\n\n", compendium.BestiaryDescription.text);
-            Assert.Contains("[ VIKINGLIB COMBAT DOSSIER ]", compendium.BestiaryDescription.text);
-            Assert.Contains("Cleave Power", compendium.BestiaryDescription.text);
+            compendium.gameObject.SetActive(true);
+            string boar = Entry(compendium, "Boar");
+            Assert.StartsWith("\n\n<color=#FFCC00><b>[ VIKINGLIB COMBAT DOSSIER ]", boar);
+            Assert.Matches(@"<b>Poise Stagger</b>: .* pts</color> \(\d+% HP, [\d.]+s stun\)", boar);
+            Assert.Contains("<b>Physical Armor</b>", boar);
+            // A boss's card shows the poise threshold that a hit on it uses.
+            Assert.Contains($"{CreatureStaggerTable.GetThreshold(eikthyr.GetComponent<Character>()):F0} pts", Entry(compendium, "Eikthyr"));
 
             ModConfig.EnrichAugaBestiary.Value = false;
-            compendium.OnBestiaryItemClicked(0);
-            Assert.Equal("A wild boar.", compendium.BestiaryDescription.text);
+            Assert.Equal("", Entry(compendium, "Boar"));
         }
         finally
         {
             ModConfig.EnrichAugaBestiary.Value = true;
-            UnityEngine.Object.Destroy(compendium.gameObject);
-            UnityEngine.Object.Destroy(boar);
+            compendium.gameObject.SetActive(false);
+            foreach (var trophy in added) P.m_trophies.Remove(trophy);
+            UnityEngine.Object.Destroy(eikthyr);
         }
     }
 
@@ -159,42 +173,66 @@ public class AugaTests : IClassFixture<AugaLoaded>, IDisposable
 
     // --- Job: Auga's item and food tooltips get the plugin's lines ---
 
+    static GameObject Shown => (GameObject)AccessTools.Field(typeof(UITooltip), "m_tooltip").GetValue(null)!;
+
+    /// <summary>Opens the inventory, hovers the item's slot and returns the tooltip Auga shows.</summary>
+    GameObject Hover(string item)
+    {
+        _auga.Gui.Show(null);
+        StandIn.Frame();
+        var slot = _auga.Gui.m_playerGrid.GetComponentsInChildren<UITooltip>().First(t => t.m_topic == item);
+        slot.OnHoverStart(slot.gameObject);
+        return Shown;
+    }
+
     [Fact]
     public void Auga_item_tooltips_get_damage_ranges_with_bleed_and_stagger_shield_poise_and_the_hint()
     {
-        var tooltip = new GameObject("AugaTooltip");
+        var items = new[] { "SwordIron", "MaceBronze", "ShieldWood" }.Select(n => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(n), 1)).ToList();
         try
         {
-            tooltip.AddComponent<ComplexTooltip>().SetItem(Item("SwordIron"));
+            var tooltip = Hover("SwordIron");
+            Assert.NotNull(tooltip.GetComponent<ComplexTooltip>());
             Assert.Matches(@"^[\d.]+ - [\d.]+ <color=#B91C1C>\(\+[\d.]+ - [\d.]+ Bleed\)</color>$", Value(tooltip, "$inventory_slash"));
             Assert.Contains(tooltip.GetComponentsInChildren<TMP_Text>(), t => t.text.Contains("Press: Extended Combat Dossier"));
 
-            tooltip.AddComponent<ComplexTooltip>().SetItem(Item("MaceBronze"));
-            Assert.Matches(@"^[\d.]+ - [\d.]+ <color=#F59E0B>\([\d.]+ - [\d.]+ Stagger\)</color>$", Value(tooltip, "$inventory_blunt"));
+            Assert.Matches(@"^[\d.]+ - [\d.]+ <color=#F59E0B>\([\d.]+ - [\d.]+ Stagger\)</color>$", Value(Hover("MaceBronze"), "$inventory_blunt"));
 
-            tooltip.AddComponent<ComplexTooltip>().SetItem(Item("ShieldWood"));
+            tooltip = Hover("ShieldWood");
             Assert.Contains(Rows(tooltip, "LeftColumn"), l => l.Contains("Block Poise"));
             Assert.Contains(Rows(tooltip, "LeftColumn"), l => l.Contains("Parry Poise"));
         }
-        finally { UnityEngine.Object.Destroy(tooltip); }
+        finally { foreach (var item in items) P.GetInventory().RemoveItem(item); }
+    }
+
+    /// <summary>Lets the given seconds of game time pass, then hovers the eaten food on Auga's food bar; returns its duration row.</summary>
+    static string FoodTimeAfter(float seconds)
+    {
+        for (float t = 0f; t < seconds; t += 0.75f) StandIn.Frame(0.75f);
+        var icon = Auga.GetComponentInChildren<FoodBar>().GetComponentsInChildren<UITooltip>().Single(t => t.m_topic == "CookedMeat");
+        icon.OnHoverStart(icon.gameObject);
+        return Value(Shown, "$item_food_duration");
     }
 
     [Fact]
     public void Auga_food_tooltip_duration_follows_the_food_duration_multiplier()
     {
-        var tooltip = new GameObject("AugaTooltip");
         try
         {
-            var food = new Player.Food { m_item = Item("CookedMeat"), m_time = 600f };
-            tooltip.AddComponent<ComplexTooltip>().SetFood(food);
-            Assert.Equal("20:00", Value(tooltip, "$item_food_duration"));
+            // An eaten food shows the real time it has left: 30 s after eating, 20:00 becomes 19:30.
+            Assert.True(P.EatFood(Item("CookedMeat")));
+            Assert.Equal("19:30", FoodTimeAfter(30f));
 
+            // At x1.5 it lasts 30:00 and its timer runs slower, so 29:30 are left after 30 s.
             CharacterStatManager.AddModifier(P, StatModifier.Increased(CharacterStatType.FoodDurationMultiplier, 0.5f, Source));
-            tooltip.AddComponent<ComplexTooltip>().SetFood(food);
-            // The timer runs slower by the same stat: 600 s of timer are 900 s of real time.
-            Assert.Equal("15:00 / <color=yellow>30:00</color>", Value(tooltip, "$item_food_duration"));
+            Assert.True(P.EatFood(Item("CookedMeat")));
+            Assert.Equal("29:30 / <color=yellow>30:00</color>", FoodTimeAfter(30f));
         }
-        finally { UnityEngine.Object.Destroy(tooltip); }
+        finally
+        {
+            P.ClearFood();
+            P.UpdateFood(0f, true);
+        }
     }
 
     // --- Rule: with Auga loaded, the plugin leaves item tooltips and the Compendium page to Auga ---
