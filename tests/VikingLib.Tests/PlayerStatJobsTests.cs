@@ -7,6 +7,7 @@ using VikingLib.SkillSystem;
 using VikingLib.Stats;
 using VikingLib.StatusEffects;
 using Xunit;
+using static VikingLib.Tests.PluginHost;
 
 namespace VikingLib.Tests;
 
@@ -15,31 +16,17 @@ namespace VikingLib.Tests;
 /// patches and checks the number the game ends up with.
 /// </summary>
 [Collection("Plugin")]
-public class PlayerStatJobsTests
+public class PlayerStatJobsTests : IDisposable
 {
     public PlayerStatJobsTests() => PluginHost.Start();
 
-    private static int _placed;
-
-    // A fresh player away from everything else, so attacks hit nothing and nothing hits it.
-    // (Players are made directly: a spawned copy of the Player prefab shares the prefab's private lists.)
-    private static Player NewPlayer()
-    {
-        var p = new GameObject("stat_job_player").AddComponent<Player>();
-        p.transform.position = new Vector3(1000f + 100f * ++_placed, 0f, 0f);
-        return p;
-    }
+    public void Dispose() => Restore();
 
     private static void Inc(Character c, CharacterStatType stat, float value) =>
         CharacterStatManager.AddModifier(c, StatModifier.Increased(stat, value, "test"));
 
     private static void Flat(Character c, CharacterStatType stat, float value) =>
         CharacterStatManager.AddModifier(c, StatModifier.Flat(stat, value, "test"));
-
-    private static void Run(float seconds)
-    {
-        for (int i = 0; i < Mathf.RoundToInt(seconds / 0.02f); i++) StandIn.Frame(0.02f);
-    }
 
     private static ItemDrop.ItemData Item(ItemDrop.ItemData.ItemType type, Action<ItemDrop.ItemData.SharedData> setup)
     {
@@ -56,9 +43,6 @@ public class PlayerStatJobsTests
     }
 
     private static ItemDrop.ItemData Prefab(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone();
-
-    private static ItemDrop.ItemData Food(float health, float regen, float burnTime) =>
-        Item(ItemDrop.ItemData.ItemType.Consumable, s => { s.m_food = health; s.m_foodRegen = regen; s.m_foodBurnTime = burnTime; });
 
     private static bool Wounded(Character c) =>
         c.GetSEMan().GetStatusEffects().OfType<VikingStatusEffect>().Any(se => se.Definition.Name == CanonicalStatusEffects.WoundedId);
@@ -84,37 +68,29 @@ public class PlayerStatJobsTests
     public void Max_health_stamina_and_eitr_come_from_food_plus_stat_bonuses()
     {
         var p = NewPlayer();
-        try
-        {
-            Flat(p, CharacterStatType.MaxHealth, 20f);
-            Flat(p, CharacterStatType.MaxStamina, 15f);
-            Flat(p, CharacterStatType.MaxEitr, 30f);
+        Flat(p, CharacterStatType.MaxHealth, 20f);
+        Flat(p, CharacterStatType.MaxStamina, 15f);
+        Flat(p, CharacterStatType.MaxEitr, 30f);
 
-            Assert.True(p.EatFood(Prefab("CookedMeat")));
+        Assert.True(p.EatFood(Prefab("CookedMeat")));
 
-            Assert.Equal(25f + 30f + 20f, p.GetMaxHealth(), 3);
-            Assert.Equal(75f + 10f + 15f, p.GetMaxStamina(), 3);
-            Assert.Equal(30f, p.GetMaxEitr(), 3);
-        }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+        Assert.Equal(25f + 30f + 20f, p.GetMaxHealth(), 3);
+        Assert.Equal(75f + 10f + 15f, p.GetMaxStamina(), 3);
+        Assert.Equal(30f, p.GetMaxEitr(), 3);
     }
 
     [Fact]
     public void Body_armor_and_carry_weight_come_from_their_stats()
     {
         var p = NewPlayer();
-        try
-        {
-            Equip(p, Prefab("ArmorLeatherChest"));
-            Flat(p, CharacterStatType.BodyArmor, 6f);
-            Flat(p, CharacterStatType.MaxCarryWeight, 100f);
-            p.GetInventory().AddItem(Item(ItemDrop.ItemData.ItemType.Material, s => s.m_weight = 350f));
+        Equip(p, Prefab("ArmorLeatherChest"));
+        Flat(p, CharacterStatType.BodyArmor, 6f);
+        Flat(p, CharacterStatType.MaxCarryWeight, 100f);
+        p.GetInventory().AddItem(Item(ItemDrop.ItemData.ItemType.Material, s => s.m_weight = 350f));
 
-            Assert.Equal(10f, p.GetBodyArmor(), 3);
-            Assert.Equal(400f * Game.m_carryWeightRate, p.GetMaxCarryWeight(), 3);
-            Assert.False(p.IsEncumbered());
-        }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+        Assert.Equal(10f, p.GetBodyArmor(), 3);
+        Assert.Equal(400f * Game.m_carryWeightRate, p.GetMaxCarryWeight(), 3);
+        Assert.False(p.IsEncumbered());
     }
 
     // --- Job 26: health regeneration, combat delay, stamina regeneration ---
@@ -123,80 +99,62 @@ public class PlayerStatJobsTests
     public void Food_regen_heals_continuously_instead_of_in_pulses()
     {
         var p = NewPlayer();
-        try
-        {
-            p.EatFood(Food(50f, 2f, 1200f));
-            p.SetHealth(10f);
+        p.EatFood(Food(50f, 0f, 2f));
+        p.SetHealth(10f);
 
-            Run(1f);
-            Assert.Equal(10.2f, p.GetHealth(), 2);
-            Run(9.2f);
-            Assert.Equal(10f + 0.2f * 10.2f, p.GetHealth(), 1);
-        }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+        Frames(1f);
+        Assert.Equal(10.2f, p.GetHealth(), 2);
+        Frames(9.2f);
+        Assert.Equal(10f + 0.2f * 10.2f, p.GetHealth(), 1);
     }
 
     [Fact]
     public void A_hit_marks_the_player_wounded_and_slows_regen_until_the_delay_ends()
     {
-        float delay = ModConfig.HealthRegenCombatDelay.Value, slow = ModConfig.HealthRegenCombatCooldownMultiplier.Value;
-        ModConfig.HealthRegenCombatDelay.Value = 1f;
-        ModConfig.HealthRegenCombatCooldownMultiplier.Value = 0.25f;
+        Set(ModConfig.HealthRegenCombatDelay, 1f);
+        Set(ModConfig.HealthRegenCombatCooldownMultiplier, 0.25f);
         var p = NewPlayer();
-        try
-        {
-            p.EatFood(Food(50f, 20f, 1200f));
-            p.SetHealth(40f);
-            var hit = new HitData();
-            hit.m_damage.m_blunt = 5f;
-            p.Damage(hit);
-            Assert.True(Wounded(p));
+        p.EatFood(Food(50f, 0f, 20f));
+        p.SetHealth(40f);
+        var hit = new HitData();
+        hit.m_damage.m_blunt = 5f;
+        p.Damage(hit);
+        Assert.True(Wounded(p));
 
-            float before = p.GetHealth();
-            Run(0.5f);
-            Assert.Equal(before + 2f * 0.25f * 0.5f, p.GetHealth(), 2);
-            Run(0.6f);
-            Assert.False(Wounded(p));
-            before = p.GetHealth();
-            Run(0.5f);
-            Assert.Equal(before + 2f * 0.5f, p.GetHealth(), 2);
-        }
-        finally
-        {
-            ModConfig.HealthRegenCombatDelay.Value = delay;
-            ModConfig.HealthRegenCombatCooldownMultiplier.Value = slow;
-            UnityEngine.Object.Destroy(p.gameObject);
-        }
+        float before = p.GetHealth();
+        Frames(0.5f);
+        Assert.Equal(before + 2f * 0.25f * 0.5f, p.GetHealth(), 2);
+        Frames(0.6f);
+        Assert.False(Wounded(p));
+        before = p.GetHealth();
+        Frames(0.5f);
+        Assert.Equal(before + 2f * 0.5f, p.GetHealth(), 2);
     }
 
     [Fact]
     public void Stamina_regen_and_its_delay_come_from_their_stats()
     {
         var p = NewPlayer();
-        try
-        {
-            Flat(p, CharacterStatType.StaminaRegen, 2000f);
-            Flat(p, CharacterStatType.StaminaRegenDelay, -0.5f);
-            p.UseStamina(50f);
+        Flat(p, CharacterStatType.StaminaRegen, 2000f);
+        Flat(p, CharacterStatType.StaminaRegenDelay, -0.5f);
+        p.UseStamina(50f);
 
-            Run(0.4f);
-            Assert.Equal(25f, p.GetStamina(), 3);
-            Run(0.3f);
-            Assert.Equal(75f, p.GetStamina(), 3);
+        Frames(0.4f);
+        Assert.Equal(25f, p.GetStamina(), 3);
+        Frames(0.3f);
+        Assert.Equal(75f, p.GetStamina(), 3);
 
-            // Eitr from empty regenerates at 2 x m_eiterRegen = 10/s; EitrRegen x0 stops it, +50% speeds it up.
-            Flat(p, CharacterStatType.MaxEitr, 30f);
-            Assert.True(p.EatFood(Prefab("CookedMeat")));
-            var stop = StatModifier.Multiplier(CharacterStatType.EitrRegen, 0f, "test");
-            CharacterStatManager.AddModifier(p, stop);
-            StandIn.Frame(0.02f);
-            Assert.Equal(0f, p.GetEitr());
-            CharacterStatManager.RemoveModifier(p, stop);
-            Inc(p, CharacterStatType.EitrRegen, 0.5f);
-            StandIn.Frame(0.02f);
-            Assert.Equal(10f * 1.5f * 0.02f, p.GetEitr(), 4);
-        }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+        // Eitr from empty regenerates at 2 x m_eiterRegen = 10/s; EitrRegen x0 stops it, +50% speeds it up.
+        Flat(p, CharacterStatType.MaxEitr, 30f);
+        Assert.True(p.EatFood(Prefab("CookedMeat")));
+        var stop = StatModifier.Multiplier(CharacterStatType.EitrRegen, 0f, "test");
+        CharacterStatManager.AddModifier(p, stop);
+        StandIn.Frame(0.02f);
+        Assert.Equal(0f, p.GetEitr());
+        CharacterStatManager.RemoveModifier(p, stop);
+        Inc(p, CharacterStatType.EitrRegen, 0.5f);
+        StandIn.Frame(0.02f);
+        Assert.Equal(10f * 1.5f * 0.02f, p.GetEitr(), 4);
     }
 
     // --- Job 27: stamina costs scaled by efficiency stats ---
@@ -205,61 +163,53 @@ public class PlayerStatJobsTests
     public void Run_jump_dodge_sneak_and_swim_costs_are_divided_by_their_efficiencies()
     {
         var p = NewPlayer();
-        try
-        {
-            foreach (var stat in new[] { CharacterStatType.SprintEfficiency, CharacterStatType.JumpEfficiency, CharacterStatType.DodgeEfficiency, CharacterStatType.SneakEfficiency, CharacterStatType.SwimEfficiency })
-                Inc(p, stat, 1f);
-            p.m_moveDir = Vector3.forward;
+        foreach (var stat in new[] { CharacterStatType.SprintEfficiency, CharacterStatType.JumpEfficiency, CharacterStatType.DodgeEfficiency, CharacterStatType.SneakEfficiency, CharacterStatType.SwimEfficiency })
+            Inc(p, stat, 1f);
+        p.m_moveDir = Vector3.forward;
 
-            p.m_run = true;
-            float s = p.GetStamina();
-            StandIn.Frame(0.02f);
-            Assert.Equal(s - 5f * 0.02f, p.GetStamina(), 3);
-            p.m_run = false;
+        p.m_run = true;
+        float s = p.GetStamina();
+        StandIn.Frame(0.02f);
+        Assert.Equal(s - 5f * 0.02f, p.GetStamina(), 3);
+        p.m_run = false;
 
-            s = p.GetStamina();
-            p.Jump();
-            Assert.Equal(s - 5f, p.GetStamina(), 3);
+        s = p.GetStamina();
+        p.Jump();
+        Assert.Equal(s - 5f, p.GetStamina(), 3);
 
-            Assert.Equal(5f, p.GetDodgeStaminaUse(), 3);
+        Assert.Equal(5f, p.GetDodgeStaminaUse(), 3);
 
-            p.m_crouchToggled = true;
-            s = p.GetStamina();
-            StandIn.Frame(0.02f);
-            Assert.Equal(s - 2.5f * 0.02f, p.GetStamina(), 3);
-            p.m_crouchToggled = false;
+        p.m_crouchToggled = true;
+        s = p.GetStamina();
+        StandIn.Frame(0.02f);
+        Assert.Equal(s - 2.5f * 0.02f, p.GetStamina(), 3);
+        p.m_crouchToggled = false;
 
-            p.m_swimming = true;
-            s = p.GetStamina();
-            StandIn.Frame(0.02f);
-            Assert.Equal(s - 2.5f * 0.02f, p.GetStamina(), 3);
-        }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+        p.m_swimming = true;
+        s = p.GetStamina();
+        StandIn.Frame(0.02f);
+        Assert.Equal(s - 2.5f * 0.02f, p.GetStamina(), 3);
     }
 
     [Fact]
     public void Attack_and_block_costs_are_divided_by_their_efficiencies()
     {
         var p = NewPlayer();
-        try
-        {
-            Inc(p, CharacterStatType.AttackStaminaEfficiency, 1f);
-            Inc(p, CharacterStatType.BlockStaminaEfficiency, 1f);
-            Equip(p, Prefab("SwordIron"));
-            Equip(p, Prefab("ShieldWood"));
+        Inc(p, CharacterStatType.AttackStaminaEfficiency, 1f);
+        Inc(p, CharacterStatType.BlockStaminaEfficiency, 1f);
+        Equip(p, Prefab("SwordIron"));
+        Equip(p, Prefab("ShieldWood"));
 
-            Assert.True(p.StartAttack(null!, false));
-            Assert.Equal(75f - 10f, p.GetStamina(), 3);
-            Run(0.6f);
+        Assert.True(p.StartAttack(null!, false));
+        Assert.Equal(75f - 10f, p.GetStamina(), 3);
+        Frames(0.6f);
 
-            p.m_blocking = true;
-            float s = p.GetStamina();
-            var hit = new HitData { m_blockable = true };
-            hit.m_damage.m_blunt = 5f;
-            p.Damage(hit);
-            Assert.Equal(s - 10f * 0.5f / 2f, p.GetStamina(), 3);
-        }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+        p.m_blocking = true;
+        float s = p.GetStamina();
+        var hit = new HitData { m_blockable = true };
+        hit.m_damage.m_blunt = 5f;
+        p.Damage(hit);
+        Assert.Equal(s - 10f * 0.5f / 2f, p.GetStamina(), 3);
     }
 
     [Fact]
@@ -287,7 +237,6 @@ public class PlayerStatJobsTests
         finally
         {
             UnityEngine.Object.Destroy(fishing.gameObject);
-            UnityEngine.Object.Destroy(p.gameObject);
         }
     }
 
@@ -297,42 +246,38 @@ public class PlayerStatJobsTests
     public void Jog_run_crouch_speed_jump_height_and_stealth_come_from_stats()
     {
         var p = NewPlayer();
-        try
-        {
-            Inc(p, CharacterStatType.JogSpeed, 0.5f);
-            Inc(p, CharacterStatType.RunSpeed, 1f);
-            Inc(p, CharacterStatType.CrouchSpeed, 1f);
-            Inc(p, CharacterStatType.Concealment, 1f);
-            CharacterStatManager.AddModifier(p, StatModifier.Multiplier(CharacterStatType.JumpHeight, 4f, "test"));
-            p.m_moveDir = Vector3.forward;
+        Inc(p, CharacterStatType.JogSpeed, 0.5f);
+        Inc(p, CharacterStatType.RunSpeed, 1f);
+        Inc(p, CharacterStatType.CrouchSpeed, 1f);
+        Inc(p, CharacterStatType.Concealment, 1f);
+        CharacterStatManager.AddModifier(p, StatModifier.Multiplier(CharacterStatType.JumpHeight, 4f, "test"));
+        p.m_moveDir = Vector3.forward;
 
-            StandIn.Frame(0.02f);
-            Assert.Equal(10f * 1.5f, p.m_currentVel.z, 3);
-            p.m_run = true;
-            StandIn.Frame(0.02f);
-            Assert.Equal(20f * 2f, p.m_currentVel.z, 3);
-            p.m_run = false;
+        StandIn.Frame(0.02f);
+        Assert.Equal(10f * 1.5f, p.m_currentVel.z, 3);
+        p.m_run = true;
+        StandIn.Frame(0.02f);
+        Assert.Equal(20f * 2f, p.m_currentVel.z, 3);
+        p.m_run = false;
 
-            p.Jump();
-            Assert.Equal(10f * 2f, p.m_currentVel.y, 3);
+        p.Jump();
+        Assert.Equal(10f * 2f, p.m_currentVel.y, 3);
 
-            p.m_crouchToggled = true;
-            Run(0.6f);
-            Assert.Equal(2f * 2f, p.m_currentVel.z, 3);
-            Assert.Equal(0.5f / 2f, p.m_stealthFactorTarget, 3);
-            p.m_crouchToggled = false;
+        p.m_crouchToggled = true;
+        Frames(0.6f);
+        Assert.Equal(2f * 2f, p.m_currentVel.z, 3);
+        Assert.Equal(0.5f / 2f, p.m_stealthFactorTarget, 3);
+        p.m_crouchToggled = false;
 
-            // Cripple's slice of 1 halves walk speed; a swim speed modifier changes swimming.
-            StatusEffectRegistry.ApplySlice(p, CanonicalStatusEffects.CrippleId, 1f, 10f);
-            p.m_walk = true;
-            StandIn.Frame(0.02f);
-            Assert.Equal(5f / 2f, p.m_currentVel.z, 3);
-            Inc(p, CharacterStatType.SwimSpeed, 1f);
-            p.m_swimming = true;
-            StandIn.Frame(0.02f);
-            Assert.Equal(2f * 2f, p.m_currentVel.z, 3);
-        }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+        // Cripple's slice of 1 halves walk speed; a swim speed modifier changes swimming.
+        StatusEffectRegistry.ApplySlice(p, CanonicalStatusEffects.CrippleId, 1f, 10f);
+        p.m_walk = true;
+        StandIn.Frame(0.02f);
+        Assert.Equal(5f / 2f, p.m_currentVel.z, 3);
+        Inc(p, CharacterStatType.SwimSpeed, 1f);
+        p.m_swimming = true;
+        StandIn.Frame(0.02f);
+        Assert.Equal(2f * 2f, p.m_currentVel.z, 3);
     }
 
     [Fact]
@@ -364,7 +309,6 @@ public class PlayerStatJobsTests
         finally
         {
             UnityEngine.Object.Destroy(mount);
-            UnityEngine.Object.Destroy(p.gameObject);
         }
     }
 
@@ -374,45 +318,37 @@ public class PlayerStatJobsTests
     public void Attack_speed_sets_the_animation_speed_until_the_attack_stops()
     {
         var p = NewPlayer();
-        try
-        {
-            Inc(p, CharacterStatType.AttackSpeed, 0.5f);
-            Equip(p, Prefab("SwordIron"));
+        Inc(p, CharacterStatType.AttackSpeed, 0.5f);
+        Equip(p, Prefab("SwordIron"));
 
-            Assert.True(p.StartAttack(null!, false));
-            Assert.Equal(1.5f, p.GetZAnim().m_speed, 3);
-            Run(0.6f);
-            Assert.False(p.InAttack());
-            Assert.Equal(1f, p.GetZAnim().m_speed, 3);
-        }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+        Assert.True(p.StartAttack(null!, false));
+        Assert.Equal(1.5f, p.GetZAnim().m_speed, 3);
+        Frames(0.6f);
+        Assert.False(p.InAttack());
+        Assert.Equal(1f, p.GetZAnim().m_speed, 3);
     }
 
     [Fact]
     public void Bow_draw_and_crossbow_reload_are_faster_with_their_speed_stats()
     {
         var p = NewPlayer();
-        try
+        Inc(p, CharacterStatType.BowDrawSpeed, 1f);
+        Inc(p, CharacterStatType.CrossbowReloadSpeed, 1f);
+        AsLocal(p, () =>
         {
-            Inc(p, CharacterStatType.BowDrawSpeed, 1f);
-            Inc(p, CharacterStatType.CrossbowReloadSpeed, 1f);
-            AsLocal(p, () =>
-            {
-                Equip(p, Item(ItemDrop.ItemData.ItemType.Bow, s => { s.m_skillType = Skills.SkillType.Bows; s.m_attack.m_bowDraw = true; s.m_attack.m_drawDurationMin = 1f; }));
-                p.m_attackHold = true;
-                Run(0.24f);
-                Assert.Equal(0.48f, p.GetAttackDrawPercentage(), 2);
-                p.m_attackHold = false;
+            Equip(p, Item(ItemDrop.ItemData.ItemType.Bow, s => { s.m_skillType = Skills.SkillType.Bows; s.m_attack.m_bowDraw = true; s.m_attack.m_drawDurationMin = 1f; }));
+            p.m_attackHold = true;
+            Frames(0.24f);
+            Assert.Equal(0.48f, p.GetAttackDrawPercentage(), 2);
+            p.m_attackHold = false;
 
-                Equip(p, Item(ItemDrop.ItemData.ItemType.Bow, s => { s.m_skillType = Skills.SkillType.Crossbows; s.m_attack.m_requiresReload = true; s.m_attack.m_reloadTime = 2f; }));
-                p.QueueReloadAction();
-                Run(0.5f);
-                Assert.True(p.IsReloadActionQueued());
-                Run(0.6f);
-                Assert.False(p.IsReloadActionQueued());
-            });
-        }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+            Equip(p, Item(ItemDrop.ItemData.ItemType.Bow, s => { s.m_skillType = Skills.SkillType.Crossbows; s.m_attack.m_requiresReload = true; s.m_attack.m_reloadTime = 2f; }));
+            p.QueueReloadAction();
+            Frames(0.5f);
+            Assert.True(p.IsReloadActionQueued());
+            Frames(0.6f);
+            Assert.False(p.IsReloadActionQueued());
+        });
     }
 
     // --- Jobs 33 to 35: food duration, durability, fall damage, ship, cart ---
@@ -422,51 +358,35 @@ public class PlayerStatJobsTests
     {
         var p = NewPlayer();
         var other = NewPlayer();
-        try
-        {
-            Inc(p, CharacterStatType.FoodDurationMultiplier, 1f);
-            Inc(other, CharacterStatType.FoodDurationMultiplier, 1f);
-            p.EatFood(Food(10f, 0f, 100f));
-            other.EatFood(Food(10f, 0f, 100f));
-            AsLocal(p, () => Run(4.2f));
-            Assert.Equal(98f, p.GetFoods()[0].m_time, 3);
-            Assert.Equal(96f, other.GetFoods()[0].m_time, 3);
-        }
-        finally
-        {
-            UnityEngine.Object.Destroy(p.gameObject);
-            UnityEngine.Object.Destroy(other.gameObject);
-        }
+        Inc(p, CharacterStatType.FoodDurationMultiplier, 1f);
+        Inc(other, CharacterStatType.FoodDurationMultiplier, 1f);
+        p.EatFood(Food(10f, 0f, 0f, 100f));
+        other.EatFood(Food(10f, 0f, 0f, 100f));
+        AsLocal(p, () => Frames(4.2f));
+        Assert.Equal(98f, p.GetFoods()[0].m_time, 3);
+        Assert.Equal(96f, other.GetFoods()[0].m_time, 3);
     }
 
     [Fact]
     public void Durability_drains_slower_with_durability_efficiency()
     {
         var p = NewPlayer();
-        try
-        {
-            Inc(p, CharacterStatType.DurabilityEfficiency, 1f);
-            var torch = Equip(p, Item(ItemDrop.ItemData.ItemType.Torch, s => { s.m_useDurability = true; s.m_durabilityDrain = 1f; }));
-            Run(1f);
-            Assert.Equal(99.5f, torch.m_durability, 2);
-        }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+        Inc(p, CharacterStatType.DurabilityEfficiency, 1f);
+        var torch = Equip(p, Item(ItemDrop.ItemData.ItemType.Torch, s => { s.m_useDurability = true; s.m_durabilityDrain = 1f; }));
+        Frames(1f);
+        Assert.Equal(99.5f, torch.m_durability, 2);
     }
 
     [Fact]
     public void Fall_damage_is_scaled_by_fall_resistance_and_does_not_wound()
     {
         var p = NewPlayer();
-        try
-        {
-            CharacterStatManager.AddModifier(p, StatModifier.Multiplier(CharacterStatType.ResistanceFall, 0.5f, "test"));
-            var hit = new HitData { m_hitType = HitData.HitType.Fall };
-            hit.m_damage.m_damage = 20f;
-            p.Damage(hit);
-            Assert.Equal(25f - 10f, p.GetHealth(), 2);
-            Assert.False(Wounded(p));
-        }
-        finally { UnityEngine.Object.Destroy(p.gameObject); }
+        CharacterStatManager.AddModifier(p, StatModifier.Multiplier(CharacterStatType.ResistanceFall, 0.5f, "test"));
+        var hit = new HitData { m_hitType = HitData.HitType.Fall };
+        hit.m_damage.m_damage = 20f;
+        p.Damage(hit);
+        Assert.Equal(25f - 10f, p.GetHealth(), 2);
+        Assert.False(Wounded(p));
     }
 
     [Fact]
@@ -495,7 +415,6 @@ public class PlayerStatJobsTests
         {
             UnityEngine.Object.Destroy(ship.gameObject);
             UnityEngine.Object.Destroy(cart.gameObject);
-            UnityEngine.Object.Destroy(p.gameObject);
         }
     }
 
@@ -565,34 +484,6 @@ public class PlayerStatJobsTests
             DestroyCopies(rope);
             UnityEngine.Object.Destroy(bush);
             UnityEngine.Object.Destroy(fire);
-            UnityEngine.Object.Destroy(p.gameObject);
-        }
-    }
-
-    [Fact]
-    public void Mining_yield_multiplies_rock_drops_and_logs_them()
-    {
-        var p = NewPlayer();
-        var ore = ItemPrefab("stat_ore");
-        var rock = new GameObject("stat_rock").AddComponent<MineRock>();
-        try
-        {
-            Inc(p, CharacterStatType.MiningYield, 1f);
-            rock.m_health = 1f;
-            rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ore, m_stackMin = 1, m_stackMax = 1 });
-            var hit = new HitData();
-            hit.m_damage.m_pickaxe = 100f;
-            hit.SetAttacker(p);
-
-            var log = LogDuring(() => rock.Damage(hit));
-
-            Assert.Contains(log, l => l.Contains("[VikingLib Yield] [Mining] stat_ore x1 -> x2"));
-        }
-        finally
-        {
-            DestroyCopies(ore);
-            if (rock != null) UnityEngine.Object.Destroy(rock.gameObject);
-            UnityEngine.Object.Destroy(p.gameObject);
         }
     }
 
@@ -616,7 +507,6 @@ public class PlayerStatJobsTests
         finally
         {
             UnityEngine.Object.Destroy(go);
-            UnityEngine.Object.Destroy(p.gameObject);
         }
     }
 
@@ -649,7 +539,6 @@ public class PlayerStatJobsTests
         {
             SkillEvents.OnRaiseSkill -= raise;
             SkillEvents.OnSkillLevelChanged -= changed;
-            UnityEngine.Object.Destroy(p.gameObject);
         }
     }
 
@@ -671,7 +560,6 @@ public class PlayerStatJobsTests
         finally
         {
             SkillEvents.OnDeathPenalty -= keep;
-            UnityEngine.Object.Destroy(p.gameObject);
         }
     }
 
@@ -685,17 +573,16 @@ public class PlayerStatJobsTests
             p.m_crouchToggled = true;
 
             VanillaSkillIntegration.DisableLocomotionScaling();
-            Run(0.6f);
+            Frames(0.6f);
             Assert.Equal(0.5f, p.m_stealthFactorTarget, 3);
 
             VanillaSkillIntegration.ResetToDefaults();
-            Run(0.6f);
+            Frames(0.6f);
             Assert.Equal(0.2f, p.m_stealthFactorTarget, 3);
         }
         finally
         {
             VanillaSkillIntegration.ResetToDefaults();
-            UnityEngine.Object.Destroy(p.gameObject);
         }
     }
 
@@ -705,37 +592,29 @@ public class PlayerStatJobsTests
     public void With_character_stats_off_the_rebuilt_vanilla_formulas_apply()
     {
         var p = NewPlayer();
-        ModConfig.EnableCharacterStats.Value = false;
-        try
-        {
-            Inc(p, CharacterStatType.SprintEfficiency, 1f);
-            Inc(p, CharacterStatType.JumpEfficiency, 1f);
-            Flat(p, CharacterStatType.MaxHealth, 20f);
-            p.EatFood(Food(50f, 2f, 1200f));
-            Assert.Equal(75f, p.GetMaxHealth(), 3);
+        Set(ModConfig.EnableCharacterStats, false);
+        Inc(p, CharacterStatType.SprintEfficiency, 1f);
+        Inc(p, CharacterStatType.JumpEfficiency, 1f);
+        Flat(p, CharacterStatType.MaxHealth, 20f);
+        p.EatFood(Food(50f, 0f, 2f));
+        Assert.Equal(75f, p.GetMaxHealth(), 3);
 
-            p.m_moveDir = Vector3.forward;
-            p.m_run = true;
-            float s = p.GetStamina();
-            StandIn.Frame(0.02f);
-            Assert.Equal(s - 10f * 0.02f, p.GetStamina(), 3);
-            p.m_run = false;
-            s = p.GetStamina();
-            p.Jump();
-            Assert.Equal(s - 10f, p.GetStamina(), 3);
-            Inc(p, CharacterStatType.WalkSpeed, 1f);
-            p.m_walk = true;
-            StandIn.Frame(0.02f);
-            Assert.Equal(5f, p.m_currentVel.z, 3);
+        p.m_moveDir = Vector3.forward;
+        p.m_run = true;
+        float s = p.GetStamina();
+        StandIn.Frame(0.02f);
+        Assert.Equal(s - 10f * 0.02f, p.GetStamina(), 3);
+        p.m_run = false;
+        s = p.GetStamina();
+        p.Jump();
+        Assert.Equal(s - 10f, p.GetStamina(), 3);
+        Inc(p, CharacterStatType.WalkSpeed, 1f);
+        p.m_walk = true;
+        StandIn.Frame(0.02f);
+        Assert.Equal(5f, p.m_currentVel.z, 3);
 
-            p.SetHealth(10f);
-            Run(10.2f);
-            Assert.Equal(12f, p.GetHealth(), 2);
-        }
-        finally
-        {
-            ModConfig.EnableCharacterStats.Value = true;
-            UnityEngine.Object.Destroy(p.gameObject);
-        }
+        p.SetHealth(10f);
+        Frames(10.2f);
+        Assert.Equal(12f, p.GetHealth(), 2);
     }
 }

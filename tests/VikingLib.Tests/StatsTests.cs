@@ -3,24 +3,16 @@ using UnityEngine;
 using VikingLib.Combat;
 using VikingLib.Stats;
 using Xunit;
+using static VikingLib.Tests.PluginHost;
 
 namespace VikingLib.Tests;
 
 [Collection("Plugin")]
-public class StatsTests
+public class StatsTests : IDisposable
 {
     public StatsTests() => PluginHost.Start();
 
-    private static Player NewPlayer() => new GameObject("stats_player").AddComponent<Player>();
-
-    private static ItemDrop.ItemData Food(float health, float stamina, float regen) => new()
-    {
-        m_shared = new ItemDrop.ItemData.SharedData
-        {
-            m_name = "TestFood" + Guid.NewGuid(), m_itemType = ItemDrop.ItemData.ItemType.Consumable,
-            m_food = health, m_foodStamina = stamina, m_foodRegen = regen, m_foodBurnTime = 1200f
-        }
-    };
+    public void Dispose() => Restore();
 
     private sealed class FoodMod : IFoodBaseModifier
     {

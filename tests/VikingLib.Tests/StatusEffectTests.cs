@@ -5,6 +5,7 @@ using VikingLib.Patches;
 using VikingLib.Stats;
 using VikingLib.StatusEffects;
 using Xunit;
+using static VikingLib.Tests.PluginHost;
 
 namespace VikingLib.Tests;
 
@@ -26,11 +27,6 @@ public class StatusEffectTests : System.IDisposable
         // No regeneration, so health shows the damage dealt.
         CharacterStatManager.AddMultiplier(c, CharacterStats.HealthRegen, 0f, "test");
         return c;
-    }
-
-    private static void Run(float seconds)
-    {
-        for (float t = 0f; t < seconds - 0.001f; t += 0.1f) StandIn.Frame(0.1f);
     }
 
     private static VikingStatusEffect? Active(Character c, string name) =>
@@ -57,9 +53,9 @@ public class StatusEffectTests : System.IDisposable
         Assert.NotNull(se);
         Assert.Equal(2, se!.CurrentStacks);
         Assert.Equal(3.5f, se.m_ttl);
-        Run(1.5f);
+        Frames(1.5f, 0.1f);
         Assert.Equal(996f, c.GetHealth(), 2);
-        Run(2.5f);
+        Frames(2.5f, 0.1f);
         Assert.Null(Active(c, "SE_TestVenom"));
         Assert.Equal(988f, c.GetHealth(), 2);
     }
@@ -71,7 +67,7 @@ public class StatusEffectTests : System.IDisposable
         var c = NewTarget();
 
         StatusEffectRegistry.Apply(c, "SE_TestRage", 1, -1f);
-        Run(2f);
+        Frames(2f, 0.1f);
         var se = StatusEffectRegistry.Apply(c, "SE_TestRage", 5, -1f);
 
         Assert.Single(c.GetSEMan().GetStatusEffects());
@@ -98,9 +94,9 @@ public class StatusEffectTests : System.IDisposable
         StatusEffectRegistry.ApplySlice(c, "SE_Bleed", 30f, 10f);
 
         Assert.Equal(30f, Active(c, "SE_Bleed")!.TotalSliceValue, 3);
-        Run(5f);
+        Frames(5f, 0.1f);
         Assert.Equal(988f, c.GetHealth(), 1);
-        Run(5.5f);
+        Frames(5.5f, 0.1f);
         Assert.Equal(970f, c.GetHealth(), 2);
         Assert.Null(Active(c, "SE_Bleed"));
 
@@ -153,7 +149,7 @@ public class StatusEffectTests : System.IDisposable
         {
             StatusEffectRegistry.Apply(p, "SE_Berserk", 1, -1f);
             StatusEffectRegistry.ApplySlice(p, "SE_Ward", 60f, 30f);
-            Run(1f);
+            Frames(1f, 0.1f);
 
             var pkg = new ZPackage();
             p.Save(pkg);

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -16,6 +15,7 @@ using VikingLib.UI;
 using VikingLib.UI.Dossiers;
 using VikingLib.UI.Tooltip;
 using Xunit;
+using static VikingLib.Tests.PluginHost;
 
 namespace VikingLib.Tests;
 
@@ -29,13 +29,12 @@ public class UiTests : IDisposable
     const string Source = "UiTests";
     readonly List<GameObject> _spawned = new();
     readonly List<ItemDrop.ItemData> _items = new();
-    readonly List<Action> _restore = new();
 
     public UiTests()
     {
         PluginHost.Start();
         var position = P.transform.position;
-        _restore.Add(() => P.transform.position = position);
+        Undo.Add(() => P.transform.position = position);
         // Far from the other tests' creatures, so the enemy HUD shows only this test's.
         P.transform.position = new Vector3(-700f, 0f, 700f);
     }
@@ -46,24 +45,17 @@ public class UiTests : IDisposable
         foreach (var item in _items) P.GetInventory().RemoveItem(item);
         CharacterStatManager.RemoveModifiersFromSource(P, Source);
         foreach (var go in _spawned) if (go != null) UnityEngine.Object.Destroy(go);
-        for (int i = _restore.Count - 1; i >= 0; i--) _restore[i]();
+        Restore();
         StandIn.Frame();
     }
 
     static Player P => PluginHost.Player;
 
-    void Set<T>(ConfigEntry<T> entry, T value)
-    {
-        var saved = entry.Value;
-        _restore.Add(() => entry.Value = saved);
-        entry.Value = value;
-    }
-
     /// <summary>Takes a registration (a list entry, or a map key) out of a registry's private store when the test ends.</summary>
     void Unregister(Type registry, string field, Func<object, bool> match)
     {
         var store = registry.GetField(field, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-        _restore.Add(() =>
+        Undo.Add(() =>
         {
             if (store is IDictionary map) { foreach (var key in map.Keys.Cast<object>().Where(match).ToList()) map.Remove(key); }
             else { var list = (IList)store; for (int i = list.Count - 1; i >= 0; i--) if (match(list[i]!)) list.RemoveAt(i); }
@@ -133,13 +125,9 @@ public class UiTests : IDisposable
     {
         var item = P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(weapon), 1);
         _items.Add(item);
-        _restore.Add(() => P.UnequipItem(item, false));
+        Undo.Add(() => P.UnequipItem(item, false));
         Assert.True(P.EquipItem(item));
-        P.AddStamina(1000f);
-        Assert.True(P.StartAttack(null!, false));
-        StandIn.Frame();
-        landed?.Invoke();
-        while (P.InAttack()) StandIn.Frame();
+        Strike(P, landed);
     }
 
     /// <summary>The enemy HUD object the game built for a character.</summary>
@@ -231,7 +219,7 @@ public class UiTests : IDisposable
     {
         var modifier = new DoubleHealth();
         FoodModifierRegistry.Register(modifier);
-        _restore.Add(() => FoodModifierRegistry.Unregister(modifier));
+        Undo.Add(() => FoodModifierRegistry.Unregister(modifier));
         CharacterStatManager.AddModifier(P, new StatModifier(CharacterStatType.FoodDurationMultiplier, ModifierTier.Multiplier, 1.5f, Source));
         string tooltip = Hover(Give("CookedMeat"));
         Assert.Contains("item_food_health: <color=#ff8080ff>60</color>", tooltip);
@@ -319,7 +307,7 @@ public class UiTests : IDisposable
         DossierRegistry.RegisterCreatureDossier(dossier);
         Unregister(typeof(DossierRegistry), "_creatureDossiers", k => (string)k == "Skeleton");
         foreach (var trophy in new[] { "TrophyBoar", "TrophyEikthyr" })
-            if (P.m_trophies.Add(trophy)) _restore.Add(() => P.m_trophies.Remove(trophy));
+            if (P.m_trophies.Add(trophy)) Undo.Add(() => P.m_trophies.Remove(trophy));
         var dialog = OpenCompendium();
         var topics = Topics(dialog);
         Assert.Contains("[Dossier] Boar", topics);
@@ -401,7 +389,7 @@ public class UiTests : IDisposable
         var tooltip = widget.AddComponent<UITooltip>();
         tooltip.Set("$vl_topic", "Carved by hand");
         tooltip.OnHoverStart(widget);
-        _restore.Add(UITooltip.HideTooltip);
+        Undo.Add(UITooltip.HideTooltip);
         Assert.Equal("Carved by hand", ShownTooltip());
     }
 
