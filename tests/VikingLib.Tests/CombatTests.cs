@@ -166,6 +166,11 @@ public class CombatTests : IDisposable
         Assert.Equal(55f / (1f + armor / k) * 0.5f, Swing(boar), 2);
         Set(ModConfig.ArmorModel, ArmorMitigationModel.VanillaPiecewise);
         Assert.Equal((55f - armor) * 0.5f, Swing(boar), 2);
+        Frames(2.1f); // a new combo, so no finisher
+        boar.m_damageModifiers.m_slash = HitData.DamageModifier.SlightlyResistant;
+        Assert.Equal((55f - armor) * 0.75f, Swing(boar), 2);
+        boar.m_damageModifiers.m_slash = HitData.DamageModifier.SlightlyWeak;
+        Assert.Equal((55f - armor) * 1.25f, Swing(boar), 2);
     }
 
     // --- Job 19: AllCombat logs creature hits in the chosen format (vl_trace: ConsoleCommandTests) ---

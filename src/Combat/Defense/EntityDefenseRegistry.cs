@@ -327,7 +327,9 @@ namespace VikingLib.Combat.Defense
                 HitData.DamageModifier.Ignore => 0f,
                 HitData.DamageModifier.VeryResistant => 0.25f,
                 HitData.DamageModifier.Resistant => 0.50f,
+                HitData.DamageModifier.SlightlyResistant => 0.75f,
                 HitData.DamageModifier.Normal => 1.00f,
+                HitData.DamageModifier.SlightlyWeak => 1.25f,
                 HitData.DamageModifier.Weak => 1.50f,
                 HitData.DamageModifier.VeryWeak => 2.00f,
                 _ => 1.00f
