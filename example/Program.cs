@@ -37,6 +37,7 @@ public static class ExampleHost
         gui.AddComponent<Hud>();
         gui.AddComponent<InventoryGui>();
         gui.AddComponent<EnemyHud>();
+        gui.AddComponent<DamageText>();
         gui.AddComponent<TextsDialog>();
         gui.AddComponent<Menu>();
 

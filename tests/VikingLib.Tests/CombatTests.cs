@@ -308,6 +308,7 @@ public class CombatTests : IDisposable
     {
         var shield = Equip(P, "ShieldWood");
         var skeleton = ArmedSkeleton(20f);
+        int shown = DamageText.instance.m_texts.Count;
         P.m_blocking = true;
         Frames(0.5f);
         float before = P.GetHealth(), taken = 0f;
@@ -316,6 +317,7 @@ public class CombatTests : IDisposable
         Assert.Equal(20f - power, taken, 2);
         Assert.Contains("Block Mitigation", DamagePipeline.LastTrace!.ToFormattedReport());
         Assert.False(skeleton.IsStaggering());
+        Assert.Contains(DamageText.instance.m_texts.Skip(shown), t => t.StartsWith("Bonus: Poise "));
     }
 
     [Fact]
@@ -326,6 +328,7 @@ public class CombatTests : IDisposable
         shield.m_shared.m_blockPower = 30f;
         Equip(P, shield);
         var skeleton = ArmedSkeleton(20f, 40f);
+        int shown = DamageText.instance.m_texts.Count;
         float before = P.GetHealth(), after = 0f;
         bool staggered = false;
         P.m_blocking = true;
@@ -333,6 +336,7 @@ public class CombatTests : IDisposable
         Assert.Equal(before, after);
         Assert.Contains("Parry Deflection", DamagePipeline.LastTrace!.ToFormattedReport());
         Assert.True(staggered);
+        Assert.Contains(DamageText.instance.m_texts.Skip(shown), t => t.StartsWith("Bonus: Parry Poise "));
     }
 
     // --- Job 21: poise ---

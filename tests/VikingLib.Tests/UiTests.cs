@@ -356,6 +356,7 @@ public class UiTests : IDisposable
         Assert.Null(PoiseBar(boar));
         var name = HudOf(boss).transform.Find("Name").GetComponent<TMP_Text>();
         string shown = "";
+        int texts = DamageText.instance.m_texts.Count;
         for (int swings = 0; swings < 20 && !boss.IsStaggering(); swings++)
         {
             Assert.Equal("Eikthyr", name.text);
@@ -363,6 +364,7 @@ public class UiTests : IDisposable
         }
         Assert.True(boss.IsStaggering());
         Assert.Equal("Eikthyr <color=#F59E0B>[STAGGERED]</color>", shown);
+        Assert.Contains("Bonus: STAGGERED", DamageText.instance.m_texts.Skip(texts));
         Assert.True(PoiseBar(boss)!.gameObject.activeSelf);
         for (int frames = 0; frames < 1000 && boss.IsStaggering(); frames++) StandIn.Frame();
         StandIn.Frame();
