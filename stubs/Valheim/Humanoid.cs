@@ -10,11 +10,17 @@ public class Humanoid : Character
     public float m_blockStaminaDrain = 10f;
     public bool m_blocking;
 
-    protected Inventory m_inventory = new Inventory();
+    protected Inventory m_inventory;
     protected Attack m_currentAttack, m_previousAttack;
     protected bool m_currentAttackIsSecondary;
     protected ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem;
     protected float m_blockTimer = -1f, m_attackDrawTime, m_timeSinceLastAttack = 999f;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        m_inventory = new Inventory();
+    }
 
     public Inventory GetInventory() => m_inventory;
     public ZSyncAnimation GetZAnim() => m_zanim;

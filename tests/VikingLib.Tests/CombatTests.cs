@@ -525,6 +525,7 @@ public class CombatTests : IDisposable
             var blade = Weapon("VLTestBlade", Skills.SkillType.Swords);
             blade.m_shared.m_damages.m_slash = 20f;
             Equip(skeleton, blade);
+            Assert.Equal(new[] { blade }, skeleton.GetInventory().GetAllItems()); // its own inventory, not the prefab's
             var a = Alert(Spawn("Boar", 31f));
             var b = Alert(Spawn("Boar", 29f));
             float taken = 0f, other = 0f;
