@@ -1,4 +1,4 @@
-// Stand-in for Valheim's Projectile (assembly_valheim): a flying arrow or bolt that carries its hit and damages what it reaches.
+// Stand-in for Valheim's Projectile (assembly_valheim): a flying arrow or bolt that carries its attack's damage values and hits what it reaches with a new HitData.
 #nullable disable
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -8,7 +8,10 @@ public class Projectile : MonoBehaviour
     public float m_ttl = 4f, m_rayRadius = 0.5f;
     Character m_owner;
     Vector3 m_vel;
-    HitData m_damage;
+    HitData.DamageTypes m_damage;
+    float m_attackForce, m_backstabBonus;
+    bool m_dodgeable, m_blockable;
+    Skills.SkillType m_skill;
     ItemDrop.ItemData m_weapon, m_ammo;
     bool m_didHit;
 
@@ -17,9 +20,15 @@ public class Projectile : MonoBehaviour
     {
         m_owner = owner;
         m_vel = velocity;
-        m_damage = hitData;
         m_weapon = item;
         m_ammo = ammo;
+        if (hitData == null) return;
+        m_damage = hitData.m_damage;
+        m_attackForce = hitData.m_pushForce;
+        m_backstabBonus = hitData.m_backstabBonus;
+        m_dodgeable = hitData.m_dodgeable;
+        m_blockable = hitData.m_blockable;
+        m_skill = hitData.m_skill;
     }
 
     void FixedUpdate()
@@ -43,12 +52,21 @@ public class Projectile : MonoBehaviour
     {
         m_didHit = true;
         IDestructible destructible = collider != null ? collider.gameObject.GetComponent<IDestructible>() : null;
-        if (destructible != null && m_damage != null)
+        if (destructible != null)
         {
-            m_damage.m_point = hitPoint;
-            m_damage.m_dir = m_vel.normalized;
-            m_damage.m_hitCollider = collider;
-            destructible.Damage(m_damage);
+            HitData hitData = new HitData();
+            hitData.m_hitCollider = collider;
+            hitData.m_damage = m_damage;
+            hitData.m_pushForce = m_attackForce;
+            hitData.m_backstabBonus = m_backstabBonus;
+            hitData.m_ranged = true;
+            hitData.m_point = hitPoint;
+            hitData.m_dir = m_vel.normalized;
+            hitData.m_dodgeable = m_dodgeable;
+            hitData.m_blockable = m_blockable;
+            hitData.m_skill = m_skill;
+            hitData.SetAttacker(m_owner);
+            destructible.Damage(hitData);
         }
         Destroy(gameObject);
     }

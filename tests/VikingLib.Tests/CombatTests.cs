@@ -446,6 +446,37 @@ public class CombatTests : IDisposable
             (copy.m_damage.m_blunt, copy.m_damage.m_fire, copy.m_blockable, copy.m_backstabBonus, copy.m_skill, copy.m_attacker));
     }
 
+    [Fact]
+    public void Bow_hit_takes_its_attack_through_the_projectile_and_is_ranged_without_pierce_precision()
+    {
+        var prefabs = new GameObject("VLTestPrefabs");
+        prefabs.SetActive(false);
+        _spawned.Add(prefabs);
+        var arrow = new GameObject("VLTestArrow");
+        arrow.transform.SetParent(prefabs.transform);
+        arrow.AddComponent<Projectile>();
+        var bow = Weapon("VLTestBow", Skills.SkillType.Bows);
+        bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+        bow.m_shared.m_damages.m_pierce = 30f;
+        bow.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
+        bow.m_shared.m_attack.m_attackProjectile = arrow;
+        bow.m_shared.m_attack.m_projectileAccuracy = 0f;
+        Equip(P, bow);
+        var boar = Alert(Spawn("Boar", 0f, 3f));
+        boar.transform.position += Vector3.up; // in the arrow's path
+        DamageContext? hit = null;
+        Action<DamageContext> onHit = c => { if (c.Target == boar) hit = c; };
+        DamagePipeline.OnHitTaken += onHit;
+        try { Strike(P); }
+        finally { DamagePipeline.OnHitTaken -= onHit; }
+
+        Assert.Equal(30f, 1000f - boar.GetHealth(), 2);
+        Assert.True(hit!.Hit.m_ranged && hit.Flags.HasFlag(DamageFlags.Ranged));
+        Assert.True(WeaponAttackRegistry.TryGetHitAttack(hit.Hit, out var info));
+        Assert.Same(bow, info.Weapon);
+        Assert.Equal("primary_1", DamagePipeline.LastTrace!.AttackStepKey);
+    }
+
     // --- Job 20: damage rolls ---
 
     static bool _rollHandlerOn;
