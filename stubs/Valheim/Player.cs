@@ -1,4 +1,4 @@
-// Stand-in for Valheim's Player (assembly_valheim): stamina, eitr, foods, skills, stealth, building costs, saving and the local player.
+// Stand-in for Valheim's Player (assembly_valheim): stamina, eitr, foods, skills, dodge, stealth, building costs, saving and the local player.
 #nullable disable
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -42,6 +42,7 @@ public class Player : Humanoid
     float m_stamina, m_maxStamina, m_eitr, m_maxEitr, m_adrenaline;
     float m_staminaRegenTimer, m_eitrRegenTimer, m_foodUpdateTimer, m_foodRegenTimer, m_stealthFactorUpdateTimer;
     float m_runSkillImproveTimer, m_sneakSkillImproveTimer, m_swimSkillImproveTimer;
+    float m_queuedDodgeTimer, m_dodgeTimer;
 
     protected override void Awake()
     {
@@ -69,7 +70,26 @@ public class Player : Humanoid
         UpdateStealth(dt);
         UpdateActionQueue(dt);
         PlayerAttackInput(dt);
+        UpdateDodge(dt);
     }
+
+    /// <summary>Queues a dodge, as the dodge key does; it starts on the next update that allows it.</summary>
+    public void Dodge(Vector3 dodgeDir) => m_queuedDodgeTimer = 0.5f;
+
+    void UpdateDodge(float dt)
+    {
+        m_queuedDodgeTimer -= dt;
+        m_dodgeTimer -= dt;
+        if (m_queuedDodgeTimer <= 0f || !IsOnGround() || InAttack() || IsEncumbered() || IsDodgeInvincible() || IsStaggering()) return;
+        float stamina = GetDodgeStaminaUse();
+        if (!HaveStamina(stamina)) return;
+        m_queuedDodgeTimer = 0f;
+        m_dodgeTimer = 0.5f; // the dodge animation, the time the game's player is dodge-invincible
+        m_zanim.SetTrigger("dodge");
+        UseStamina(stamina);
+    }
+
+    public override bool IsDodgeInvincible() => m_dodgeTimer > 0f;
 
     void PlayerAttackInput(float dt)
     {

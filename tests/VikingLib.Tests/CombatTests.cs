@@ -535,6 +535,30 @@ public class CombatTests : IDisposable
         }
     }
 
+    [Fact]
+    public void Dodgeable_hit_during_a_dodge_raises_OnDodge_and_does_no_damage_and_one_after_it_does()
+    {
+        var skeleton = ArmedSkeleton(20f);
+        int dodged = 0;
+        Action<Character, Character, HitData> onDodge = (d, a, h) => { if (d == P && a == skeleton) dodged++; };
+        DamagePipeline.OnDodge += onDodge;
+        try
+        {
+            P.AddStamina(1000f);
+            float stamina = P.GetStamina(), before = P.GetHealth(), taken = 0f;
+            P.Dodge(Vector3.back);
+            StandIn.Frame();
+            Assert.Equal(stamina - P.GetDodgeStaminaUse(), P.GetStamina(), 2);
+            Strike(skeleton, () => taken = before - P.GetHealth());
+            Assert.Equal((1, 0f), (dodged, taken));
+            Frames(1f); // the dodge is over
+            Strike(skeleton, () => taken = before - P.GetHealth());
+            Assert.Equal(1, dodged);
+            Assert.Equal(20f, taken, 2);
+        }
+        finally { DamagePipeline.OnDodge -= onDodge; }
+    }
+
     // --- Job 9/10/21: the defense, cleave and stagger tables; proc cooldowns ---
 
     [Fact]
