@@ -1,4 +1,4 @@
-// Stand-in for Valheim's networking (assembly_valheim): ZNet, ZNetScene, ZNetView, ZDO, ZDOID. Local only: every view is valid and owned, RPCs call the local handler.
+// Stand-in for Valheim's networking (assembly_valheim): ZNet, ZNetScene, ZNetView, ZDO, ZDOID. Local only: every view is valid and owned, RPCs call the local handler with their HitData packed and unpacked.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,11 +50,23 @@ public class ZNetView : MonoBehaviour
 
     public void InvokeRPC(string method, params object[] parameters)
     {
-        object[] args = new object[] { m_zdo.m_uid.UserID }.Concat(parameters).ToArray();
+        object[] args = new object[] { m_zdo.m_uid.UserID }.Concat(parameters.Select(Pack)).ToArray();
         foreach (MonoBehaviour component in GetComponents<MonoBehaviour>())
             foreach (MethodInfo m in component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 if (m.Name == method && m.GetParameters().Length == args.Length)
                     m.Invoke(component, args);
+    }
+
+    // As the game's routed RPCs, local ones included: a HitData travels as a package and the handler gets the unpacked copy.
+    static object Pack(object parameter)
+    {
+        if (!(parameter is HitData hit)) return parameter;
+        ZPackage pkg = new ZPackage();
+        hit.Serialize(ref pkg);
+        ZPackage read = new ZPackage(pkg.GetArray());
+        HitData copy = new HitData();
+        copy.Deserialize(ref read);
+        return copy;
     }
 }
 

@@ -416,10 +416,10 @@ public class CombatTests : IDisposable
         }
         finally { DamagePipeline.OnHitTaken -= onHit; }
 
-        var copy = RoundTrip(hits[1]);
-        Assert.True(WeaponAttackRegistry.TryGetHitAttack(copy, out var info));
+        // Each boar got the hit unpacked from the damage RPC (a collider is not sent), marker and all.
+        Assert.All(hits, h => Assert.Null(h.m_hitCollider));
+        Assert.True(WeaponAttackRegistry.TryGetHitAttack(hits[1], out var info));
         Assert.Equal(("primary_1", 1, 2), (info.StepKey, info.TargetIndex, info.TargetCount));
-        Assert.Equal(hits[1].m_damage.m_slash, copy.m_damage.m_slash);
     }
 
     static HitData RoundTrip(HitData hit)
