@@ -166,6 +166,11 @@ public class CombatTests : IDisposable
         Assert.Equal(55f / (1f + armor / k) * 0.5f, Swing(boar), 2);
         Set(ModConfig.ArmorModel, ArmorMitigationModel.VanillaPiecewise);
         Assert.Equal((55f - armor) * 0.5f, Swing(boar), 2);
+        Frames(2.1f); // a new combo, so no finisher
+        boar.m_damageModifiers.m_slash = HitData.DamageModifier.SlightlyResistant;
+        Assert.Equal((55f - armor) * 0.75f, Swing(boar), 2);
+        boar.m_damageModifiers.m_slash = HitData.DamageModifier.SlightlyWeak;
+        Assert.Equal((55f - armor) * 1.25f, Swing(boar), 2);
     }
 
     // --- Job 19: AllCombat logs creature hits in the chosen format (vl_trace: ConsoleCommandTests) ---
@@ -304,6 +309,7 @@ public class CombatTests : IDisposable
     {
         var shield = Equip(P, "ShieldWood");
         var skeleton = ArmedSkeleton(20f);
+        int shown = DamageText.instance.m_texts.Count;
         P.m_blocking = true;
         Frames(0.5f);
         float before = P.GetHealth(), taken = 0f;
@@ -312,6 +318,7 @@ public class CombatTests : IDisposable
         Assert.Equal(20f - power, taken, 2);
         Assert.Contains("Block Mitigation", DamagePipeline.LastTrace!.ToFormattedReport());
         Assert.False(skeleton.IsStaggering());
+        Assert.Contains(DamageText.instance.m_texts.Skip(shown), t => t.StartsWith("Bonus: Poise "));
     }
 
     [Fact]
@@ -322,6 +329,7 @@ public class CombatTests : IDisposable
         shield.m_shared.m_blockPower = 30f;
         Equip(P, shield);
         var skeleton = ArmedSkeleton(20f, 40f);
+        int shown = DamageText.instance.m_texts.Count;
         float before = P.GetHealth(), after = 0f;
         bool staggered = false;
         P.m_blocking = true;
@@ -329,6 +337,7 @@ public class CombatTests : IDisposable
         Assert.Equal(before, after);
         Assert.Contains("Parry Deflection", DamagePipeline.LastTrace!.ToFormattedReport());
         Assert.True(staggered);
+        Assert.Contains(DamageText.instance.m_texts.Skip(shown), t => t.StartsWith("Bonus: Parry Poise "));
     }
 
     // --- Job 21: poise ---
@@ -408,10 +417,10 @@ public class CombatTests : IDisposable
         }
         finally { DamagePipeline.OnHitTaken -= onHit; }
 
-        var copy = RoundTrip(hits[1]);
-        Assert.True(WeaponAttackRegistry.TryGetHitAttack(copy, out var info));
+        // Each boar got the hit unpacked from the damage RPC (a collider is not sent), marker and all.
+        Assert.All(hits, h => Assert.Null(h.m_hitCollider));
+        Assert.True(WeaponAttackRegistry.TryGetHitAttack(hits[1], out var info));
         Assert.Equal(("primary_1", 1, 2), (info.StepKey, info.TargetIndex, info.TargetCount));
-        Assert.Equal(hits[1].m_damage.m_slash, copy.m_damage.m_slash);
     }
 
     static HitData RoundTrip(HitData hit)
@@ -436,6 +445,37 @@ public class CombatTests : IDisposable
         Assert.False(WeaponAttackRegistry.TryGetHitAttack(copy, out _));
         Assert.Equal((7f, 2f, true, 3f, Skills.SkillType.Axes, P.GetZDOID()),
             (copy.m_damage.m_blunt, copy.m_damage.m_fire, copy.m_blockable, copy.m_backstabBonus, copy.m_skill, copy.m_attacker));
+    }
+
+    [Fact]
+    public void Bow_hit_takes_its_attack_through_the_projectile_and_is_ranged_without_pierce_precision()
+    {
+        var prefabs = new GameObject("VLTestPrefabs");
+        prefabs.SetActive(false);
+        _spawned.Add(prefabs);
+        var arrow = new GameObject("VLTestArrow");
+        arrow.transform.SetParent(prefabs.transform);
+        arrow.AddComponent<Projectile>();
+        var bow = Weapon("VLTestBow", Skills.SkillType.Bows);
+        bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+        bow.m_shared.m_damages.m_pierce = 30f;
+        bow.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
+        bow.m_shared.m_attack.m_attackProjectile = arrow;
+        bow.m_shared.m_attack.m_projectileAccuracy = 0f;
+        Equip(P, bow);
+        var boar = Alert(Spawn("Boar", 0f, 3f));
+        boar.transform.position += Vector3.up; // in the arrow's path
+        DamageContext? hit = null;
+        Action<DamageContext> onHit = c => { if (c.Target == boar) hit = c; };
+        DamagePipeline.OnHitTaken += onHit;
+        try { Strike(P); }
+        finally { DamagePipeline.OnHitTaken -= onHit; }
+
+        Assert.Equal(30f, 1000f - boar.GetHealth(), 2);
+        Assert.True(hit!.Hit.m_ranged && hit.Flags.HasFlag(DamageFlags.Ranged));
+        Assert.True(WeaponAttackRegistry.TryGetHitAttack(hit.Hit, out var info));
+        Assert.Same(bow, info.Weapon);
+        Assert.Equal("primary_1", DamagePipeline.LastTrace!.AttackStepKey);
     }
 
     // --- Job 20: damage rolls ---
@@ -496,6 +536,30 @@ public class CombatTests : IDisposable
         }
     }
 
+    [Fact]
+    public void Dodgeable_hit_during_a_dodge_raises_OnDodge_and_does_no_damage_and_one_after_it_does()
+    {
+        var skeleton = ArmedSkeleton(20f);
+        int dodged = 0;
+        Action<Character, Character, HitData> onDodge = (d, a, h) => { if (d == P && a == skeleton) dodged++; };
+        DamagePipeline.OnDodge += onDodge;
+        try
+        {
+            P.AddStamina(1000f);
+            float stamina = P.GetStamina(), before = P.GetHealth(), taken = 0f;
+            P.Dodge(Vector3.back);
+            StandIn.Frame();
+            Assert.Equal(stamina - P.GetDodgeStaminaUse(), P.GetStamina(), 2);
+            Strike(skeleton, () => taken = before - P.GetHealth());
+            Assert.Equal((1, 0f), (dodged, taken));
+            Frames(1f); // the dodge is over
+            Strike(skeleton, () => taken = before - P.GetHealth());
+            Assert.Equal(1, dodged);
+            Assert.Equal(20f, taken, 2);
+        }
+        finally { DamagePipeline.OnDodge -= onDodge; }
+    }
+
     // --- Job 9/10/21: the defense, cleave and stagger tables; proc cooldowns ---
 
     [Fact]
@@ -517,6 +581,7 @@ public class CombatTests : IDisposable
             var blade = Weapon("VLTestBlade", Skills.SkillType.Swords);
             blade.m_shared.m_damages.m_slash = 20f;
             Equip(skeleton, blade);
+            Assert.Equal(new[] { blade }, skeleton.GetInventory().GetAllItems()); // its own inventory, not the prefab's
             var a = Alert(Spawn("Boar", 31f));
             var b = Alert(Spawn("Boar", 29f));
             float taken = 0f, other = 0f;
