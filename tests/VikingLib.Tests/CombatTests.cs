@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using VikingLib.Combat;
 using VikingLib.Combat.Attacks;
@@ -13,6 +12,7 @@ using VikingLib.Combat.Telemetry;
 using VikingLib.Configuration;
 using VikingLib.Stats;
 using Xunit;
+using static VikingLib.Tests.PluginHost;
 
 namespace VikingLib.Tests;
 
@@ -26,15 +26,14 @@ public class CombatTests : IDisposable
     const string Source = "CombatTests";
     readonly List<GameObject> _spawned = new();
     readonly List<ItemDrop.ItemData> _items = new();
-    readonly List<Action> _restore = new();
+    readonly ISkillScalingProvider _pluginRoll = DamageRollPipeline.SkillScalingProvider;
 
     public CombatTests()
     {
         PluginHost.Start();
-        var roll = DamageRollPipeline.SkillScalingProvider;
         var position = P.transform.position;
-        _restore.Add(() => DamageRollPipeline.SkillScalingProvider = roll);
-        _restore.Add(() => P.transform.position = position);
+        Undo.Add(() => DamageRollPipeline.SkillScalingProvider = _pluginRoll);
+        Undo.Add(() => P.transform.position = position);
         // Rolls are fixed at 1 so hits can be compared; the roll job uses the plugin's own provider.
         DamageRollPipeline.SkillScalingProvider = new FixedRoll();
         P.transform.position = new Vector3(500f, 0f, 500f);
@@ -58,7 +57,7 @@ public class CombatTests : IDisposable
         CharacterStatManager.RemoveModifiersFromSource(P, Source);
         StaggerManager.Reset(P);
         foreach (var go in _spawned) if (go != null) UnityEngine.Object.Destroy(go);
-        for (int i = _restore.Count - 1; i >= 0; i--) _restore[i]();
+        Restore();
         P.SetHealth(P.GetMaxHealth());
         StandIn.Frame();
     }
@@ -69,13 +68,6 @@ public class CombatTests : IDisposable
     }
 
     static Player P => PluginHost.Player;
-
-    void Set<T>(ConfigEntry<T> entry, T value)
-    {
-        var saved = entry.Value;
-        _restore.Add(() => entry.Value = saved);
-        entry.Value = value;
-    }
 
     Humanoid Spawn(string prefab, float x = 1f, float z = 0f, float health = 1000f, string? name = null)
     {
@@ -125,27 +117,12 @@ public class CombatTests : IDisposable
         }
     };
 
-    /// <summary>Runs one attack to its end: the hit lands on the first frame, then <paramref name="landed"/> runs.</summary>
-    static void Strike(Humanoid attacker, Action? landed = null)
-    {
-        if (attacker is Player p) p.AddStamina(1000f);
-        Assert.True(attacker.StartAttack(null!, false));
-        StandIn.Frame();
-        landed?.Invoke();
-        while (attacker.InAttack()) StandIn.Frame();
-    }
-
     /// <summary>The player swings; returns the health the target lost to the hit (before any regeneration).</summary>
     static float Swing(Character target)
     {
         float before = target.GetHealth(), taken = 0f;
         Strike(P, () => taken = before - target.GetHealth());
         return taken;
-    }
-
-    static void Frames(float seconds)
-    {
-        for (float t = 0f; t < seconds; t += Time.fixedDeltaTime) StandIn.Frame();
     }
 
     // --- Job 9/11: a sword hit goes through the pipeline, armor model and resistances ---
@@ -158,7 +135,7 @@ public class CombatTests : IDisposable
         var boar = Alert(Spawn("Boar"));
         boar.m_damageModifiers.m_slash = HitData.DamageModifier.Resistant;
         int level = Game.m_worldLevel;
-        _restore.Add(() => Game.m_worldLevel = level);
+        Undo.Add(() => Game.m_worldLevel = level);
         Game.m_worldLevel = 2;
         float armor = 2 * Game.instance.m_worldLevelEnemyBaseAC, k = ModConfig.ArmorScaleConstant.Value;
 
@@ -389,10 +366,12 @@ public class CombatTests : IDisposable
         var traced = new List<string>();
         Action<DamageTrace> onTrace = t => traced.Add(t.TargetName);
         DamagePipeline.OnHitTraced += onTrace;
+        int logged = PluginHost.Log.Count;
         try { Strike(P); }
         finally { DamagePipeline.OnHitTraced -= onTrace; }
 
         Assert.Equal(new[] { "VLTestRock (Area #0)", "VLTestTree", "VLTestWall" }, traced.OrderBy(n => n));
+        Assert.Contains(PluginHost.Log.Skip(logged), l => l.Contains("[VikingLib Yield] [Mining] VLTestOre x1 -> x2"));
         Assert.True(piece.m_health < 100f && tree.m_health < 100f);
         var drops = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsInactive.Include, FindObjectsSortMode.None)
             .Where(d => d.gameObject != ore && d.m_itemData.m_shared.m_name == "VLTestOre").ToList();
@@ -485,7 +464,7 @@ public class CombatTests : IDisposable
     [Fact]
     public void Skill_factor_rolls_stay_in_the_evaluated_bounds_and_a_roll_handler_changes_them()
     {
-        _restore[0]();
+        DamageRollPipeline.SkillScalingProvider = _pluginRoll;
         Equip(P, "SwordIron");
         var bounds = DamageRollPipeline.EvaluateBounds(P, Skills.SkillType.Swords);
         Assert.True(bounds.UpperBound > bounds.LowerBound);
@@ -547,7 +526,7 @@ public class CombatTests : IDisposable
         {
             P.AddStamina(1000f);
             float stamina = P.GetStamina(), before = P.GetHealth(), taken = 0f;
-            P.Dodge(Vector3.back);
+            P.Dodge(-Vector3.forward);
             StandIn.Frame();
             Assert.Equal(stamina - P.GetDodgeStaminaUse(), P.GetStamina(), 2);
             Strike(skeleton, () => taken = before - P.GetHealth());
@@ -616,7 +595,7 @@ public class CombatTests : IDisposable
     public void Proc_cooldown_refuses_inside_the_cooldown_and_allows_after()
     {
         const string key = "VLTestProc";
-        _restore.Add(() => ProcCooldownManager.ResetCooldown(P, key));
+        Undo.Add(() => ProcCooldownManager.ResetCooldown(P, key));
         Assert.True(ProcCooldownManager.TryTrigger(P, key, 1f));
         Frames(0.5f);
         Assert.False(ProcCooldownManager.TryTrigger(P, key, 1f));
