@@ -396,15 +396,13 @@ namespace VikingLib.Patches
                 matcher.Set(OpCodes.Call, AccessTools.Method(typeof(LocomotionSpeedPatch), nameof(GetCrouchSpeed)));
             }
             // The first loads of m_walkSpeed and m_swimSpeed become GetWalkSpeed and GetSwimSpeed the same way.
-            matcher.Start().MatchForward(false, new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(Character), "m_walkSpeed")));
-            if (matcher.IsValid)
+            foreach (var (field, getter) in new[] { ("m_walkSpeed", nameof(GetWalkSpeed)), ("m_swimSpeed", nameof(GetSwimSpeed)) })
             {
-                matcher.Set(OpCodes.Call, AccessTools.Method(typeof(LocomotionSpeedPatch), nameof(GetWalkSpeed)));
-            }
-            matcher.Start().MatchForward(false, new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(Character), "m_swimSpeed")));
-            if (matcher.IsValid)
-            {
-                matcher.Set(OpCodes.Call, AccessTools.Method(typeof(LocomotionSpeedPatch), nameof(GetSwimSpeed)));
+                matcher.Start().MatchForward(false, new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(Character), field)));
+                if (matcher.IsValid)
+                {
+                    matcher.Set(OpCodes.Call, AccessTools.Method(typeof(LocomotionSpeedPatch), getter));
+                }
             }
             return matcher.InstructionEnumeration();
         }

@@ -85,8 +85,7 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
         public static int StringToHash(string name) => name.GetHashCode();
-        readonly System.Collections.Generic.HashSet<int> triggers = new System.Collections.Generic.HashSet<int>();
-        public void SetTrigger(string name) => triggers.Add(StringToHash(name));
+        public void SetTrigger(string name) { }
     }
 
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }

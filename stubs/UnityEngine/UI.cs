@@ -111,8 +111,7 @@ namespace UnityEngine.UI
     {
         public class OnChangeEvent : UnityEvent<string> { }
         string value = "";
-        internal bool focused;
-        public bool isFocused => focused;
+        public bool isFocused => false;
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public string text { get => value; set { if (this.value == value) return; this.value = value; onValueChanged.Invoke(value); } }
     }
