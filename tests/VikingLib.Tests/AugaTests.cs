@@ -78,6 +78,7 @@ public class AugaTests : IClassFixture<AugaLoaded>, IDisposable
         VikingHubDialog.ForceClose();
         _auga.Gui.Hide();
         CharacterStatManager.RemoveModifiersFromSource(P, Source);
+        PluginHost.Restore();
         StandIn.Frame();
     }
 
@@ -146,12 +147,11 @@ public class AugaTests : IClassFixture<AugaLoaded>, IDisposable
             // A boss's card shows the poise threshold that a hit on it uses.
             Assert.Contains($"{CreatureStaggerTable.GetThreshold(eikthyr.GetComponent<Character>()):F0} pts", Entry(compendium, "Eikthyr"));
 
-            ModConfig.EnrichAugaBestiary.Value = false;
+            PluginHost.Set(ModConfig.EnrichAugaBestiary, false);
             Assert.Equal("", Entry(compendium, "Boar"));
         }
         finally
         {
-            ModConfig.EnrichAugaBestiary.Value = true;
             compendium.gameObject.SetActive(false);
             foreach (var trophy in added) P.m_trophies.Remove(trophy);
             UnityEngine.Object.Destroy(eikthyr);
@@ -208,7 +208,7 @@ public class AugaTests : IClassFixture<AugaLoaded>, IDisposable
     /// <summary>Lets the given seconds of game time pass, then hovers the eaten food on Auga's food bar; returns its duration row.</summary>
     static string FoodTimeAfter(float seconds)
     {
-        for (float t = 0f; t < seconds; t += 0.75f) StandIn.Frame(0.75f);
+        PluginHost.Frames(seconds, 0.75f);
         var icon = Auga.GetComponentInChildren<FoodBar>().GetComponentsInChildren<UITooltip>().Single(t => t.m_topic == "CookedMeat");
         icon.OnHoverStart(icon.gameObject);
         return Value(Shown, "$item_food_duration");
@@ -242,9 +242,8 @@ public class AugaTests : IClassFixture<AugaLoaded>, IDisposable
     {
         Assert.DoesNotContain("Combat Details", ItemDrop.ItemData.GetTooltip(Item("SwordIron"), 1, false, 0));
         Assert.DoesNotContain(CharacterStatsGlossaryPanel.TopicName, CompendiumTopics());
-        ModConfig.ShowStatsInAugaCompendium.Value = true;
-        try { Assert.Contains(CharacterStatsGlossaryPanel.TopicName, CompendiumTopics()); }
-        finally { ModConfig.ShowStatsInAugaCompendium.Value = false; }
+        PluginHost.Set(ModConfig.ShowStatsInAugaCompendium, true);
+        Assert.Contains(CharacterStatsGlossaryPanel.TopicName, CompendiumTopics());
     }
 
     internal static string[] CompendiumTopics()

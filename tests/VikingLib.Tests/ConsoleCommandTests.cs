@@ -8,13 +8,16 @@ using VikingLib.Configuration;
 using VikingLib.Stats;
 using VikingLib.StatusEffects;
 using Xunit;
+using static VikingLib.Tests.PluginHost;
 
 namespace VikingLib.Tests;
 
 [Collection("Plugin")]
-public class ConsoleCommandTests
+public class ConsoleCommandTests : System.IDisposable
 {
     public ConsoleCommandTests() => PluginHost.Start();
+
+    public void Dispose() => Restore();
 
     private static float Stat(CharacterStatType type) => CharacterStatManager.GetStat(PluginHost.Player, type);
 
@@ -23,19 +26,14 @@ public class ConsoleCommandTests
     [Fact]
     public void Vl_log_reports_sets_and_rejects_unknown_modes()
     {
-        var before = ModConfig.LoggingMode.Value;
-        try
-        {
-            ModConfig.LoggingMode.Value = DamageLoggingMode.PlayerOnly;
-            Assert.Contains("[VikingLib] Current logging mode: PlayerOnly", PluginHost.Run("vl_log"));
-            Assert.Contains("[VikingLib] Current logging mode: AllCombat", PluginHost.Run("vl_log all"));
-            Assert.Equal(DamageLoggingMode.AllCombat, ModConfig.LoggingMode.Value);
-            string reply = PluginHost.Run("vl_log nonsense");
-            Assert.Contains("[VikingLib] Unknown mode 'nonsense'. Valid options: off, player, all", reply);
-            Assert.DoesNotContain("Current logging mode", reply);
-            Assert.Equal(DamageLoggingMode.AllCombat, ModConfig.LoggingMode.Value);
-        }
-        finally { ModConfig.LoggingMode.Value = before; }
+        Set(ModConfig.LoggingMode, DamageLoggingMode.PlayerOnly);
+        Assert.Contains("[VikingLib] Current logging mode: PlayerOnly", PluginHost.Run("vl_log"));
+        Assert.Contains("[VikingLib] Current logging mode: AllCombat", PluginHost.Run("vl_log all"));
+        Assert.Equal(DamageLoggingMode.AllCombat, ModConfig.LoggingMode.Value);
+        string reply = PluginHost.Run("vl_log nonsense");
+        Assert.Contains("[VikingLib] Unknown mode 'nonsense'. Valid options: off, player, all", reply);
+        Assert.DoesNotContain("Current logging mode", reply);
+        Assert.Equal(DamageLoggingMode.AllCombat, ModConfig.LoggingMode.Value);
     }
 
     // --- Job: vl_armor ---
@@ -43,25 +41,15 @@ public class ConsoleCommandTests
     [Fact]
     public void Vl_armor_reports_switches_model_and_sets_k_only_from_a_positive_number()
     {
-        var model = ModConfig.ArmorModel.Value;
-        float k = ModConfig.ArmorScaleConstant.Value;
-        try
-        {
-            ModConfig.ArmorModel.Value = ArmorMitigationModel.LinearEHP;
-            ModConfig.ArmorScaleConstant.Value = 60f;
-            Assert.Contains("[VikingLib] Current Armor Model: LinearEHP (K = 60.0)", PluginHost.Run("vl_armor"));
-            Assert.Contains("[VikingLib] Armor mitigation model set to: VanillaPiecewise", PluginHost.Run("vl_armor piecewise"));
-            Assert.Equal(ArmorMitigationModel.VanillaPiecewise, ModConfig.ArmorModel.Value);
-            Assert.Contains("[VikingLib] LinearEHP ArmorScaleConstant (K) set to: 80.0", PluginHost.Run("vl_armor k 80"));
-            Assert.Contains("[VikingLib] Current K constant: 80.0. Usage: vl_armor k <number>", PluginHost.Run("vl_armor k abc"));
-            Assert.Equal(80f, ModConfig.ArmorScaleConstant.Value);
-            Assert.Contains("ArmorScaleConstant = 80", File.ReadAllText(PluginHost.Start().Config.ConfigFilePath));
-        }
-        finally
-        {
-            ModConfig.ArmorModel.Value = model;
-            ModConfig.ArmorScaleConstant.Value = k;
-        }
+        Set(ModConfig.ArmorModel, ArmorMitigationModel.LinearEHP);
+        Set(ModConfig.ArmorScaleConstant, 60f);
+        Assert.Contains("[VikingLib] Current Armor Model: LinearEHP (K = 60.0)", PluginHost.Run("vl_armor"));
+        Assert.Contains("[VikingLib] Armor mitigation model set to: VanillaPiecewise", PluginHost.Run("vl_armor piecewise"));
+        Assert.Equal(ArmorMitigationModel.VanillaPiecewise, ModConfig.ArmorModel.Value);
+        Assert.Contains("[VikingLib] LinearEHP ArmorScaleConstant (K) set to: 80.0", PluginHost.Run("vl_armor k 80"));
+        Assert.Contains("[VikingLib] Current K constant: 80.0. Usage: vl_armor k <number>", PluginHost.Run("vl_armor k abc"));
+        Assert.Equal(80f, ModConfig.ArmorScaleConstant.Value);
+        Assert.Contains("ArmorScaleConstant = 80", File.ReadAllText(PluginHost.Start().Config.ConfigFilePath));
     }
 
     // --- Job: vl_trace ---
@@ -79,15 +67,13 @@ public class ConsoleCommandTests
         boar.transform.position = player.transform.position + Vector3.forward;
         try
         {
-            Assert.True(player.StartAttack(null!, false));
-            StandIn.Frame();
-            string reply = PluginHost.Run("vl_trace");
+            string reply = "";
+            Strike(player, () => reply = PluginHost.Run("vl_trace"));
             Assert.Contains("Viking -> Boar", reply.Replace(PluginHost.Player.GetHoverName(), "Viking"));
             Assert.Contains("Weapon: SwordIron", reply);
         }
         finally
         {
-            while (player.InAttack()) StandIn.Frame();
             player.UnequipItem(sword);
             player.GetInventory().RemoveItem(sword);
             Object.Destroy(boar);
