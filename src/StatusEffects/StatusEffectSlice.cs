@@ -16,6 +16,7 @@ namespace VikingLib.StatusEffects
             TickInterval = tickInterval;
             TimeUntilNextTick = tickInterval;
             Source = source;
+            CustomData = customData;
         }
 
         /// <summary>Current magnitude: damage left in the pool, barrier left, or intensity.</summary>
@@ -38,6 +39,9 @@ namespace VikingLib.StatusEffects
 
         /// <summary>Character that applied the slice; tick damage is credited to it.</summary>
         public Character? Source { get; }
+
+        /// <summary>Caller data carried with the slice.</summary>
+        public object? CustomData { get; }
 
         public bool HasDuration => TotalDuration > 0f;
 

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using VikingLib.Configuration;
 using VikingLib.UI.Hub;
+using VikingLib.UI.Hub.Core;
 using VikingLib.UI.Hub.Rendering;
 using Xunit;
 
@@ -157,5 +158,25 @@ public class VikingHubTests
         {
             VikingHubRegistry.RegisterTab(new CharacterStatsHubTab());
         }
+    }
+
+    // --- Job: the layout solver hands back each node's rect, the chrome rects and its diagnostics ---
+
+    [Fact]
+    public void Solve_returns_the_rects_and_one_diagnostic_per_layout_problem()
+    {
+        var column = new ScrollColumnNode { Id = "col" };
+        column.Children.Add(new TextNode(new string('W', 40)) { Id = "long" });
+        column.Children.Add(new TextNode("") { Id = "gap", FixedHeight = 0f });
+        var view = new HubView { Root = column };
+
+        var result = new LayoutSolver().Solve(view, 400f, 300f, new OakBronzeTheme());
+
+        Assert.Equal(new LayoutRect(36f, 96f, 328f, 16f * 1.4f), result.Rects[column.Children[0]]);
+        Assert.Equal(new LayoutRect(20f, 20f, 360f, 260f), result.Content);
+        Assert.Equal(new LayoutRect(20f, 20f, 360f, 60f), result.TopBar);
+        Assert.Equal(new LayoutRect(36f, 96f, 328f, 168f), result.PanelContent);
+        Assert.Equal(new[] { (DiagnosticKind.ZeroSizeNode, "TextNode#gap"), (DiagnosticKind.TextOverflow, "TextNode#long") },
+            result.Diagnostics.Select(d => (d.Kind, d.NodeLabel)));
     }
 }

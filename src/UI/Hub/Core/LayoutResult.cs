@@ -61,15 +61,47 @@ namespace VikingLib.UI.Hub.Core
 	{
 		public LayoutDiagnostic(DiagnosticKind kind, DiagnosticSeverity severity, string nodeLabel, string message, LayoutRect rect)
 		{
+			Kind = kind;
+			Severity = severity;
+			NodeLabel = nodeLabel;
+			Message = message;
+			Rect = rect;
 		}
+
+		public DiagnosticKind Kind { get; }
+		public DiagnosticSeverity Severity { get; }
+
+		/// <summary>"Type#Id" of the node, or a chrome label such as "TopBar.TabStrip".</summary>
+		public string NodeLabel { get; }
+		public string Message { get; }
+		public LayoutRect Rect { get; }
 	}
 
-	/// <summary>What <see cref="LayoutSolver.Solve"/> returns.</summary>
+	/// <summary>What <see cref="LayoutSolver.Solve"/> computed: a rect per node plus the chrome rects.</summary>
 	public sealed class LayoutResult
 	{
 		public LayoutResult(Dictionary<HubNode, LayoutRect> rects, Dictionary<HubNode, float> contentHeights,
 			List<LayoutDiagnostic> diagnostics, LayoutRect viewport, LayoutRect content, LayoutRect topBar, LayoutRect panelContent)
 		{
+			Rects = rects;
+			ContentHeights = contentHeights;
+			Diagnostics = diagnostics;
+			Viewport = viewport;
+			Content = content;
+			TopBar = topBar;
+			PanelContent = panelContent;
 		}
+
+		public IReadOnlyDictionary<HubNode, LayoutRect> Rects { get; }
+
+		/// <summary>Measured content height of scrolling containers (may exceed their rect).</summary>
+		public IReadOnlyDictionary<HubNode, float> ContentHeights { get; }
+		public IReadOnlyList<LayoutDiagnostic> Diagnostics { get; }
+		public LayoutRect Viewport { get; }
+
+		/// <summary>Viewport inset by the theme's outer margin.</summary>
+		public LayoutRect Content { get; }
+		public LayoutRect TopBar { get; }
+		public LayoutRect PanelContent { get; }
 	}
 }
