@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -176,14 +177,13 @@ namespace VikingLib.Combat.Attacks
 
                 // Primary fields
                 sb.AppendLine($"    \"PrimaryChainLevels\": {item.PrimaryAttack.ChainLevels},");
-                // The F2 format uses the current culture, so a comma decimal separator would
-                // produce invalid JSON.
-                sb.AppendLine($"    \"PrimaryDamageMult\": {item.PrimaryAttack.DamageMultiplier:F2},");
-                sb.AppendLine($"    \"PrimaryFinisherMult\": {item.PrimaryAttack.LastChainMultiplier:F2},");
+                // The F2 format uses the invariant culture, so the decimal separator is always a dot.
+                sb.AppendLine($"    \"PrimaryDamageMult\": {item.PrimaryAttack.DamageMultiplier.ToString("F2", CultureInfo.InvariantCulture)},");
+                sb.AppendLine($"    \"PrimaryFinisherMult\": {item.PrimaryAttack.LastChainMultiplier.ToString("F2", CultureInfo.InvariantCulture)},");
 
                 if (item.SecondaryAttack != null)
                 {
-                    sb.AppendLine($"    \"SecondaryDamageMult\": {item.SecondaryAttack.DamageMultiplier:F2},");
+                    sb.AppendLine($"    \"SecondaryDamageMult\": {item.SecondaryAttack.DamageMultiplier.ToString("F2", CultureInfo.InvariantCulture)},");
                 }
 
                 // VikingLib Step Configuration
@@ -195,7 +195,7 @@ namespace VikingLib.Combat.Attacks
                     // A comma follows every step except the last; e.g. with 3 steps the third line
                     // has none.
                     string comma = stepCount < item.VikingLibStepMultipliers.Count ? "," : "";
-                    sb.AppendLine($"      \"{kvp.Key}\": {kvp.Value:F2}{comma}");
+                    sb.AppendLine($"      \"{kvp.Key}\": {kvp.Value.ToString("F2", CultureInfo.InvariantCulture)}{comma}");
                 }
                 sb.AppendLine("    }");
 
