@@ -446,7 +446,11 @@ namespace VikingLib.Combat.Defense
 
             // Merging last lets registered resistances and type overrides beat live vanilla
             // modifiers.
+            float physicalArmor = data.PhysicalArmor;
+            float magicArmor = data.MagicArmor;
             MergeOverrides(data, registered);
+            data.PhysicalArmor = physicalArmor;
+            data.MagicArmor = magicArmor;
             return data;
         }
 
