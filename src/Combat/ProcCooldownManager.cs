@@ -49,9 +49,9 @@ namespace VikingLib.Combat
                     if (double.TryParse(lastUsedStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double lastUsed))
                     {
                         double elapsed = currentEpoch - lastUsed;
-                        // A negative elapsed time also counts as still on cooldown. This happens
+                        // A negative elapsed time counts as not on cooldown. This happens
                         // when the saved time is later than the current clock.
-                        if (elapsed < cooldownSeconds)
+                        if (elapsed >= 0 && elapsed < cooldownSeconds)
                         {
                             // Proc is still on cooldown
                             return false;
@@ -111,7 +111,7 @@ namespace VikingLib.Combat
                     if (double.TryParse(lastUsedStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double lastUsed))
                     {
                         double elapsed = currentEpoch - lastUsed;
-                        if (elapsed < cooldownSeconds)
+                        if (elapsed >= 0 && elapsed < cooldownSeconds)
                         {
                             return (float)(cooldownSeconds - elapsed);
                         }
