@@ -271,9 +271,8 @@ namespace VikingLib.Patches
             ItemDrop.ItemData weapon,
             ref float __result)
         {
-            // The weapon's primary attack Eitr takes precedence over this attack's own value
-            // whenever the weapon chain is present.
-            float baseEitr = weapon?.m_shared?.m_attack?.m_attackEitr ?? __instance.m_attackEitr;
+            // This attack's own Eitr value is used as the base cost.
+            float baseEitr = __instance.m_attackEitr;
 
             if (baseEitr <= 0f)
             {
