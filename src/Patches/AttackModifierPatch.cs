@@ -587,10 +587,13 @@ public static class AttackModifierPatch
                 CreateMatchingLdloc(instanceLoad), // list
                 new CodeInstruction(OpCodes.Call, m_logTerrain)
             };
-            // Inserted before the target-count patch. Both use absolute indexes and
-            // terrainInsertIndex comes first in the method, so the second insertion index is not
-            // shifted by this one.
+            // Inserted before the target-count patch. Both use absolute indexes, so the second
+            // insertion index is moved past this patch when it lies after it.
             insts.InsertRange(terrainInsertIndex + 1, patch);
+            if (assignInsertIndex > terrainInsertIndex)
+            {
+                assignInsertIndex += patch.Count;
+            }
         }
 
         if (assignInsertIndex >= 0 && hitDataLoad != null && instanceLoad != null && targetCountLoad != null && hitPointLoadCurrent != null)
