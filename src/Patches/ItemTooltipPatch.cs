@@ -57,7 +57,7 @@ namespace VikingLib.Patches
         /// </summary>
         [HarmonyPatch(typeof(ItemDrop.ItemData), "GetTooltip", new Type[] { typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool) })]
         [HarmonyPostfix]
-        public static void PostfixGetTooltip(ItemDrop.ItemData item, ref string __result)
+        public static void PostfixGetTooltip(ItemDrop.ItemData item, int qualityLevel, ref string __result)
         {
             // Always clear the tooltip context
             UI.Tooltip.ItemTooltipContext.Current = null;
@@ -137,7 +137,7 @@ namespace VikingLib.Patches
                 // Without a local player the skill factor is 0, so block power is computed at zero
                 // skill.
                 float blockSkill = player != null ? player.GetSkillFactor(Skills.SkillType.Blocking) : 0f;
-                float poiseBlocking = item.GetBlockPower(item.m_quality, blockSkill);
+                float poiseBlocking = item.GetBlockPower(qualityLevel, blockSkill);
                 float shieldPoiseMult = StaggerManager.GetShieldPoiseMultiplier(item, false);
                 float poisePerBlock = poiseBlocking * shieldPoiseMult;
 

@@ -184,7 +184,7 @@ namespace VikingLib.UI.Auga
             {
                 Player player = TooltipEngine.GetLocalPlayerSafe();
                 float blockSkillFactor = player != null ? player.GetSkillFactor(Skills.SkillType.Blocking) : 0f;
-                float rawBlockPoise = item.GetBlockPower(item.m_quality, blockSkillFactor);
+                float rawBlockPoise = item.GetBlockPower(GetPreviewQuality(FindComplexTooltip(tooltipGO), item.m_quality), blockSkillFactor);
                 // The shield poise multiplier is taken twice: with false for a plain block, and
                 // with true below for a parry.
                 float shieldMult = StaggerManager.GetShieldPoiseMultiplier(item, false);
