@@ -382,9 +382,9 @@ namespace VikingLib.StatusEffects
             // Slices drain their value as a pool; per-tick damage is multiplied by the ticks in
             // the base duration (at least one).
             _def.DefaultSliceValue = isFlat ? defaultDamagePerSlice : defaultDamagePerSlice * Mathf.Max(1f, _def.BaseDuration / Mathf.Max(0.1f, tickIntervalSeconds));
-            // The 0.1 second floor means the documented value of 0 for disabling ticks never
-            // reaches the definition; 0 is stored as 0.1.
-            _def.SliceTickInterval = Mathf.Max(0.1f, tickIntervalSeconds);
+            // A value of 0 or less is stored as 0, which disables ticking; other values floor at
+            // 0.1 seconds.
+            _def.SliceTickInterval = tickIntervalSeconds <= 0f ? 0f : Mathf.Max(0.1f, tickIntervalSeconds);
             _def.PeriodicIgnoresArmor = ignoresArmor;
 
             // Bleed-style convention: one decimal next to the icon.
