@@ -206,7 +206,7 @@ namespace VikingLib.StatusEffects
 
             if (m_character != null)
             {
-                RegisterModifiers();
+                ReapplyModifiers();
             }
         }
 
