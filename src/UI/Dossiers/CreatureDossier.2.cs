@@ -119,7 +119,9 @@ namespace VikingLib.UI.Dossiers
 
             // Vitals & Scaling
             sb.AppendLine("<color=orange><b>[ VITALS & LEVEL SCALING ]</b></color>");
-            float baseHealth = GetSafeMaxHealth(character);
+            // The 0-star line reads the unlevelled health field; live max health on an owned
+            // starred instance already includes its level.
+            float baseHealth = character.m_health > 0.001f ? character.m_health : GetSafeMaxHealth(character);
             // Star levels are computed as fixed multiples of base health: 1-star is 2x and 2-star
             // is 3x, e.g. 500 HP base gives 1000 and 1500.
             float veteranHealth = baseHealth * 2.0f;

@@ -58,7 +58,9 @@ public static class CreatureDossierFormatter
 		// 2. Vitals & Scaling
 		sb.AppendLine("<color=orange><b>[ VITALS & LEVEL SCALING ]</b></color>");
 		
-		float baseHealth = GetSafeMaxHealth(character);
+		// The 0-star line reads the unlevelled health field; live max health on an owned
+		// starred instance already includes its level.
+		float baseHealth = character.m_health > 0.001f ? character.m_health : GetSafeMaxHealth(character);
 		sb.AppendLine($"• <b>Base Health (0-Star)</b>: <color=yellow>{baseHealth:F0} HP</color>");
 		// The star tiers are fixed multiples of the base value: 200 base HP shows 400 and 600.
 		sb.AppendLine($"• <b>Veteran Health (1-Star)</b>: <color=yellow>{baseHealth * 2.0f:F0} HP</color>");
