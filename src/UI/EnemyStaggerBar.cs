@@ -43,6 +43,18 @@ namespace VikingLib.UI
             return _mHudsField != null && _mHealthFastField != null;
         }
 
+        private static void RestoreBossName(EnemyHud hud, Character c)
+        {
+            if (_mHudsField == null || _mNameField == null) return;
+            var hudsDict = (System.Collections.IDictionary)_mHudsField.GetValue(hud);
+            if (hudsDict == null || !hudsDict.Contains(c)) return;
+            object hudData = hudsDict[c];
+            if (hudData == null) return;
+            TextMeshProUGUI nameText = (TextMeshProUGUI)_mNameField.GetValue(hudData);
+            if (nameText != null && nameText.text != null && nameText.text.EndsWith(" <color=#F59E0B>[STAGGERED]</color>"))
+                nameText.text = Localization.instance.Localize(c.GetHoverName());
+        }
+
         [HarmonyPatch(typeof(EnemyHud), "ShowHud")]
         [HarmonyPostfix]
         public static void ShowHudPostfix(EnemyHud __instance, Character c, bool isMount)
@@ -202,6 +214,7 @@ namespace VikingLib.UI
                         // replaced.
                         staggerBar.SetColor(AmberColor);
                         staggerBar.SetValue(poisePercent);
+                        RestoreBossName(__instance, c);
                     }
                 }
                 else
@@ -209,6 +222,7 @@ namespace VikingLib.UI
                     // Poise is full and not staggering: hide bar
                     if (staggerBar.gameObject.activeSelf)
                         staggerBar.gameObject.SetActive(false);
+                    RestoreBossName(__instance, c);
                 }
             }
 

@@ -70,7 +70,6 @@ public class EnemyHud : MonoBehaviour
             pair.Value.m_healthFast.SetMaxValue(c.GetMaxHealth());
             pair.Value.m_healthFast.SetValue(c.GetHealth());
             pair.Value.m_healthText.text = Mathf.CeilToInt(c.GetHealth()).ToString();
-            pair.Value.m_name.text = Localization.instance.Localize(c.GetHoverName());
         }
         foreach (Character c in gone) RemoveCharacterHud(c);
     }
