@@ -680,7 +680,7 @@ namespace VikingLib.UI.Hub.Core
             bool hasHeader = !string.IsNullOrEmpty(card.Title) || !string.IsNullOrEmpty(card.HeaderBadge);
             if (hasHeader)
             {
-                currentY = bounds.Y + 34f;
+                currentY = inner.Y + 34f;
             }
 
             if (!string.IsNullOrEmpty(card.Subtitle))
