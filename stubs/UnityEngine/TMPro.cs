@@ -76,6 +76,7 @@ namespace TMPro
         public bool isFocused => focused;
         public string text { get => value; set { if (this.value == value) return; this.value = value; if (textComponent != null) textComponent.text = value; onValueChanged.Invoke(value); } }
         public int caretPosition { get; set; }
+        public bool onFocusSelectAll { get; set; } = true;
         public RectTransform textViewport { get; set; } = null!;
         public TMP_Text textComponent { get; set; } = null!;
         public Graphic placeholder { get; set; } = null!;

@@ -146,6 +146,7 @@ namespace VikingLib.UI.Hub.Rendering
                 // that was focused. With one search box per view these are the same.
                 if (newInputs.Length > 0 && newInputs[0] != null)
                 {
+                    newInputs[0].onFocusSelectAll = false;
                     newInputs[0].ActivateInputField();
                     // The caret is clamped to the new text length. Example: caret 12 with restored
                     // text "axe" gives caret 3.
