@@ -58,6 +58,16 @@ public class StatusEffectTests : System.IDisposable
         Frames(2.5f, 0.1f);
         Assert.Null(Active(c, "SE_TestVenom"));
         Assert.Equal(988f, c.GetHealth(), 2);
+
+        // A slice effect adds its modifier once, and a tick interval of 0 deals no ticks.
+        StatusEffectBuilder.Create("SE_TestSliced").AsMultiSlice(defaultDuration: 10f)
+            .WithSlicePeriodicDamage(DamageType.Poison, 3f, 0f, isFlat: true)
+            .WithCustomModifier("vl_test_sliced", ModifierTier.Flat, 1f).BuildAndRegister();
+        var d = NewTarget();
+        d.GetSEMan().AddStatusEffect("SE_TestSliced".GetStableHashCode());
+        Assert.Equal(3f, CharacterStatManager.GetStat(d, "vl_test_sliced"));
+        Frames(1f, 0.1f);
+        Assert.Equal(1000f, d.GetHealth());
     }
 
     [Fact]
