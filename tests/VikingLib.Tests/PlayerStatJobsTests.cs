@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using VikingLib.Combat.Defense;
 using VikingLib.Configuration;
 using VikingLib.SkillSystem;
 using VikingLib.Stats;
@@ -89,6 +90,9 @@ public class PlayerStatJobsTests : IDisposable
         p.GetInventory().AddItem(Item(ItemDrop.ItemData.ItemType.Material, s => s.m_weight = 350f));
 
         Assert.Equal(10f, p.GetBodyArmor(), 3);
+        p.gameObject.name = "VLTestArmoredPlayer";
+        EntityDefenseRegistry.Register("VLTestArmoredPlayer", new EntityDefenseData(5f));
+        Assert.Equal(15f, EntityDefenseRegistry.GetDefense(p).PhysicalArmor, 3);
         Assert.Equal(400f * Game.m_carryWeightRate, p.GetMaxCarryWeight(), 3);
         Assert.False(p.IsEncumbered());
     }
