@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.IO;
+using System.Text.Json;
 using System.Linq;
 using BepInEx;
 using UnityEngine;
@@ -87,8 +89,14 @@ public class ConsoleCommandTests : System.IDisposable
     {
         string path = Path.Combine(Paths.ConfigPath, "VanillaWeaponAttacks.json");
         File.Delete(path);
-        Assert.Contains("Successfully exported 2 weapon attack profiles", PluginHost.Run("vl_dump_attacks"));
+        // A machine whose culture writes decimals with a comma.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator = ",";
+        try { Assert.Contains("Successfully exported 2 weapon attack profiles", PluginHost.Run("vl_dump_attacks")); }
+        finally { CultureInfo.CurrentCulture = culture; }
         string json = File.ReadAllText(path);
+        JsonDocument.Parse(json).Dispose();
         Assert.Contains("\"PrefabName\": \"SwordIron\"", json);
         Assert.Contains("\"PrefabName\": \"MaceBronze\"", json);
         Assert.DoesNotContain("ShieldWood", json);
