@@ -601,5 +601,9 @@ public class CombatTests : IDisposable
         Assert.False(ProcCooldownManager.TryTrigger(P, key, 1f));
         Frames(0.6f);
         Assert.True(ProcCooldownManager.TryTrigger(P, key, 1f));
+        // A stamp saved in a world whose clock ran further than this one's does not block the proc.
+        Undo.Add(() => ProcCooldownManager.ResetCooldown(P, key, true));
+        P.m_customData["VL_CD_" + key] = "1000000000";
+        Assert.True(ProcCooldownManager.TryTrigger(P, key, 1f, true));
     }
 }
