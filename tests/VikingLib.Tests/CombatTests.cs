@@ -125,7 +125,7 @@ public class CombatTests : IDisposable
         return taken;
     }
 
-    // --- Job 9/11: a sword hit goes through the pipeline, armor model and resistances ---
+    // --- Job: a sword hit goes through the pipeline, armor model and resistances ---
 
     [Fact]
     public void Sword_hit_follows_the_armor_model_in_force_and_the_creatures_resistances()
@@ -150,7 +150,7 @@ public class CombatTests : IDisposable
         Assert.Equal((55f - armor) * 1.25f, Swing(boar), 2);
     }
 
-    // --- Job 19: AllCombat logs creature hits in the chosen format (vl_trace: ConsoleCommandTests) ---
+    // --- Job: AllCombat logs creature hits in the chosen format (vl_trace: ConsoleCommandTests) ---
 
     [Fact]
     public void AllCombat_logs_a_hit_between_creatures_in_the_chosen_format_and_PlayerOnly_does_not()
@@ -172,7 +172,7 @@ public class CombatTests : IDisposable
         Assert.Contains("=== [VikingLib Combat Audit #", line);
     }
 
-    // --- Job 10: combo steps and cleave ---
+    // --- Job: combo steps and cleave ---
 
     [Fact]
     public void Third_combo_step_takes_the_profile_finisher_and_not_the_vanilla_double()
@@ -202,7 +202,7 @@ public class CombatTests : IDisposable
         Assert.Equal(55f * cleave * cleave, taken[2], 2);
     }
 
-    // --- Job 12: critical strikes and sneak attacks ---
+    // --- Job: critical strikes and sneak attacks ---
 
     [Fact]
     public void Full_crit_chance_multiplies_every_hit_by_the_crit_multiplier()
@@ -235,7 +235,7 @@ public class CombatTests : IDisposable
         Assert.Equal(55f, Swing(boar), 2);
     }
 
-    // --- Job 13: slash bleed and pierce precision ---
+    // --- Job: slash bleed and pierce precision ---
 
     [Fact]
     public void Slash_hit_makes_a_bleedable_creature_bleed_and_not_a_bloodless_one()
@@ -270,7 +270,7 @@ public class CombatTests : IDisposable
         Assert.Equal(40f, Swing(boar), 2);
     }
 
-    // --- Job 14/22: block and parry ---
+    // --- Job: block and parry ---
 
     Humanoid ArmedSkeleton(float slash, float health = 1000f)
     {
@@ -317,7 +317,7 @@ public class CombatTests : IDisposable
         Assert.Contains(DamageText.instance.m_texts.Skip(shown), t => t.StartsWith("Bonus: Parry Poise "));
     }
 
-    // --- Job 21: poise ---
+    // --- Job: poise ---
 
     [Fact]
     public void Blunt_hits_build_poise_until_the_creature_staggers_and_its_AI_pauses()
@@ -347,7 +347,7 @@ public class CombatTests : IDisposable
         Assert.Equal(Vector3.forward, boar.m_moveDir);
     }
 
-    // --- Job 16: buildings, trees and rocks; mining yield ---
+    // --- Job: buildings, trees and rocks; mining yield ---
 
     [Fact]
     public void Piece_tree_and_rock_hits_go_through_the_pipeline_and_mining_yield_doubles_drops()
@@ -379,7 +379,7 @@ public class CombatTests : IDisposable
         Assert.Equal(2, drops.Count);
     }
 
-    // --- Job 17: HitData network form ---
+    // --- Job: HitData network form ---
 
     [Fact]
     public void Serialized_hit_keeps_its_attack_step_and_cleave_index()
@@ -457,7 +457,7 @@ public class CombatTests : IDisposable
         Assert.Equal("primary_1", DamagePipeline.LastTrace!.AttackStepKey);
     }
 
-    // --- Job 20: damage rolls ---
+    // --- Job: damage rolls ---
 
     static bool _rollHandlerOn;
 
@@ -479,7 +479,7 @@ public class CombatTests : IDisposable
         finally { _rollHandlerOn = false; }
     }
 
-    // --- Job 9: the handler API and events ---
+    // --- Job: the handler API and events ---
 
     [Fact]
     public void Registered_phase_handlers_run_in_priority_order_and_hit_and_kill_events_are_raised()
@@ -539,7 +539,7 @@ public class CombatTests : IDisposable
         finally { DamagePipeline.OnDodge -= onDodge; }
     }
 
-    // --- Job 9/10/21: the defense, cleave and stagger tables; proc cooldowns ---
+    // --- Job: the defense, cleave and stagger tables; proc cooldowns ---
 
     [Fact]
     public void Defense_table_entry_changes_the_damage_a_creature_takes()

@@ -63,7 +63,7 @@ public class PlayerStatJobsTests : IDisposable
         return PluginHost.Log.Skip(from).ToList();
     }
 
-    // --- Job 25: vital maxima, body armor, carry weight ---
+    // --- Job: vital maxima, body armor, carry weight ---
 
     [Fact]
     public void Max_health_stamina_and_eitr_come_from_food_plus_stat_bonuses()
@@ -97,7 +97,7 @@ public class PlayerStatJobsTests : IDisposable
         Assert.False(p.IsEncumbered());
     }
 
-    // --- Job 26: health regeneration, combat delay, stamina regeneration ---
+    // --- Job: health regeneration, combat delay, stamina regeneration ---
 
     [Fact]
     public void Food_regen_heals_continuously_instead_of_in_pulses()
@@ -161,7 +161,7 @@ public class PlayerStatJobsTests : IDisposable
         Assert.Equal(10f * 1.5f * 0.02f, p.GetEitr(), 4);
     }
 
-    // --- Job 27: stamina costs scaled by efficiency stats ---
+    // --- Job: stamina costs scaled by efficiency stats ---
 
     [Fact]
     public void Run_jump_dodge_sneak_and_swim_costs_are_divided_by_their_efficiencies()
@@ -244,7 +244,7 @@ public class PlayerStatJobsTests : IDisposable
         }
     }
 
-    // --- Job 29: locomotion ---
+    // --- Job: locomotion ---
 
     [Fact]
     public void Jog_run_crouch_speed_jump_height_and_stealth_come_from_stats()
@@ -422,7 +422,7 @@ public class PlayerStatJobsTests : IDisposable
         }
     }
 
-    // --- Job 36: yields and harvest radius ---
+    // --- Job: yields and harvest radius ---
 
     private static GameObject ItemPrefab(string name)
     {

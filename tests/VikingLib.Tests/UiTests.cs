@@ -142,7 +142,7 @@ public class UiTests : IDisposable
 
     static float Shown(GuiBar bar) => bar.m_bar.sizeDelta.x / bar.GetComponent<RectTransform>().sizeDelta.x;
 
-    // --- Job 41: item tooltips ---
+    // --- Job: item tooltips ---
 
     [Fact]
     public void Sword_tooltip_shows_pipeline_damage_ranges_and_expands_on_the_expand_key()
@@ -247,7 +247,7 @@ public class UiTests : IDisposable
         Assert.EndsWith("Combat Details</color>\nRunes: item_weight\nForged by " + P.GetPlayerName(), Hover(Give("SwordIron")));
     }
 
-    // --- Job 43: Character Stats in the compendium ---
+    // --- Job: Character Stats in the compendium ---
 
     [Fact]
     public void Compendium_lists_character_stats_with_the_players_sections_and_a_custom_category()
@@ -285,7 +285,7 @@ public class UiTests : IDisposable
         Assert.DoesNotContain(CharacterStatsGlossaryPanel.TopicName, Topics(OpenCompendium()));
     }
 
-    // --- Job 44: creature dossiers ---
+    // --- Job: creature dossiers ---
 
     [Fact]
     public void Registered_dossier_appears_in_the_compendium()
@@ -318,7 +318,7 @@ public class UiTests : IDisposable
         Assert.Contains($"Threshold</b>: <color=yellow>{CreatureStaggerTable.GetThreshold(eikthyr.GetComponent<Character>()):F0} pts", Read(dialog, "[Dossier] Eikthyr"));
     }
 
-    // --- Job 47: enemy poise bar ---
+    // --- Job: enemy poise bar ---
 
     [Fact]
     public void Poise_bar_appears_under_the_health_bar_after_a_blunt_hit_and_shows_the_poise()
@@ -364,7 +364,7 @@ public class UiTests : IDisposable
         Assert.Equal("Eikthyr", name.text);
     }
 
-    // --- Job 48: enemy status-effect chips ---
+    // --- Job: enemy status-effect chips ---
 
     [Fact]
     public void Bleeding_creature_shows_a_bleed_chip_with_its_remaining_damage()
@@ -380,7 +380,7 @@ public class UiTests : IDisposable
         Assert.Equal(bleed.TotalSliceValue.ToString("F1"), chip.Find("Text").GetComponent<TMP_Text>().text);
     }
 
-    // --- Job 49: small UI fixes ---
+    // --- Job: small UI fixes ---
 
     [Fact]
     public void Hovering_a_widget_without_a_tooltip_prefab_borrows_a_live_one()
