@@ -13,7 +13,7 @@ public static class MeleeReachPatch
     public static void Prefix(Attack __instance, Humanoid character)
     {
         // The Unity null check also catches a destroyed character, not only a missing reference.
-        if (!ModConfig.ModEnabled.Value || !ModConfig.EnableCharacterStats.Value || (Object)character == (Object)null)
+        if (!ModConfig.ModEnabled.Value || !ModConfig.EnableCharacterStats.Value || character == null)
             return;
 
         // Only horizontal and vertical swings are scaled; projectile and other attack types keep

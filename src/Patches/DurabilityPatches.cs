@@ -25,7 +25,7 @@ public sealed class DurabilitySnapshot
 
     public static DurabilitySnapshot Capture(Humanoid humanoid)
     {
-        if ((Object)humanoid == (Object)null || !ModConfig.ModEnabled.Value || !ModConfig.EnableCharacterStats.Value)
+        if (humanoid == null || !ModConfig.ModEnabled.Value || !ModConfig.EnableCharacterStats.Value)
             return null;
         // Only the owner's copy is adjusted, so remote copies never rescale durability a second
         // time.

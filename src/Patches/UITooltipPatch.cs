@@ -16,7 +16,7 @@ public static class UITooltipPatch
     public static bool Prefix(UITooltip __instance, GameObject go)
     {
         // Returning false skips the original hover handler entirely for a missing widget.
-        if ((Object)__instance == (Object)null)
+        if (__instance == null)
             return false;
 
         // A widget with no text and no topic shows nothing, so the original runs untouched.

@@ -12,7 +12,7 @@ public static class ShipSpeedPatch
     {
         if (!ModConfig.ModEnabled.Value || !ModConfig.EnableCharacterStats.Value)
             return null;
-        if ((Object)ship == (Object)null || (Object)ship.m_shipControlls == (Object)null)
+        if (ship == null || ship.m_shipControlls == null)
             return null;
 
         long user = ship.m_shipControlls.GetUser();
@@ -25,7 +25,7 @@ public static class ShipSpeedPatch
     internal static float GetSailSpeed(Ship ship)
     {
         Player helmsman = GetHelmsman(ship);
-        if ((Object)helmsman == (Object)null)
+        if (helmsman == null)
             return 1f;
 
         float multiplier = CharacterStatManager.GetStat(helmsman, CharacterStatType.ShipSailSpeed);
@@ -37,7 +37,7 @@ public static class ShipSpeedPatch
     internal static float GetRudderSpeed(Ship ship)
     {
         Player helmsman = GetHelmsman(ship);
-        if ((Object)helmsman == (Object)null)
+        if (helmsman == null)
             return 1f;
 
         float multiplier = CharacterStatManager.GetStat(helmsman, CharacterStatType.ShipRudderSpeed);
@@ -120,10 +120,10 @@ public static class CartWeightPatch
         if (!ModConfig.ModEnabled.Value || !ModConfig.EnableCharacterStats.Value)
             return;
         GameObject pulling = AttachedObjectRef.Invoke(__instance);
-        if ((Object)pulling == (Object)null)
+        if (pulling == null)
             return;
         Character character = pulling.GetComponent<Character>();
-        if ((Object)character == (Object)null)
+        if (character == null)
             return;
 
         float efficiency = CharacterStatManager.GetStat(character, CharacterStatType.CartWeightEfficiency);

@@ -16,13 +16,13 @@ public static class WearNTearCombatPatch
     public static void Prefix(WearNTear __instance, HitData hit, out DamageContext __state)
     {
         __state = null;
-        if (!ModConfig.ModEnabled.Value || hit == null || (Object)__instance == (Object)null)
+        if (!ModConfig.ModEnabled.Value || hit == null || __instance == null)
             return;
 
         ZNetView nview = __instance.GetComponent<ZNetView>();
         // Only the valid owner runs the pipeline, so a hit is processed once and not on every
         // client.
-        if ((Object)nview == (Object)null || !nview.IsValid() || !nview.IsOwner())
+        if (nview == null || !nview.IsValid() || !nview.IsOwner())
             return;
 
         __state = DamagePipeline.ProcessPieceHit(__instance, hit);

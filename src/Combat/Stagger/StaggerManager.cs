@@ -336,7 +336,7 @@ namespace VikingLib.Combat.Stagger
                         double currentTimeSec = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
                         double currentTimeMs = currentTimeSec * 1000.0;
                         // The stagger counts as over once network time passes the stored end.
-                        return (double)endTimeMs > currentTimeMs;
+                        return endTimeMs > currentTimeMs;
                     }
                 }
             }
@@ -370,7 +370,7 @@ namespace VikingLib.Combat.Stagger
                     if (duration > 0.001f && endTimeMs > 0L)
                     {
                         double currentTimeSec = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
-                        double remainingSec = (double)endTimeMs / 1000.0 - currentTimeSec;
+                        double remainingSec = endTimeMs / 1000.0 - currentTimeSec;
                         if (remainingSec > 0.0)
                         {
                             // With 1 s left of a 4 s stagger, this returns 0.25.

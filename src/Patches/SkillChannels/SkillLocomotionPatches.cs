@@ -143,7 +143,7 @@ namespace VikingLib.Patches.SkillChannels
             if (!ModConfig.ModEnabled.Value || !ModConfig.EnableCharacterStats.Value) return;
             if (__instance.HaveRider())
             {
-                var player = Player.m_localPlayer != null && ((Character)Player.m_localPlayer).IsRiding()
+                var player = Player.m_localPlayer != null && Player.m_localPlayer.IsRiding()
                     ? Player.m_localPlayer
                     : null;
                 if (player != null)
@@ -191,7 +191,7 @@ namespace VikingLib.Patches.SkillChannels
             {
                 // If the conditions fail, the code falls through to the vanilla Lerp even when the
                 // MOD system is enabled.
-                var player = sadle.HaveValidUser() && Player.m_localPlayer != null && ((Character)Player.m_localPlayer).IsRiding()
+                var player = sadle.HaveValidUser() && Player.m_localPlayer != null && Player.m_localPlayer.IsRiding()
                     ? Player.m_localPlayer
                     : null;
                 if (player != null)
