@@ -16,6 +16,8 @@ namespace VikingLib.UI
         
         private static readonly Color AmberColor = new Color(0.96f, 0.62f, 0.04f); // Amber/Gold
 
+        private const string StaggeredTag = " <color=#F59E0B>[STAGGERED]</color>";
+
         private static FieldInfo _mHudsField;
         private static FieldInfo _mHealthFastField;
         private static FieldInfo _mNameField;
@@ -43,15 +45,20 @@ namespace VikingLib.UI
             return _mHudsField != null && _mHealthFastField != null;
         }
 
+        /// <summary>The character's name label in the enemy HUD, or null when it has none.</summary>
+        private static TextMeshProUGUI? FindNameText(EnemyHud hud, Character c)
+        {
+            if (_mHudsField == null || _mNameField == null) return null;
+            var hudsDict = (System.Collections.IDictionary)_mHudsField.GetValue(hud);
+            if (hudsDict == null || !hudsDict.Contains(c)) return null;
+            object hudData = hudsDict[c];
+            return hudData != null ? (TextMeshProUGUI?)_mNameField.GetValue(hudData) : null;
+        }
+
         private static void RestoreBossName(EnemyHud hud, Character c)
         {
-            if (_mHudsField == null || _mNameField == null) return;
-            var hudsDict = (System.Collections.IDictionary)_mHudsField.GetValue(hud);
-            if (hudsDict == null || !hudsDict.Contains(c)) return;
-            object hudData = hudsDict[c];
-            if (hudData == null) return;
-            TextMeshProUGUI nameText = (TextMeshProUGUI)_mNameField.GetValue(hudData);
-            if (nameText != null && nameText.text != null && nameText.text.EndsWith(" <color=#F59E0B>[STAGGERED]</color>"))
+            TextMeshProUGUI? nameText = FindNameText(hud, c);
+            if (nameText != null && nameText.text != null && nameText.text.EndsWith(StaggeredTag))
                 nameText.text = Localization.instance.Localize(c.GetHoverName());
         }
 
@@ -189,23 +196,12 @@ namespace VikingLib.UI
                         staggerBar.SetValue(progress);
 
                         // Append stagger indicator to boss name label
-                        if (c.IsBoss() && _mHudsField != null)
+                        TextMeshProUGUI? nameText = c.IsBoss() ? FindNameText(__instance, c) : null;
+                        if (nameText != null)
                         {
-                            var hudsDict = (System.Collections.IDictionary)_mHudsField.GetValue(__instance);
-                            if (hudsDict != null && hudsDict.Contains(c))
-                            {
-                                object hudData = hudsDict[c];
-                                if (hudData != null && _mNameField != null)
-                                {
-                                    TextMeshProUGUI nameText = (TextMeshProUGUI)_mNameField.GetValue(hudData);
-                                    if (nameText != null)
-                                    {
-                                        // The name is rebuilt from the localized hover name each
-                                        // frame, so the tag is never appended twice.
-                                        nameText.text = Localization.instance.Localize(c.GetHoverName()) + " <color=#F59E0B>[STAGGERED]</color>";
-                                    }
-                                }
-                            }
+                            // The name is rebuilt from the localized hover name each frame, so
+                            // the tag is never appended twice.
+                            nameText.text = Localization.instance.Localize(c.GetHoverName()) + StaggeredTag;
                         }
                     }
                     else
