@@ -961,20 +961,6 @@ namespace VikingLib.StatusEffects
         /// Adds the modifiers alongside any existing ones; ReapplyModifiers replaces everything
         /// this effect owns.
         /// </summary>
-        private void RegisterModifiers()
-        {
-            if (m_character == null)
-            {
-                return;
-            }
-
-            var blueprints = BuildModifiers();
-            foreach (var blueprint in blueprints)
-            {
-                CharacterStatManager.AddModifier(m_character, blueprint);
-            }
-        }
-
         private void ReapplyModifiers()
         {
             if (m_character == null)
